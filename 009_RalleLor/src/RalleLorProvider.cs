@@ -240,6 +240,11 @@ namespace RalleLor
         /// <summary>
         /// Error occured.
         /// </summary>
-        ERROR
+        ERROR,
+        /// <summary>
+        /// The names the drive and engine read for a started service.
+        /// </summary>
+        Started = STARTED,
+        IDLE = STARTED
     }
 }
