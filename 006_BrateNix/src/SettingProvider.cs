@@ -41,7 +41,7 @@ namespace BrateNix
             m_SpecificSettings.Add(new AutoDestinationEnabled());
             m_SpecificSettings.Add(new ProgressIndication());
             m_SpecificSettings.Add(new Connect());
-            m_SpecificSettings.Add(new Onboarding());
+            m_SpecificSettings.Add(new Setting.Onboarding());
             m_SpecificSettings.Add(new AlertOptOut());
             m_SpecificSettings.Add(new ExtraLogLocation());
             m_SpecificSettings.Add(new ForceUnderscores());
@@ -64,7 +64,7 @@ namespace BrateNix
             m_SpecificSettings.Add(new SessionVariable());
             m_SpecificSettings.Add(new IgnoreFolders());
             m_SpecificSettings.Add(new Label());
-            m_SpecificSettings.Add(new MediaEngine());
+            m_SpecificSettings.Add(new Setting.MediaEngine());
             m_SpecificSettings.Add(new Date());
             m_SpecificSettings.Add(new Scratch());
             m_SpecificSettings.Add(new Foolcat());

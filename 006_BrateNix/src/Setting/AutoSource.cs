@@ -7,7 +7,7 @@ namespace BrateNix.Setting
     /// Settings for automatic source detection: two switches and a semicolon-separated list of path
     /// patterns.
     /// </summary>
-    class AutoSource : SpecificSettingBase
+    class AutoSource : SpecificSettingKeyBase
     {
         public override T GetValue<T>(string settingDetail)
         {

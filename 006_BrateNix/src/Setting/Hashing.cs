@@ -6,7 +6,7 @@ namespace BrateNix.Setting
     /// Hashing and verification options; the three switches and the hash type are read from memory
     /// or the registry depending on the release channel.
     /// </summary>
-    class Hashing : SpecificSettingBase
+    class Hashing : SpecificSettingKeyBase
     {
         /// <summary>
         /// In-memory defaults used where GetValueForReleaseType does not read the registry; the

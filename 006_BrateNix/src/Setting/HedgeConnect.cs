@@ -7,7 +7,7 @@ namespace BrateNix.Setting
     /// Pairing details for the phone link; the connection constants are fixed and only the
     /// switches, channel code and topic live in the registry.
     /// </summary>
-    class HedgeConnect : SpecificSettingBase
+    class HedgeConnect : SpecificSettingKeyBase
     {
         private const string APP_ID = "YOUR_APP_ID";
         private const string KEY = "YOUR_APP_KEY";

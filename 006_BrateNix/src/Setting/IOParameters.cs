@@ -6,7 +6,7 @@ namespace BrateNix.Setting
     /// Disk I/O tuning; like Hashing, every value goes through the release-channel helpers, so only
     /// some channels persist changes.
     /// </summary>
-    class IOParameters : SpecificSettingBase
+    class IOParameters : SpecificSettingKeyBase
     {
         private bool m_UseAsyncIORead = true;
         private bool m_UseAsyncIOWrite = true;

@@ -6,7 +6,7 @@ namespace BrateNix.Setting
     /// Settings for how progress is shown; the only detail is "Transfer", stored in the registry as
     /// the integer value of a ProgressIndicationType.
     /// </summary>
-    class ProgressIndication : SpecificSettingBase
+    class ProgressIndication : SpecificSettingKeyBase
     {
         public override T GetValue<T>(string settingDetail)
         {

@@ -71,5 +71,35 @@ namespace BrateNix.Setting
                 }
             }
         }
+
+        /// <summary>
+        /// On the Alpha channel the detail is read from the registry, with the in-memory value as
+        /// the default; on every other channel the in-memory value is returned.
+        /// </summary>
+        protected T GetValueForReleaseType<T>(object memoryValue, string specialization)
+        {
+            if (m_ReleaseType == Resources.Types.ReleaseTypeEnum.Alpha)
+            {
+                return GetRegistryValueSpecialization((T) Convert.ChangeType(memoryValue, typeof(T)), specialization);
+            }
+
+            return (T) Convert.ChangeType(memoryValue, typeof(T));
+        }
+
+        /// <summary>
+        /// On the Alpha channel the detail is written to the registry; on every other channel only
+        /// the in-memory field changes.
+        /// </summary>
+        protected void SetValueForReleaseType<T, TField>(T newValue, ref TField memoryValue, string specialization)
+        {
+            if (m_ReleaseType == Resources.Types.ReleaseTypeEnum.Alpha)
+            {
+                SetRegistryKeyValue(newValue, specialization);
+            }
+            else
+            {
+                memoryValue = (TField) Convert.ChangeType(newValue, typeof(TField));
+            }
+        }
     }
 }

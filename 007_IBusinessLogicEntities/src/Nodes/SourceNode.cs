@@ -56,7 +56,7 @@ namespace IBusinessLogic.Entities.Nodes
             }
         } 
 
-        public SourceNode(Node.Node node)
+        public SourceNode(Node node)
         {
             // A node without storage is rejected before any other field is copied.
             Storage = node.Storage ?? throw new ArgumentNullException("Node is null");

@@ -33,7 +33,7 @@ namespace IBusinessLogic.Entities.Storage
     /// Local, removable or mapped network volume exposed as IStorage. It is also its own stream
     /// provider. Each property setter raises PropertyChanged only when the value actually changes.
     /// </summary>
-    public class Drive : IStorage
+    public class Drive : IStorage, IStreamProvider
     {
         private static readonly log4net.ILog m_Logger = log4net.LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
         public event PropertyChangedEventHandler PropertyChanged;

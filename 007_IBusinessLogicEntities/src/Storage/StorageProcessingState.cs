@@ -10,6 +10,14 @@ namespace IBusinessLogic.Entities.Storage
         VERIFICATION,
         REPAIR,
         FINISHED,
-        EJECTING
+        EJECTING,
+        // The names the drive and the engine use for the same phases.
+        NONE = IDLE,
+        Idle = IDLE,
+        Transferring = TRANSFER,
+        Verifying = VERIFICATION,
+        Repairing = REPAIR,
+        Preparing = FINISHED,
+        Ejected = EJECTING
     }
 }

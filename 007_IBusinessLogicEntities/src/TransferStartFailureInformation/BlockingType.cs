@@ -8,6 +8,10 @@ namespace IBusinessLogic.Entities.TransferStartFailureInformation
         NOTHING_TO_TRANSFER,
         SOURCE_NOT_AVAILABLE,
         DESTINATION_NOT_AVAILABLE,
-        WRITEPROTECTED
+        WRITEPROTECTED,
+        // The names the engine and CanNotStartTransferInformation use for the same reasons.
+        SOURCE_EMPTY = NOTHING_TO_TRANSFER,
+        NoFiles = NOTHING_TO_TRANSFER,
+        SourceFolderProblem = SOURCE_NOT_AVAILABLE
     }
 }

@@ -6,6 +6,8 @@ using IBusinessLogic.Entities.Nodes;
 
 namespace IBusinessLogic.Entities.TransferStartFailureInformation
 {
+    using Node = IBusinessLogic.Entities.Nodes.Node;
+
     /// <summary>
     /// Holds information when a transfer cannot be started due to invalid source or not writable destination(s)
     /// </summary>

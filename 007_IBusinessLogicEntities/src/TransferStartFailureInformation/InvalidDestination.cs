@@ -3,6 +3,8 @@ using IBusinessLogic.Entities.Nodes;
 
 namespace IBusinessLogic.Entities.TransferStartFailureInformation
 {
+    using Node = IBusinessLogic.Entities.Nodes.Node;
+
     /// <summary>
     /// Holds information about a invalid destination
     /// </summary>

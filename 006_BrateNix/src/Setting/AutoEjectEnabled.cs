@@ -1,0 +1,25 @@
+using System;
+
+namespace BrateNix.Setting
+{
+    /// <summary>
+    /// Whether a source disk is ejected once its transfer has ended; a missing value reads as
+    /// false.
+    /// </summary>
+    class AutoEjectEnabled : SpecificSettingBase
+    {
+        public override T GetValue<T>()
+        {
+            ValidateIsBoolean<T>();
+
+            return GetRegistryValue((T) Convert.ChangeType(false, typeof(T)));
+        }
+
+        public override void SetValue<T>(T newValue)
+        {
+            ValidateIsBoolean(newValue);
+
+            SetRegistryKeyValue(newValue);
+        }
+    }
+}

@@ -1,0 +1,25 @@
+using System;
+
+namespace BrateNix.Setting
+{
+    /// <summary>
+    /// Whether the broken media alert continues by itself after its timeout; a missing value reads
+    /// as false, so the alert waits for the user.
+    /// </summary>
+    class BrokenMediaAlertAutoContinueEnabled : SpecificSettingBase
+    {
+        public override T GetValue<T>()
+        {
+            ValidateIsBoolean<T>();
+
+            return GetRegistryValue((T) Convert.ChangeType(false, typeof(T)));
+        }
+
+        public override void SetValue<T>(T newValue)
+        {
+            ValidateIsBoolean(newValue);
+
+            SetRegistryKeyValue(newValue);
+        }
+    }
+}

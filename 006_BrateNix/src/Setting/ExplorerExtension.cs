@@ -1,0 +1,7 @@
+namespace BrateNix.Setting
+{
+    /// <summary>
+    /// Explorer extension options; nothing in the tree reads or writes it through this setting.
+    /// </summary>
+    class ExplorerExtension : SpecificSettingBase { }
+}

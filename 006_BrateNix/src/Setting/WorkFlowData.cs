@@ -1,0 +1,7 @@
+namespace BrateNix.Setting
+{
+    /// <summary>
+    /// Workflow data; nothing in the tree reads or writes it.
+    /// </summary>
+    class WorkFlowData : SpecificSettingBase { }
+}

@@ -1,0 +1,13 @@
+namespace FenleNex.Win.SharedDependencies.StorageBrowserComponent.Indexing
+{
+    /// <summary>
+    /// A folder in the browser tree.
+    /// </summary>
+    public interface IIndexDirectory
+    {
+        /// <summary>
+        /// The folder's path; the children are listed under it.
+        /// </summary>
+        string FullPath { get; }
+    }
+}

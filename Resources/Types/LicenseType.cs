@@ -1,0 +1,12 @@
+namespace Resources.Types
+{
+    /// <summary>
+    /// The edition the licence unlocks.
+    /// </summary>
+    public enum LicenseType
+    {
+        Normal,
+        Pro,
+        Photo
+    }
+}

@@ -1,0 +1,48 @@
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Collections.Specialized;
+using System.ComponentModel;
+using System.Threading;
+
+namespace Utilities.ExtendedClasses
+{
+    /// <summary>
+    /// An observable collection that may be changed from any thread: its change events are raised
+    /// on the synchronization context it was created on (the UI thread), or directly where there is
+    /// none.
+    /// </summary>
+    public class AsyncObservableCollection<T> : ObservableCollection<T>
+    {
+        private readonly SynchronizationContext m_SynchronizationContext = SynchronizationContext.Current;
+
+        public AsyncObservableCollection()
+        {
+        }
+
+        public AsyncObservableCollection(IEnumerable<T> items) : base(items)
+        {
+        }
+
+        protected override void OnCollectionChanged(NotifyCollectionChangedEventArgs e)
+        {
+            Raise(() => base.OnCollectionChanged(e));
+        }
+
+        protected override void OnPropertyChanged(PropertyChangedEventArgs e)
+        {
+            Raise(() => base.OnPropertyChanged(e));
+        }
+
+        private void Raise(System.Action raise)
+        {
+            if (m_SynchronizationContext == null || SynchronizationContext.Current == m_SynchronizationContext)
+            {
+                raise();
+            }
+            else
+            {
+                m_SynchronizationContext.Send(_ => raise(), null);
+            }
+        }
+    }
+}

@@ -1,0 +1,153 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+
+namespace Utilities.FileSystem
+{
+    /// <summary>
+    /// File and folder questions asked of the local file system.
+    /// </summary>
+    public static class FileFolderHelper
+    {
+        public static bool IsFile(string path)
+        {
+            return File.Exists(path);
+        }
+
+        public static bool IsFolder(string path)
+        {
+            return Directory.Exists(path);
+        }
+
+        public static bool FileOrFolderExists(this string path)
+        {
+            return IsFile(path) || IsFolder(path);
+        }
+
+        /// <summary>
+        /// True when the folder exists afterwards.
+        /// </summary>
+        public static bool CreateFolderIfNotExists(string path)
+        {
+            try
+            {
+                Directory.CreateDirectory(path);
+                return true;
+            }
+            catch
+            {
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// The given size plus the size of every file below the folder; a cancelled walk returns
+        /// what it has counted so far.
+        /// </summary>
+        public static long IndexFolderSize(string path, long size, CancellationToken cancellationToken)
+        {
+            foreach (var file in Directory.EnumerateFiles(path, "*", SearchOption.AllDirectories))
+            {
+                if (cancellationToken.IsCancellationRequested)
+                {
+                    break;
+                }
+                size += new FileInfo(file).Length;
+            }
+            return size;
+        }
+
+        public static bool GetFilesFromDirectory(string directory, out string[] files, out string[] invalidFiles, out string errorMessage, bool sortItems = false, string searchPattern = null)
+        {
+            return GetItems(() => Directory.GetFiles(directory, searchPattern ?? "*"), out files, out invalidFiles, out errorMessage, sortItems);
+        }
+
+        public static bool GetDirectoriesFromDirectory(string directory, out string[] directories, out string[] invalidDirectories, out string errorMessage, bool sortItems = false, string searchPattern = null)
+        {
+            return GetItems(() => Directory.GetDirectories(directory, searchPattern ?? "*"), out directories, out invalidDirectories, out errorMessage, sortItems);
+        }
+
+        /// <summary>
+        /// Items whose name holds a character Windows does not allow are listed as invalid.
+        /// </summary>
+        private static bool GetItems(Func<string[]> list, out string[] items, out string[] invalidItems, out string errorMessage, bool sortItems)
+        {
+            try
+            {
+                var all = list();
+                if (sortItems)
+                {
+                    Array.Sort(all, StringComparer.OrdinalIgnoreCase);
+                }
+                var forbidden = "<>:\"|?*".ToCharArray();
+                items = all.Where(item => Path.GetFileName(item).IndexOfAny(forbidden) < 0).ToArray();
+                invalidItems = all.Except(items).ToArray();
+                errorMessage = string.Empty;
+                return true;
+            }
+            catch (Exception e)
+            {
+                items = null;
+                invalidItems = null;
+                errorMessage = e.Message;
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// The full form of the path; there are no short (8.3) names to expand here.
+        /// </summary>
+        public static string GetLongPathName(string path)
+        {
+            return Path.GetFullPath(path);
+        }
+
+        public static bool ContainsFiles(string[] paths)
+        {
+            return ContainsFiles(paths, out _);
+        }
+
+        /// <summary>
+        /// Counts the given files and the files below the given folders.
+        /// </summary>
+        public static bool ContainsFiles(string[] paths, out int fileCount)
+        {
+            fileCount = paths.Sum(path => IsFile(path) ? 1 : IsFolder(path) ? Directory.EnumerateFiles(path, "*", SearchOption.AllDirectories).Count() : 0);
+            return fileCount > 0;
+        }
+
+        public static bool ContainsFolders(string[] paths)
+        {
+            return ContainsFolders(paths, out _);
+        }
+
+        /// <summary>
+        /// Counts the folders below the given folders.
+        /// </summary>
+        public static bool ContainsFolders(string[] paths, out int folderCount)
+        {
+            folderCount = paths.Where(IsFolder).Sum(path => Directory.EnumerateDirectories(path, "*", SearchOption.AllDirectories).Count());
+            return folderCount > 0;
+        }
+
+        /// <summary>
+        /// The number of files and folders directly in the folder.
+        /// </summary>
+        public static int GetItemCountFromPath(string path, string searchPattern = null)
+        {
+            return Directory.EnumerateFileSystemEntries(path, searchPattern ?? "*").Count();
+        }
+
+        /// <summary>
+        /// The deepest folder that holds all the paths, e.g. "E:\a" for "E:\a\b" and "E:\a\c\d".
+        /// </summary>
+        public static string GetCommonPath(string[] paths)
+        {
+            var separators = new[] { '\\', '/' };
+            var parts = paths.Select(path => path.Split(separators)).ToList();
+            var common = parts.First().TakeWhile((part, i) => parts.All(p => p.Length > i && string.Equals(p[i], part, StringComparison.OrdinalIgnoreCase)));
+            return string.Join(Path.DirectorySeparatorChar.ToString(), common);
+        }
+    }
+}
