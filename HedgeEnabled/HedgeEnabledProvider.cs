@@ -6,7 +6,7 @@ namespace HedgeEnabled
 {
     public static class HedgeEnabledProvider
     {
-        public const string FileName = ".hedgeenabled.json";
+        public const string FileName = ".hedge-enabled";
 
         /// <summary>
         /// The drive's model from the file at its root, or a new one that will be written there.

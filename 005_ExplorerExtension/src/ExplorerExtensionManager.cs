@@ -69,7 +69,7 @@ namespace ExplorerExtension
                         // their values written out here rather than taken from comms.
                         if (paths[p].Contains('*'))
                         {
-                            string subParent = GetSubParent("Copy ");
+                            string subParent = GetSubParent(Localization.Hedge.ContextCopyToClipboard);
                             // CreateSubKey returns a key that is not disposed here, so the entry
                             // is reopened writable before its values are set.
                             mainKey.CreateSubKey(subParent);

@@ -41,9 +41,12 @@ namespace LongPath
             return System.IO.Path.GetDirectoryName(path);
         }
 
+        /// <summary>
+        /// An empty path (such as Mono's system folder) has an empty root.
+        /// </summary>
         public static string GetPathRoot(string path)
         {
-            return System.IO.Path.GetPathRoot(path);
+            return path == string.Empty ? string.Empty : System.IO.Path.GetPathRoot(path);
         }
 
         public static char[] GetInvalidFileNameChars()
