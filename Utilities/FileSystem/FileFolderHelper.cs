@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -148,6 +149,22 @@ namespace Utilities.FileSystem
             var parts = paths.Select(path => path.Split(separators)).ToList();
             var common = parts.First().TakeWhile((part, i) => parts.All(p => p.Length > i && string.Equals(p[i], part, StringComparison.OrdinalIgnoreCase)));
             return string.Join(Path.DirectorySeparatorChar.ToString(), common);
+        }
+
+        /// <summary>
+        /// Opens the folder, or the folder that holds the file, in the system's file browser.
+        /// </summary>
+        public static void ShowFileOrFolderInExplorer(string path)
+        {
+            Process.Start(new ProcessStartInfo(IsFolder(path) ? path : Path.GetDirectoryName(path)) { UseShellExecute = true });
+        }
+
+        /// <summary>
+        /// Opens the file in the application the system has for it.
+        /// </summary>
+        public static void ShowFileInWindowsDefaultApplication(string path)
+        {
+            Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });
         }
     }
 }

@@ -73,13 +73,13 @@ namespace IBusinessLogic.Entities.Nodes
                 if (FileFolderHelper.FileOrFolderExists(Path))
                     FileFolderHelper.ShowFileOrFolderInExplorer(Path);
                 else
-                    Process.Start("Explorer.exe", Storage.Name);
+                    System.Diagnostics.Process.Start("Explorer.exe", Storage.Name);
             }
             else if (Storage is Storage.Bucket)
             {
                 // Unlike Node.ShowInExplorer, the dialog title here uses Storage.Name instead of
                 // VolumeName.
-                StorageBrowserDialog.ShowDialog((Storage as Storage.Bucket).IndexRoot, Constants.ViewMode.Directory
+                StorageBrowserDialog.ShowDialog((Storage as Storage.Bucket).IndexRoot, FenleNex.Win.SharedDependencies.StorageBrowserComponent.Constants.ViewMode.Directory
                                                     , Storage.Name, IconHelper.GetIconForFile(Assembly.GetEntryAssembly().Location));
             }
         }

@@ -273,11 +273,11 @@ namespace IBusinessLogic.Entities.Nodes
                 if (FileFolderHelper.FileOrFolderExists(CommonPath))
                     FileFolderHelper.ShowFileOrFolderInExplorer(CommonPath);
                 else
-                    Process.Start("Explorer.exe", Storage.Name);
+                    System.Diagnostics.Process.Start("Explorer.exe", Storage.Name);
             }
             else if (Storage is Bucket)
             {
-                StorageBrowserDialog.ShowDialog((Storage as Bucket).IndexRoot, Constants.ViewMode.Directory
+                StorageBrowserDialog.ShowDialog((Storage as Bucket).IndexRoot, FenleNex.Win.SharedDependencies.StorageBrowserComponent.Constants.ViewMode.Directory
                                                     , Storage.VolumeName, IconHelper.GetIconForFile(Assembly.GetEntryAssembly().Location));
             }
         }
@@ -682,7 +682,7 @@ namespace IBusinessLogic.Entities.Nodes
             if (e.PropertyName == nameof(Storage.TotalBytesOfData) && CollectionHelper.In(Location, NodeLocation.UNUSED, NodeLocation.DESTINATIONS))
                 CalculateTotalBytesToProcessAsync();
 
-            if (e.PropertyName.In(nameof(Storage.VolumeName), nameof(Storage.OptionalPath)))
+            if (e.PropertyName.In(nameof(Storage.VolumeName), nameof(Bucket.OptionalPath)))
                 NotifyPropertyChanged(nameof(StandardLabel));
 
             // Every storage property is also re-raised under the same name, so bindings can watch

@@ -1,5 +1,5 @@
 using System.ComponentModel;
-using Microsoft.Toolkit.Mvvm.Input;
+using CommunityToolkit.Mvvm.Input;
 using FenleNex.Win.SharedDependencies.StorageBrowserComponent.Indexing;
 using FenleNex.Win.SharedDependencies.StorageBrowserComponent.ViewModels;
 using System.Windows.Input;

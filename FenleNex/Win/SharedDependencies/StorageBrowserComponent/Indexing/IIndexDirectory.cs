@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+
 namespace FenleNex.Win.SharedDependencies.StorageBrowserComponent.Indexing
 {
     /// <summary>
@@ -5,9 +7,13 @@ namespace FenleNex.Win.SharedDependencies.StorageBrowserComponent.Indexing
     /// </summary>
     public interface IIndexDirectory
     {
+        string Name { get; }
+
         /// <summary>
         /// The folder's path; the children are listed under it.
         /// </summary>
         string FullPath { get; }
+
+        IList<IIndexDirectory> Directories { get; }
     }
 }
