@@ -4,7 +4,8 @@ namespace Resources.Types
 {
     /// <summary>
     /// How a filter rule compares; the default means none. The description is the rule's JSON
-    /// text. Include and Exclude are the extension rule's Is and IsNot.
+    /// text. Include and Exclude are the extension rule's Is and IsNot, and DOES_NOT_END_WITH, the
+    /// name the transfer job gives its rule that leaves .mhl files out, is IsNot too.
     /// </summary>
     public enum FilterRuleComparisonType
     {
@@ -33,7 +34,7 @@ namespace Resources.Types
         Include = Is,
         [Description("is not")]
         Exclude = IsNot,
-        [Description("does not end with")]
-        DOES_NOT_END_WITH = NotEndsWith
+        [Description("is not")]
+        DOES_NOT_END_WITH = IsNot
     }
 }

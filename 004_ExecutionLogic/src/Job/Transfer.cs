@@ -436,7 +436,7 @@ namespace ExecutionLogic.Job
             switch (status)
             {
                 case JobStatus.COMPLETEDWITHWARNINGS:
-                    this.SourceNode.StateToNotify = NodeNotifyingState.COMPLETED;
+                    this.SourceNode.StateToNotify = NodeNotifyingState.WARNINGS;
                     break;
 
                 case JobStatus.COMPLETED:

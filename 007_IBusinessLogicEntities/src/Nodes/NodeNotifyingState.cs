@@ -8,6 +8,9 @@ namespace IBusinessLogic.Entities.Nodes
         NONE,
         COMPLETED,
         WARNINGS,
-        FAILED
+        FAILED,
+        // The names the transfer uses.
+        SUCCESS = COMPLETED,
+        FAILURE = FAILED
     }
 }

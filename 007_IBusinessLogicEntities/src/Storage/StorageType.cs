@@ -9,6 +9,18 @@ namespace IBusinessLogic.Entities.Storage
         INTERNAL,
         EXTERNAL,
         NETWORK,
-        S3
+        S3,
+        // Kinds of storage that other versions add; no storage here is of these kinds.
+        LTFS,
+        Tape,
+        MHL,
+        MHLv2,
+        ARCHIVE_SERVER,
+        NullTarget,
+        // The names other files use for the same kinds.
+        Bucket = S3,
+        CLOUD = S3,
+        Cloud = S3,
+        Nas = NETWORK
     }
 }

@@ -1,0 +1,12 @@
+namespace Resources.Types
+{
+    /// <summary>
+    /// Why a folder was not copied.
+    /// </summary>
+    public enum CopyDirectoryFailureReason
+    {
+        COPYERROR,
+        FILTEREDFOLDER,
+        NODESTINATIONEXISTANCECHECKER
+    }
+}
