@@ -12,7 +12,7 @@ namespace Utilities.NamedPipes
     /// </summary>
     public class PipeClient
     {
-        private const int ConnectTimeoutMilliseconds = 5000;
+        private const int ConnectTimeoutMilliseconds = 15000;
         private readonly NamedPipeClientStream _pipe;
         private StreamReader _reader;
         private StreamWriter _writer;
