@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading;
 
 namespace Utilities.FileSystem
@@ -165,6 +166,20 @@ namespace Utilities.FileSystem
         public static void ShowFileInWindowsDefaultApplication(string path)
         {
             Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });
+        }
+
+        /// <summary>
+        /// True when the path, named by its volume and its folders below the root (e.g.
+        /// "CARD\DCIM\100"), is or lies under one of the ';'-separated patterns; '*' and '?' are
+        /// wildcards and case is ignored.
+        /// </summary>
+        public static bool MatchesSearchPattern(string path, string rootPath, string volumeName, string searchPattern)
+        {
+            var relativePath = path.StartsWith(rootPath, StringComparison.InvariantCultureIgnoreCase) ? path.Substring(rootPath.Length) : path;
+            var candidate = (volumeName + "\\" + relativePath.Replace('/', '\\').Trim('\\')).TrimEnd('\\');
+            return searchPattern.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries)
+                .Select(pattern => "^" + Regex.Escape(pattern.Trim().Replace('/', '\\').Trim('\\')).Replace("\\*", ".*").Replace("\\?", ".") + @"(\\.*)?$")
+                .Any(pattern => Regex.IsMatch(candidate, pattern, RegexOptions.IgnoreCase));
         }
     }
 }

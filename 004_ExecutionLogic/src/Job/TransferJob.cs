@@ -32,6 +32,10 @@ using Utilities.Collection;
 using Utilities.ExtendedClasses;
 using Utilities.FileSystem;
 using Utilities.Formatting;
+using Utilities.Guids;
+using EventLogging.Interfaces;
+using ExecutionLogging;
+using IBusinessLogic.Entities.WorkFlow;
 
 namespace ExecutionLogic.Job
 {
@@ -85,6 +89,63 @@ namespace ExecutionLogic.Job
         private static readonly ILog m_Logger = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
 
         private static readonly string[] m_ZeroByteMediaFileExtensions = ".mxf .mov .mp4 .r3d .mts .mpeg .mpg .avi .braw .mkv .ari .m2ts .m2t .m4v .crm .cine".Split(' ');
+
+        /// <summary>
+        /// One transfer per destination, each identified by the source and destination
+        /// identifiers together and copying into the destination path plus the workflow's folder
+        /// format, with its own transfer log and the sidecars the workflow asks for.
+        /// </summary>
+        public TransferJob(SourceNode sourceNode, DestinationNode[] destinationNodes)
+        {
+            m_Lock = new object();
+            m_State = State.IDLE;
+            m_ProcessQueue = new Queue<IProcess>();
+            m_IndexingTokenSource = new CancellationTokenSource();
+            m_HedgeMode = SettingProvider.Instance.HedgeMode;
+            m_MhlController = new MhlController();
+            m_MhlController.ProgressChanged += MhlController_ProgressChanged;
+            LimeLM.LimeLMProvider.Instance.Deactivated += DeactivatedEvent;
+
+            CreationTime = DateTime.Now;
+            Identifier = sourceNode.Identifier;
+            SourceNode = sourceNode;
+            if (SourceNode.WorkFlow.MHLType != MHLType.NONE)
+            {
+                AddIgnoreMhlFilter();
+            }
+
+            var connectEnabled = SettingProvider.Instance.GetSetting("Connect").GetValue<bool>("Enabled");
+            var folderFormat = SourceNode.WorkFlow.GetFolderFormat(SourceNode.CalculatedLabel, SourceNode.StandardLabel, SourceNode.CreationTime, false);
+            Transfers = destinationNodes.Select((destinationNode, index) => (ITransfer)new Transfer(
+                this,
+                index,
+                GuidHelper.CombineGuids(SourceNode.Identifier, destinationNode.Identifier),
+                SourceNode,
+                destinationNode,
+                string.IsNullOrEmpty(folderFormat) ? destinationNode.Path : Path.Combine(destinationNode.Path, folderFormat),
+                new FileCopyInformation(),
+                new ExecutionLog(SettingProvider.Instance.LicenseState, m_HedgeMode, SourceNode, destinationNode),
+                GetSidecarProcessors(destinationNode),
+                connectEnabled)).ToList();
+        }
+
+        private List<ISidecarProcessor> GetSidecarProcessors(DestinationNode destinationNode)
+        {
+            var sidecarProcessors = new List<ISidecarProcessor>();
+            var workFlow = SourceNode.WorkFlow;
+            if (workFlow.CreateMHLSidecars)
+            {
+                sidecarProcessors.Add(new MHLSidecarProcessor(destinationNode.Storage.StreamProvider));
+            }
+            if (workFlow.IconikSidecarDestinations.Any(pattern => FileFolderHelper.MatchesSearchPattern(destinationNode.Path, destinationNode.Storage.RootPath, destinationNode.Storage.VolumeName, pattern)))
+            {
+                sidecarProcessors.Add(new IconikSidecarProcessor(
+                    workFlow.MapToIconikParameters(workFlow.IconikParameters, SourceNode.CalculatedLabel, SourceNode.CreationTime, workFlow.Incrementer),
+                    workFlow.ClipReviewValues,
+                    workFlow.IconikSidecarExtensions));
+            }
+            return sidecarProcessors;
+        }
 
         #endregion
 
