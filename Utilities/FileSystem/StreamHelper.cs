@@ -8,14 +8,13 @@ namespace Utilities.FileSystem
     public static class StreamHelper
     {
         /// <summary>
-        /// Read access that lets others read and write too. Write-protected hardware and
-        /// verification reads are read-only either way here; the cache flag only matters where
-        /// the system can bypass its cache.
+        /// Read access; a blocking stream keeps others from writing the file meanwhile, otherwise
+        /// they may. The read cache flag only matters where the system can bypass its cache.
         /// </summary>
-        public static Stream GetInputStream(string fileName, bool writeProtectedHardware, bool verificationOverride, bool useAsyncIO, bool useCache, int bufferSize)
+        public static FileStream GetInputStream(string fileName, bool blockingStream, bool sequentialScan, bool useAsync, bool useReadCache, int bufferSize)
         {
-            var options = FileOptions.SequentialScan | (useAsyncIO ? FileOptions.Asynchronous : FileOptions.None);
-            return new FileStream(fileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, bufferSize, options);
+            var options = (sequentialScan ? FileOptions.SequentialScan : FileOptions.None) | (useAsync ? FileOptions.Asynchronous : FileOptions.None);
+            return new FileStream(fileName, FileMode.Open, FileAccess.Read, blockingStream ? FileShare.Read : FileShare.ReadWrite, bufferSize, options);
         }
 
         /// <summary>

@@ -15,7 +15,6 @@ using BrateNix;
 using IBusinessLogic.Alert;
 using IBusinessLogic.Entities.Filter;
 using IBusinessLogic.Entities.Job;
-using IBusinessLogic.Entities.Message;
 using IBusinessLogic.Entities.Nodes;
 using IBusinessLogic.Entities.Process;
 using IBusinessLogic.Entities.Speed;

@@ -302,7 +302,7 @@ namespace ExecutionLogic.Logic
             Monitor.PulseAll(blockSynchronization);
             Monitor.Exit(blockSynchronization);
         }
-
-        public delegate void FatalExceptionOnProcessorEventHandler(object sender, int index, IProcessFailure failure);
     }
+
+    public delegate void FatalExceptionOnProcessorEventHandler(object sender, int index, IProcessFailure failure);
 }

@@ -28,6 +28,25 @@ namespace ExecutionLogic.Logic
 
         private CancellationToken m_CancelToken;
 
+        /// <summary>
+        /// Hashes the blocks of blockSynchronization into slot resultIndex. skipHashingOnExistingHash
+        /// leaves out files with a known, unmodified hash, which their reader does not read again.
+        /// </summary>
+        public HashProcessor(int resultIndex, string name, ref ThreadProcessSynchronization processSynchronization, ref ThreadBlockSynchronization blockSynchronization, CancellationToken cancelToken, HashTypeEnum hashType, bool useDynamicBuffer, bool skipHashingOnExistingHash)
+        {
+            ResultIndex = resultIndex;
+            Name = name;
+            m_ProcessSynchronization = processSynchronization;
+            m_BlockSynchronization = blockSynchronization;
+            m_CancelToken = cancelToken;
+            m_HashType = hashType;
+            m_UseDynamicBuffer = useDynamicBuffer;
+            m_SkipHashingOnExistingHash = skipHashingOnExistingHash;
+            // A known hash is of the copy's hash type, so only a hasher of that type compares with it.
+            m_LegacyChecksum = hashType != IOLogic.GetCurrentIOParameters().HashType;
+            m_HashBuffer = new byte[blockSynchronization.OverlapBuffer.Length];
+        }
+
         public void Execute()
         {
             int localProcessIndex = 0;

@@ -9,7 +9,6 @@ namespace ExecutionLogic.Logic
     using IBusinessLogic.Entities.BufferSize;
     using IBusinessLogic.Entities.Process;
     using IBusinessLogic.Entities.Progress;
-    using IBusinessLogic.Entities.Status;
     using IBusinessLogic.Entities.Storage;
     using Resources.Types;
     using FenleNex.Win.SharedDependencies.StorageBrowserComponent.FileSystemInfo;
@@ -258,7 +257,7 @@ namespace ExecutionLogic.Logic
                         }
                         finally
                         {
-                            this.m_Logger.Debug($"{iThreadProcessor.Name} {iThreadProcessor.ResultIndex} exited");
+                            m_Logger.Debug($"{iThreadProcessor.Name} {iThreadProcessor.ResultIndex} exited");
                             // Set in finally so WaitAll also returns when a processor throws.
                             threadExitHandle.Set();
                         }
@@ -277,7 +276,7 @@ namespace ExecutionLogic.Logic
                     }
                     finally
                     {
-                        this.m_Logger.Debug($"MultiTrack Manager exited");
+                        m_Logger.Debug($"MultiTrack Manager exited");
                         threadMangerExitHandle.Set();
                     }
 

@@ -9,7 +9,6 @@ using ExecutionLogic.Process;
 using IBusinessLogic.Entities.Progress;
 using Utilities;
 using log4net;
-using Resources.Translations;
 using IBusinessLogic.Entities.BufferSize;
 using Utilities.ExtendedClasses;
 

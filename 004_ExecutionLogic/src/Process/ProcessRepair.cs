@@ -2,7 +2,6 @@
 
 using System;
 using BrateNix;
-using IBusinessLogic.Entities.Settings;
 using FenleNex.Win.SharedDependencies.StorageBrowserComponent.FileSystemInfo;
 
 #endregion

@@ -4,7 +4,6 @@ using System;
 using BrateNix;
 using Localization;
 using IBusinessLogic.Entities.Process;
-using IBusinessLogic.Entities.Settings;
 using LongPath;
 using FenleNex.Win.SharedDependencies.StorageBrowserComponent.FileSystemInfo;
 
