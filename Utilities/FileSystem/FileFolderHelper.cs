@@ -111,11 +111,11 @@ namespace Utilities.FileSystem
         }
 
         /// <summary>
-        /// Counts the given files and the files below the given folders.
+        /// Counts the paths that are files.
         /// </summary>
         public static bool ContainsFiles(string[] paths, out int fileCount)
         {
-            fileCount = paths.Sum(path => IsFile(path) ? 1 : IsFolder(path) ? Directory.EnumerateFiles(path, "*", SearchOption.AllDirectories).Count() : 0);
+            fileCount = paths.Count(IsFile);
             return fileCount > 0;
         }
 
@@ -125,11 +125,11 @@ namespace Utilities.FileSystem
         }
 
         /// <summary>
-        /// Counts the folders below the given folders.
+        /// Counts the paths that are folders.
         /// </summary>
         public static bool ContainsFolders(string[] paths, out int folderCount)
         {
-            folderCount = paths.Where(IsFolder).Sum(path => Directory.EnumerateDirectories(path, "*", SearchOption.AllDirectories).Count());
+            folderCount = paths.Count(IsFolder);
             return folderCount > 0;
         }
 

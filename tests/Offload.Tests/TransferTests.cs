@@ -1,0 +1,80 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using ExecutionLogic.Plan;
+using IBusinessLogic.Entities.Job;
+using IBusinessLogic.Entities.Nodes;
+using IBusinessLogic.Entities.Storage;
+using IBusinessLogic.Entities.WorkFlow;
+using Resources.Types;
+using Xunit;
+
+namespace Offload.Tests
+{
+    /// <summary>
+    /// Copies through Plan, the way the engine starts a plan's transfers, between folders made on
+    /// this machine's one drive.
+    /// </summary>
+    public class TransferTests
+    {
+        private readonly string m_Root = Path.Combine(Path.GetTempPath(), "offload-" + Guid.NewGuid().ToString("N"));
+
+        private string MakeTree(string name, params string[] files)
+        {
+            var folder = Path.Combine(m_Root, name);
+            foreach (var file in files)
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(folder, file)));
+                File.WriteAllText(Path.Combine(folder, file), file + " content");
+            }
+            Directory.CreateDirectory(folder);
+            return folder;
+        }
+
+        /// <summary>
+        /// Starts every transfer of a plan for one source to the destinations and waits until all
+        /// have ended.
+        /// </summary>
+        private static List<ITransfer> Copy(string source, WorkFlowCopy workFlow, params string[] destinations)
+        {
+            var drive = new Drive(source);
+            var sourceNode = new SourceNode(new Node(drive, NodeLocation.SOURCES, new[] { source }) { WorkFlow = workFlow });
+            var destinationNodes = destinations.Select((destination, index) => new DestinationNode(new Node(drive, NodeLocation.DESTINATIONS, new[] { destination }), index)).ToArray();
+            var plan = new Plan(new List<Tuple<SourceNode, DestinationNode[]>> { Tuple.Create(sourceNode, destinationNodes) });
+            var transfers = plan.Jobs.Cast<ITransfer>().ToList();
+            var ended = new CountdownEvent(transfers.Count);
+            transfers.ForEach(transfer => transfer.ExecutionEvent += (sender, e) => { if (transfer.EndTime != null && !ended.IsSet) ended.Signal(); });
+            transfers.ForEach(transfer =>
+            {
+                if (transfer.Start())
+                {
+                    transfer.Execute(null);
+                }
+            });
+            Assert.True(ended.Wait(TimeSpan.FromSeconds(60)));
+            return transfers;
+        }
+
+        [Fact]
+        public void AFolderTreeIsCopiedToTwoDestinationsByThePresetsPatterns()
+        {
+            var source = MakeTree("A001", "clip1.mov", @"sub/clip2.mov");
+            var destinations = new[] { MakeTree("dst1"), MakeTree("dst2") };
+            var workFlow = WorkFlowHelper.GetDefaultWorkFlowCopy();
+            workFlow.FolderFormat = "{Source Name}_day1";
+            workFlow.RenamePattern = "{Source Name}_{Filename}";
+
+            var transfers = Copy(source, workFlow, destinations);
+
+            Assert.All(transfers, transfer => Assert.Equal(JobStatus.COMPLETED, transfer.Status));
+            foreach (var destination in destinations)
+            {
+                Assert.Equal("clip1.mov content", File.ReadAllText(Path.Combine(destination, "A001_day1", "A001_clip1.mov")));
+                Assert.Equal("sub/clip2.mov content", File.ReadAllText(Path.Combine(destination, "A001_day1", "sub", "A001_clip2.mov")));
+            }
+            Assert.All(transfers, transfer => Assert.True(transfer.TransferLogAvailable));
+        }
+    }
+}
