@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using ExecutionLogic.Plan;
+using IBusinessLogic.Entities.Filter;
 using IBusinessLogic.Entities.Job;
 using IBusinessLogic.Entities.Nodes;
 using IBusinessLogic.Entities.Storage;
@@ -75,6 +76,40 @@ namespace Offload.Tests
                 Assert.Equal("sub/clip2.mov content", File.ReadAllText(Path.Combine(destination, "A001_day1", "sub", "A001_clip2.mov")));
             }
             Assert.All(transfers, transfer => Assert.True(transfer.TransferLogAvailable));
+        }
+
+        [Fact]
+        public void ASecondRunSkipsWhatIsAlreadyThereAndAFilterLeavesFilesOut()
+        {
+            var source = MakeTree("A002", "clip.mov", "clip.tmp");
+            var destination = MakeTree("dst");
+            var workFlow = WorkFlowHelper.GetDefaultWorkFlowCopy();
+            workFlow.FilterRules = "mov".ToFilterRules(FileFilterType.Include);
+
+            Assert.Equal(JobStatus.COMPLETED, Copy(source, workFlow, destination).Single().Status);
+            Assert.True(File.Exists(Path.Combine(destination, "A002", "clip.mov")));
+            Assert.False(File.Exists(Path.Combine(destination, "A002", "clip.tmp")));
+
+            var second = Copy(source, workFlow, destination).Single();
+            Assert.Equal(JobStatus.CANCELED, second.Status);
+            Assert.Equal(Localization.Hedge.TransferCanceledReasonAlreadyTransferred, second.GetErrorDescription());
+        }
+
+        [Fact]
+        public void ACheckpointTransferCopiesAndVerifies()
+        {
+            var source = MakeTree("A003", "clip1.mov", "clip2.mov");
+            var destination = MakeTree("dst");
+            var workFlow = WorkFlowHelper.GetDefaultWorkFlowCopy();
+            workFlow.CheckpointEnabled = true;
+            workFlow.CheckpointMode = CheckpointMode.CHECKPOINT;
+
+            var transfer = Copy(source, workFlow, destination).Single();
+
+            Assert.Equal(JobStatus.COMPLETED, transfer.Status);
+            Assert.Equal(TransferType.CHECKPOINT_TRANSFER, transfer.TransferType);
+            Assert.Equal("clip2.mov content", File.ReadAllText(Path.Combine(destination, "A003", "clip2.mov")));
+            Assert.Equal(100, transfer.ValidationProgress);
         }
     }
 }
