@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using ExecutionLogic.Plan;
+using ExecutionLogic.Process;
 using IBusinessLogic.Entities.Filter;
 using IBusinessLogic.Entities.Job;
 using IBusinessLogic.Entities.Nodes;
@@ -18,9 +19,14 @@ namespace Offload.Tests
     /// Copies through Plan, the way the engine starts a plan's transfers, between folders made on
     /// this machine's one drive.
     /// </summary>
-    public class TransferTests
+    public class TransferTests : IDisposable
     {
         private readonly string m_Root = Path.Combine(Path.GetTempPath(), "offload-" + Guid.NewGuid().ToString("N"));
+
+        public void Dispose()
+        {
+            Directory.Delete(m_Root, true);
+        }
 
         private string MakeTree(string name, params string[] files)
         {
@@ -58,6 +64,21 @@ namespace Offload.Tests
             return transfers;
         }
 
+        private static bool Eventually(Func<bool> condition)
+        {
+            return SpinWait.SpinUntil(() =>
+            {
+                try
+                {
+                    return condition();
+                }
+                catch (Exception)
+                {
+                    return false;
+                }
+            }, 10000);
+        }
+
         [Fact]
         public void AFolderTreeIsCopiedToTwoDestinationsByThePresetsPatterns()
         {
@@ -66,6 +87,9 @@ namespace Offload.Tests
             var workFlow = WorkFlowHelper.GetDefaultWorkFlowCopy();
             workFlow.FolderFormat = "{Source Name}_day1";
             workFlow.RenamePattern = "{Source Name}_{Filename}";
+            workFlow.CreateMHLSidecars = true;
+            workFlow.MHLType = MHLType.ASC_MHL_V2;
+            workFlow.IconikSidecarDestinations = new[] { "*dst2" };
 
             var transfers = Copy(source, workFlow, destinations);
 
@@ -74,14 +98,20 @@ namespace Offload.Tests
             {
                 Assert.Equal("clip1.mov content", File.ReadAllText(Path.Combine(destination, "A001_day1", "A001_clip1.mov")));
                 Assert.Equal("sub/clip2.mov content", File.ReadAllText(Path.Combine(destination, "A001_day1", "sub", "A001_clip2.mov")));
+                // The sidecar workers write on after the transfer has ended.
+                var history = Path.Combine(destination, "A001_day1", "ascmhl");
+                Assert.True(Eventually(() => File.ReadAllText(Directory.GetFiles(history, "*.mhl").Single()).Contains("sub/A001_clip2.mov")));
             }
             Assert.All(transfers, transfer => Assert.True(transfer.TransferLogAvailable));
+            Assert.All(transfers.SelectMany(transfer => transfer.ProcessResults).OfType<CopyFileResultSucces>(), result => Assert.Equal(result.HashValues.CopyReadHash, result.HashValues.CopyWriteHash));
+            Assert.Empty(Directory.GetFiles(destinations[0], "*.json", SearchOption.AllDirectories));
+            Assert.True(Eventually(() => Directory.GetFiles(destinations[1], "*.json", SearchOption.AllDirectories).Length == 2));
         }
 
         [Fact]
-        public void ASecondRunSkipsWhatIsAlreadyThereAndAFilterLeavesFilesOut()
+        public void ASecondRunSkipsWhatIsAlreadyThereAndTheFilterAndIgnoreListLeaveFilesOut()
         {
-            var source = MakeTree("A002", "clip.mov", "clip.tmp");
+            var source = MakeTree("A002", "clip.mov", "clip.tmp", "._clip.mov");
             var destination = MakeTree("dst");
             var workFlow = WorkFlowHelper.GetDefaultWorkFlowCopy();
             workFlow.FilterRules = "mov".ToFilterRules(FileFilterType.Include);
@@ -89,6 +119,7 @@ namespace Offload.Tests
             Assert.Equal(JobStatus.COMPLETED, Copy(source, workFlow, destination).Single().Status);
             Assert.True(File.Exists(Path.Combine(destination, "A002", "clip.mov")));
             Assert.False(File.Exists(Path.Combine(destination, "A002", "clip.tmp")));
+            Assert.False(File.Exists(Path.Combine(destination, "A002", "._clip.mov")));
 
             var second = Copy(source, workFlow, destination).Single();
             Assert.Equal(JobStatus.CANCELED, second.Status);

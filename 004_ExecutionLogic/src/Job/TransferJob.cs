@@ -115,26 +115,30 @@ namespace ExecutionLogic.Job
 
             var connectEnabled = SettingProvider.Instance.GetSetting("Connect").GetValue<bool>("Enabled");
             var folderFormat = SourceNode.WorkFlow.GetFolderFormat(SourceNode.CalculatedLabel, SourceNode.StandardLabel, SourceNode.CreationTime, false);
-            Transfers = destinationNodes.Select((destinationNode, index) => (ITransfer)new Transfer(
-                this,
-                index,
-                GuidHelper.CombineGuids(SourceNode.Identifier, destinationNode.Identifier),
-                SourceNode,
-                destinationNode,
-                string.IsNullOrEmpty(folderFormat) ? destinationNode.Path : Path.Combine(destinationNode.Path, folderFormat),
-                new FileCopyInformation(),
-                new ExecutionLog(SettingProvider.Instance.LicenseState, m_HedgeMode, SourceNode, destinationNode),
-                GetSidecarProcessors(destinationNode),
-                connectEnabled)).ToList();
+            Transfers = destinationNodes.Select((destinationNode, index) =>
+            {
+                var finalDestinationRoot = string.IsNullOrEmpty(folderFormat) ? destinationNode.Path : Path.Combine(destinationNode.Path, folderFormat);
+                return (ITransfer)new Transfer(
+                    this,
+                    index,
+                    GuidHelper.CombineGuids(SourceNode.Identifier, destinationNode.Identifier),
+                    SourceNode,
+                    destinationNode,
+                    finalDestinationRoot,
+                    new FileCopyInformation(),
+                    new ExecutionLog(SettingProvider.Instance.LicenseState, m_HedgeMode, SourceNode, destinationNode),
+                    GetSidecarProcessors(destinationNode, finalDestinationRoot),
+                    connectEnabled);
+            }).ToList();
         }
 
-        private List<ISidecarProcessor> GetSidecarProcessors(DestinationNode destinationNode)
+        private List<ISidecarProcessor> GetSidecarProcessors(DestinationNode destinationNode, string finalDestinationRoot)
         {
             var sidecarProcessors = new List<ISidecarProcessor>();
             var workFlow = SourceNode.WorkFlow;
             if (workFlow.CreateMHLSidecars)
             {
-                sidecarProcessors.Add(new MHLSidecarProcessor(destinationNode.Storage.StreamProvider));
+                sidecarProcessors.Add(new MHLSidecarProcessor(destinationNode.Storage.StreamProvider) { HistoryRoot = finalDestinationRoot });
             }
             if (workFlow.IconikSidecarDestinations.Any(pattern => FileFolderHelper.MatchesSearchPattern(destinationNode.Path, destinationNode.Storage.RootPath, destinationNode.Storage.VolumeName, pattern)))
             {

@@ -15,8 +15,9 @@ using Utilities.Formatting;
 namespace ExecutionLogic.Logic
 {
     /// <summary>
-    /// Writes the ASC MHL generation of this transfer in the "ascmhl" folder at the root of the
-    /// destination storage, and lists it in the chain file there.
+    /// Writes the ASC MHL generation of this transfer in the "ascmhl" folder of its history root
+    /// (the transfer's destination folder, or the destination storage's root when none is given),
+    /// and lists it in the chain file there.
     /// </summary>
     public partial class MHLSidecarProcessor
     {
@@ -33,6 +34,11 @@ namespace ExecutionLogic.Logic
         private string m_ManifestFileName;
         private int m_SequenceNumber;
         private DateTime m_CreationDate;
+
+        /// <summary>
+        /// The folder the history describes; the storage's root when not set.
+        /// </summary>
+        public string HistoryRoot { get; set; }
 
         private void ProcessSidecarMHL(SidecarMHL sidecarMHL)
         {
@@ -83,7 +89,7 @@ namespace ExecutionLogic.Logic
         private void WriteGeneration()
         {
             var storage = m_StreamProvider as IStorage;
-            var ascmhlFolder = storage != null ? storage.GetFullPath(AscMhlFile.FolderName) : AscMhlFile.FolderName;
+            var ascmhlFolder = HistoryRoot != null ? Path.Combine(HistoryRoot, AscMhlFile.FolderName) : storage != null ? storage.GetFullPath(AscMhlFile.FolderName) : AscMhlFile.FolderName;
             var chainFileName = Path.Combine(ascmhlFolder, AscMhlFile.ChainFileName);
 
             lock (m_ChainLock)
@@ -96,7 +102,7 @@ namespace ExecutionLogic.Logic
                 {
                     m_SequenceNumber = chain.Count > 0 ? chain.Max(e => e.SequenceNumber) + 1 : 1;
                     m_CreationDate = DateTime.UtcNow;
-                    m_ManifestFileName = AscMhlFile.BuildManifestFileName(m_SequenceNumber, GetRootName(storage), m_CreationDate);
+                    m_ManifestFileName = AscMhlFile.BuildManifestFileName(m_SequenceNumber, GetRootName(HistoryRoot != null ? Path.GetFileName(HistoryRoot.TrimEnd('\\', '/')) : storage?.VolumeName), m_CreationDate);
                 }
 
                 // Built in memory first: the chain needs the manifest's C4 id, and a bucket's
@@ -143,24 +149,25 @@ namespace ExecutionLogic.Logic
         }
 
         /// <summary>
-        /// The destination relative to the storage's root with forward slashes, e.g.
-        /// "Day1/A001/A001C001.mov".
+        /// The destination relative to the history root with forward slashes, e.g.
+        /// "A001/A001C001.mov".
         /// </summary>
         private string GetPathInHistory(string destination)
         {
             var storage = m_StreamProvider as IStorage;
-            var path = storage != null ? storage.GetRelativePathFromRoot(destination) : destination;
+            var path = HistoryRoot != null && destination.StartsWith(HistoryRoot, StringComparison.InvariantCultureIgnoreCase) ? destination.Substring(HistoryRoot.Length)
+                : storage != null ? storage.GetRelativePathFromRoot(destination) : destination;
 
             return path.Replace('\\', '/').TrimStart('/');
         }
 
         /// <summary>
-        /// The volume name goes into the manifest's file name; "root" when it has none that a file
-        /// name can hold.
+        /// The history root's name goes into the manifest's file name; "root" when it has none
+        /// that a file name can hold.
         /// </summary>
-        private static string GetRootName(IStorage storage)
+        private static string GetRootName(string rootName)
         {
-            var name = (storage?.VolumeName).RemoveForbiddenFileCharacters(true);
+            var name = rootName.RemoveForbiddenFileCharacters(true);
 
             return string.IsNullOrEmpty(name) ? "root" : name;
         }
