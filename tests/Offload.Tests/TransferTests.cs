@@ -142,5 +142,32 @@ namespace Offload.Tests
             Assert.Equal("clip2.mov content", File.ReadAllText(Path.Combine(destination, "A003", "clip2.mov")));
             Assert.Equal(100, transfer.ValidationProgress);
         }
+
+        [Fact]
+        public void ASourceFileThatNoLongerMatchesItsMhlIsCaughtAsAFailure()
+        {
+            var card = MakeTree("A004", "clip.mov");
+            var workFlow = WorkFlowHelper.GetDefaultWorkFlowCopy();
+            workFlow.CreateMHLSidecars = true;
+            workFlow.MHLType = MHLType.ASC_MHL_V2;
+            Copy(card, workFlow, MakeTree("backup"));
+            var source = Path.Combine(m_Root, "backup", "A004");
+            var clip = Path.Combine(source, "clip.mov");
+            Assert.True(Eventually(() => Directory.GetFiles(Path.Combine(source, "ascmhl"), "*.mhl").Length == 1));
+            var written = File.GetLastWriteTimeUtc(clip);
+            File.WriteAllText(clip, "clip.mov CONTENT");
+            File.SetLastWriteTimeUtc(clip, written);
+            workFlow.CheckpointEnabled = true;
+            workFlow.CheckpointMode = CheckpointMode.CHECKPOINT;
+
+            var transfer = Copy(source, workFlow, MakeTree("dst")).Single();
+
+            var failure = Assert.Single(transfer.ProcessResults.OfType<CopyFileResultFailure>());
+            Assert.Equal(clip, failure.Source);
+            Assert.Equal(CopyFileFailureReason.TRANSFERVERIFICATIONFAILED, failure.Reason);
+            Assert.True(failure.FailedOnSource);
+            Assert.StartsWith("Checkpoint hash: ", failure.Message);
+            Assert.Equal(JobStatus.COMPLETEDWITHWARNINGS, transfer.Status);
+        }
     }
 }
