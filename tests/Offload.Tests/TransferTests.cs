@@ -169,5 +169,26 @@ namespace Offload.Tests
             Assert.StartsWith("Checkpoint hash: ", failure.Message);
             Assert.Equal(JobStatus.COMPLETEDWITHWARNINGS, transfer.Status);
         }
+
+        [Fact]
+        public void AFinishedCopyRunsTheFileCopyCompletedEventScript()
+        {
+            var source = MakeTree("A005", "clip1.mov", "clip2.mov");
+            var output = Path.Combine(m_Root, "events.txt");
+            var script = Path.Combine(m_Root, "event.sh");
+            File.WriteAllText(script, "#!/bin/sh\necho \"$EVENT_NAME $EVENT_FILESCOPIED $EVENT_DESTINATIONPATH\" >> " + output + "\n");
+            System.Diagnostics.Process.Start("chmod", "+x " + script).WaitForExit();
+            BrateNix.SettingProvider.Instance.GetSetting("EventScript").SetValue(script, "FileCopyCompleted");
+            try
+            {
+                Copy(source, WorkFlowHelper.GetDefaultWorkFlowCopy(), MakeTree("dst"));
+
+                Assert.True(Eventually(() => File.ReadAllText(output).Trim() == "FileCopyCompleted 2 " + Path.Combine(m_Root, "dst", "A005")));
+            }
+            finally
+            {
+                BrateNix.SettingProvider.Instance.GetSetting("EventScript").SetValue(string.Empty, "FileCopyCompleted");
+            }
+        }
     }
 }
