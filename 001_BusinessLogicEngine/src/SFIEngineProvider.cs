@@ -13,7 +13,6 @@ using System.Windows.Threading;
 using IBusinessLogic.Entities.Node;
 using EventLogging;
 using EventLogging.Interfaces;
-using ExecutionLogic.Map;
 using ExecutionLogic.Plan;
 using BrateNix;
 using IBusinessLogic.Engine;
@@ -21,7 +20,6 @@ using IBusinessLogic.Entities.Job;
 using IBusinessLogic.Entities.Nodes;
 using IBusinessLogic.Entities.Plan;
 using IBusinessLogic.Entities.Process;
-using IBusinessLogic.Entities.Resource;
 using IBusinessLogic.Entities.Storage;
 using IBusinessLogic.Entities.TransferStartFailureInformation;
 using IBusinessLogic.Entities.WorkFlow;
@@ -1302,7 +1300,7 @@ namespace BusinessLogic.Engine
                 TransferReviews[0].UnSubscribeSourceReviewChanges();
 
                 //Only make the deep copy to store current New Source Review Setting values
-                TransferReviews[0].WorkFlow = TransferReviews[0].WorkFlow.DeepCopy();
+                TransferReviews[0].WorkFlow = (TransferReviews[0].WorkFlow ?? WorkFlowProvider.Instance.SelectedPreset).DeepCopy();
 
 				if (SettingProvider.Instance.LicenseType == LicenseType.Photo && 
 					TransferReviews[0].WorkFlow.ClipReview != null && 

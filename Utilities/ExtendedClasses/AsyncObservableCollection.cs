@@ -23,6 +23,16 @@ namespace Utilities.ExtendedClasses
         {
         }
 
+        /// <summary>
+        /// Removes every item that matches; true when one was removed.
+        /// </summary>
+        public bool RemoveWhere(System.Func<T, bool> match)
+        {
+            var items = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(this, match));
+            items.ForEach(item => Remove(item));
+            return items.Count > 0;
+        }
+
         protected override void OnCollectionChanged(NotifyCollectionChangedEventArgs e)
         {
             Raise(() => base.OnCollectionChanged(e));

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -12,7 +13,7 @@ namespace Utilities.FileSystem
     /// </summary>
     public static class FileFolderHelper
     {
-        public static bool IsFile(string path)
+        public static bool IsFile(this string path)
         {
             return File.Exists(path);
         }
@@ -105,7 +106,7 @@ namespace Utilities.FileSystem
             return Path.GetFullPath(path);
         }
 
-        public static bool ContainsFiles(string[] paths)
+        public static bool ContainsFiles(this string[] paths)
         {
             return ContainsFiles(paths, out _);
         }
@@ -144,7 +145,7 @@ namespace Utilities.FileSystem
         /// <summary>
         /// The deepest folder that holds all the paths, e.g. "E:\a" for "E:\a\b" and "E:\a\c\d".
         /// </summary>
-        public static string GetCommonPath(string[] paths)
+        public static string GetCommonPath(this string[] paths)
         {
             var separators = new[] { '\\', '/' };
             var parts = paths.Select(path => path.Split(separators)).ToList();
@@ -180,6 +181,45 @@ namespace Utilities.FileSystem
             return searchPattern.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries)
                 .Select(pattern => "^" + Regex.Escape(pattern.Trim().Replace('/', '\\').Trim('\\')).Replace("\\*", ".*").Replace("\\?", ".") + @"(\\.*)?$")
                 .Any(pattern => Regex.IsMatch(candidate, pattern, RegexOptions.IgnoreCase));
+        }
+
+        /// <summary>
+        /// Looks on the drive for a folder that one of the ';'-separated patterns names: its first
+        /// part is the volume label, the rest the folders below the root (e.g. "UNTITLED\DCIM",
+        /// or "A*_*" for the root of a volume so named); '*' and '?' are wildcards. Gives the
+        /// first folder found.
+        /// </summary>
+        public static bool SearchPatternExistsOnDrive(string driveLetter, string volumeLabel, string searchPattern, out string path)
+        {
+            var root = driveLetter.TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
+            foreach (var pattern in searchPattern.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                var parts = pattern.Trim().Split(new[] { '\\', '/' }, StringSplitOptions.RemoveEmptyEntries);
+                if (parts.Length == 0 || !Like(volumeLabel, parts[0]))
+                {
+                    continue;
+                }
+
+                IEnumerable<string> folders = new[] { root };
+                foreach (var part in parts.Skip(1))
+                {
+                    folders = folders.SelectMany(folder => Directory.GetDirectories(folder).Where(directory => Like(Path.GetFileName(directory), part))).ToList();
+                }
+
+                path = folders.FirstOrDefault();
+                if (path != null)
+                {
+                    return true;
+                }
+            }
+
+            path = null;
+            return false;
+        }
+
+        private static bool Like(string text, string wildcardPattern)
+        {
+            return Regex.IsMatch(text ?? string.Empty, "^" + Regex.Escape(wildcardPattern).Replace("\\*", ".*").Replace("\\?", ".") + "$", RegexOptions.IgnoreCase);
         }
     }
 }

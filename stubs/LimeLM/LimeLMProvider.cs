@@ -30,8 +30,27 @@ namespace LimeLM
         /// </summary>
         public event EventHandler<DeactivationEventArgs> Deactivated;
 
+        /// <summary>
+        /// Raised when the licence or trial changes; with no licence server it never does.
+        /// </summary>
+        public event EventHandler LicenseOrTrialChangedEvent;
+
+        /// <summary>
+        /// No licence: no key, not Pro, state NONE.
+        /// </summary>
+        public LicenseInformation LicenseInformation { get; } = new LicenseInformation();
+
         private LimeLMProvider()
         {
         }
+    }
+
+    public class LicenseInformation
+    {
+        public string ProductKey { get; } = string.Empty;
+
+        public bool Pro { get; }
+
+        public Resources.Types.LicenseState LicenseState { get; } = Resources.Types.LicenseState.NONE;
     }
 }

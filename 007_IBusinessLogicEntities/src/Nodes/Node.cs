@@ -65,7 +65,7 @@ namespace IBusinessLogic.Entities.Nodes
 
         #region Constructors
 
-        public Node(IStorage storage, NodeLocation location, string[] paths)
+        public Node(IStorage storage, NodeLocation location, string[] paths = null)
         {
             Storage = storage;
             m_Location = location;

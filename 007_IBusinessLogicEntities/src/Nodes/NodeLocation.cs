@@ -7,6 +7,10 @@ namespace IBusinessLogic.Entities.Nodes
     {
         UNUSED,
         SOURCES,
-        DESTINATIONS
+        DESTINATIONS,
+        // The names the engine uses.
+        Unused = UNUSED,
+        Source = SOURCES,
+        Destination = DESTINATIONS
     }
 }

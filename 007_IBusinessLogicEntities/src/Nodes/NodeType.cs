@@ -10,6 +10,9 @@ namespace IBusinessLogic.Entities.Nodes
         FOLDER,
         FILECOLLECTION,
         FOLDERCOLLECTION,
-        MIXEDCOLLECTION
+        MIXEDCOLLECTION,
+        // The names the engine uses: a whole storage (a source) and a single folder (a project).
+        Source = ROOT,
+        Project = FOLDER
     }
 }

@@ -21,7 +21,8 @@ namespace FenleNex.Win.SharedDependencies.S3Controller.Client
         NO_READ_PERMISSION,
         NO_WRITE_PERMISSION,
         NO_READ_WRITE_PERMISSION,
-        UNKNOWN_ERROR
+        UNKNOWN_ERROR,
+        AllGood = OK
     }
 
     public interface IS3Client
