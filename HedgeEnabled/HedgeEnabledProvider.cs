@@ -14,7 +14,7 @@ namespace HedgeEnabled
         /// </summary>
         public static HedgeEnabledModel GetHedgeEnabledModel(string rootPath)
         {
-            var filePath = Path.Combine(rootPath + Path.DirectorySeparatorChar, FileName);
+            var filePath = Path.Combine(rootPath.TrimEnd('\\', '/') + Path.DirectorySeparatorChar, FileName);
             var model = new HedgeEnabledModel(rootPath);
             try
             {

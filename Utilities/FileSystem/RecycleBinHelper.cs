@@ -10,7 +10,7 @@ namespace Utilities.FileSystem
         /// </summary>
         public static long GetSizeOfRecycleBin(string rootPath)
         {
-            var recycleBin = Path.Combine(rootPath + Path.DirectorySeparatorChar, "$RECYCLE.BIN");
+            var recycleBin = Path.Combine(rootPath.TrimEnd('\\', '/') + Path.DirectorySeparatorChar, "$RECYCLE.BIN");
             if (!Directory.Exists(recycleBin))
             {
                 return 0;

@@ -19,7 +19,7 @@ namespace Utilities.Hardware
                 return information;
             }
 
-            var drive = new DriveInfo(rootPath + Path.DirectorySeparatorChar);
+            var drive = new DriveInfo(rootPath.TrimEnd('\\', '/') + Path.DirectorySeparatorChar);
             var readOnly = !drive.IsReady || (new DirectoryInfo(drive.RootDirectory.FullName).Attributes & FileAttributes.ReadOnly) != 0;
             information = new ExtendedStorageInformation(
                 readOnly ? AccessType.READ_ONLY : AccessType.READ_WRITE,

@@ -1,0 +1,95 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using BrateNix;
+using BusinessLogic.Engine;
+using ExecutionLogic.Process;
+using IBusinessLogic.Entities.Nodes;
+using IBusinessLogic.Entities.Process;
+using IBusinessLogic.Exceptions;
+using Utilities.ExtendedClasses;
+using Utilities.FileSystem;
+
+namespace OffloadStart
+{
+    /// <summary>
+    /// Does what the main window does for one offload: loads the drives, sets a source folder and
+    /// destination folders, checks that the transfer can start, starts it and waits until the
+    /// engine's jobs have ended, then prints each transfer's outcome.
+    /// </summary>
+    internal class Program
+    {
+        private static int Main(string[] args)
+        {
+            if (args.Length < 2)
+            {
+                Console.Error.WriteLine("Usage: OffloadStart.exe SOURCE DESTINATION [DESTINATION ...]");
+                return 2;
+            }
+
+            Console.WriteLine($"{SettingProvider.Instance.AppName} offload");
+            var engine = SFIEngineProvider.Instance;
+            engine.LoadDrives(false);
+            while (!engine.DrivesLoaded)
+            {
+                Thread.Sleep(100);
+            }
+
+            try
+            {
+                Drop(engine, engine.Sources, args[0]);
+                foreach (var destination in args.Skip(1))
+                {
+                    Drop(engine, engine.Destinations, destination);
+                }
+            }
+            catch (InvalidNodeException e)
+            {
+                Console.WriteLine($"Refused: {e.Reason} {e.Name}");
+                return 1;
+            }
+
+            var blocking = engine.ValidateTransferPossible();
+            if (blocking != null)
+            {
+                Console.WriteLine($"Cannot transfer: {blocking.GetUserMessage()}");
+                return 1;
+            }
+
+            engine.Transfer();
+            while (engine.Transfers.Any(transfer => transfer.EndTime == null) || engine.TransfersOrRepairsInProgressOrWaiting || engine.VerificationInProgress)
+            {
+                Thread.Sleep(200);
+            }
+
+            foreach (var transfer in engine.Transfers)
+            {
+                var log = Directory.Exists(transfer.FinalDestinationRoot) ? Directory.GetFiles(transfer.FinalDestinationRoot, "Transfer Log*").LastOrDefault() : null;
+                Console.WriteLine($"{transfer.FinalDestinationRoot}: {transfer.Status}, {transfer.ProcessResults.OfType<CopyFileResultSucces>().Count()} files copied, {transfer.ProcessResults.OfType<IProcessFailure>().Count()} failed, log {log ?? "none"}");
+            }
+            return engine.Transfers.All(transfer => transfer.Status == Resources.Types.JobStatus.Done) ? 0 : 1;
+        }
+
+        /// <summary>
+        /// There are no drive letters here, so each path becomes a node on the drive that holds it,
+        /// which the engine then moves as if it were dragged there.
+        /// </summary>
+        private static void Drop(SFIEngineProvider engine, AsyncObservableCollection<Node> nodeList, string path)
+        {
+            var fullPath = Path.GetFullPath(path);
+            if (!fullPath.FileOrFolderExists())
+            {
+                throw new InvalidNodeException(InvalidReasonType.DoesNotExist, fullPath);
+            }
+
+            var drive = engine.ConnectedStorage.Where(storage => fullPath.StartsWith(storage.Name)).OrderByDescending(storage => storage.Name.Length).First();
+            var node = new Node(drive, NodeLocation.Unused, new[] { fullPath });
+            if (!engine.IsDropAllowed(nodeList, node, new[] { fullPath }))
+            {
+                throw new InvalidNodeException(InvalidReasonType.FileDestination, fullPath);
+            }
+            engine.HandleDroppedNode(nodeList, node, null);
+        }
+    }
+}
