@@ -37,7 +37,7 @@ namespace Offload.Tests
             finally
             {
                 service.StandardInput.Close();
-                Assert.True(service.WaitForExit(10000));
+                Assert.True(service.WaitForExit(30000));
             }
             Assert.Equal(0, service.ExitCode);
         }

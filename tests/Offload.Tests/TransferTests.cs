@@ -7,6 +7,7 @@ using ExecutionLogic.Plan;
 using ExecutionLogic.Process;
 using IBusinessLogic.Entities.Filter;
 using IBusinessLogic.Entities.Job;
+using IBusinessLogic.Entities.Job.JobEventArgs;
 using IBusinessLogic.Entities.Nodes;
 using IBusinessLogic.Entities.Storage;
 using IBusinessLogic.Entities.WorkFlow;
@@ -46,10 +47,19 @@ namespace Offload.Tests
         /// </summary>
         private static List<ITransfer> Copy(string source, WorkFlowCopy workFlow, params string[] destinations)
         {
+            return Copy(MakePlan(source, workFlow, destinations));
+        }
+
+        private static Plan MakePlan(string source, WorkFlowCopy workFlow, params string[] destinations)
+        {
             var drive = new Drive(source);
             var sourceNode = new SourceNode(new Node(drive, NodeLocation.SOURCES, new[] { source }) { WorkFlow = workFlow });
             var destinationNodes = destinations.Select((destination, index) => new DestinationNode(new Node(drive, NodeLocation.DESTINATIONS, new[] { destination }), index)).ToArray();
-            var plan = new Plan(new List<Tuple<SourceNode, DestinationNode[]>> { Tuple.Create(sourceNode, destinationNodes) });
+            return new Plan(new List<Tuple<SourceNode, DestinationNode[]>> { Tuple.Create(sourceNode, destinationNodes) });
+        }
+
+        private static List<ITransfer> Copy(Plan plan)
+        {
             var transfers = plan.Jobs.Cast<ITransfer>().ToList();
             var ended = new CountdownEvent(transfers.Count);
             transfers.ForEach(transfer => transfer.ExecutionEvent += (sender, e) => { if (transfer.EndTime != null && !ended.IsSet) ended.Signal(); });
@@ -62,6 +72,21 @@ namespace Offload.Tests
             });
             Assert.True(ended.Wait(TimeSpan.FromSeconds(60)));
             return transfers;
+        }
+
+        /// <summary>
+        /// Starts a job the way the engine does and gives the event it ended with.
+        /// </summary>
+        private static JobExecutionEventArgs Run(IJob job)
+        {
+            JobExecutionEventArgs ended = null;
+            job.ExecutionEvent += (sender, e) => ended = ended ?? e;
+            if (job.Start())
+            {
+                job.Execute(null);
+            }
+            Assert.True(Eventually(() => ended != null));
+            return ended;
         }
 
         private static bool Eventually(Func<bool> condition)
@@ -140,7 +165,7 @@ namespace Offload.Tests
             Assert.Equal(JobStatus.COMPLETED, transfer.Status);
             Assert.Equal(TransferType.CHECKPOINT_TRANSFER, transfer.TransferType);
             Assert.Equal("clip2.mov content", File.ReadAllText(Path.Combine(destination, "A003", "clip2.mov")));
-            Assert.Equal(100, transfer.ValidationProgress);
+            Assert.True(Eventually(() => transfer.ValidationProgress == 100));
         }
 
         [Fact]
@@ -189,6 +214,37 @@ namespace Offload.Tests
             {
                 BrateNix.SettingProvider.Instance.GetSetting("EventScript").SetValue(string.Empty, "FileCopyCompleted");
             }
+        }
+
+        [Fact]
+        public void AVerificationJobAfterACopyEndsDone()
+        {
+            var plan = MakePlan(MakeTree("A006", "clip1.mov", @"sub/clip2.mov"), WorkFlowHelper.GetDefaultWorkFlowCopy(), MakeTree("dst"));
+            var verificationJob = plan.CreateVerificationJob(Copy(plan).Single());
+            Assert.Contains(verificationJob, plan.Jobs);
+
+            Assert.IsType<JobExecutionEventArgs>(Run(verificationJob));
+            Assert.Equal(JobStatus.Done, verificationJob.Status);
+        }
+
+        [Fact]
+        public void ADamagedCopyFailsVerificationAndIsRepairedFromTheSource()
+        {
+            var plan = MakePlan(MakeTree("A007", "clip1.mov", "clip2.mov"), WorkFlowHelper.GetDefaultWorkFlowCopy(), MakeTree("dst"));
+            var transfer = Copy(plan).Single();
+            var clip = Path.Combine(m_Root, "dst", "A007", "clip2.mov");
+            File.WriteAllText(clip, "clip2.mov CONTENT");
+            var verificationJob = plan.CreateVerificationJob(transfer);
+
+            var failed = Assert.IsType<VerificationFailedEventArgs>(Run(verificationJob));
+            Assert.Equal(JobStatus.Failed, verificationJob.Status);
+            var repairJob = plan.CreateRepairJob(verificationJob, failed.VerificationResult);
+            repairJob.DetermineSourceToRepairFrom(new List<IStorage> { transfer.SourceNode.Storage });
+
+            Run(repairJob);
+            Assert.Equal(JobStatus.Done, repairJob.Status);
+            Assert.Equal("clip2.mov content", File.ReadAllText(clip));
+            Assert.IsType<JobExecutionEventArgs>(Run(Assert.IsAssignableFrom<IVerificationJob>(plan.Jobs.Last())));
         }
     }
 }

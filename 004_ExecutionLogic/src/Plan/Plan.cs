@@ -31,14 +31,25 @@ namespace ExecutionLogic.Plan
             Jobs = trees.SelectMany(tree => new TransferJob(tree.Item1, tree.Item2).Transfers).Cast<IJob>().ToList();
         }
 
+        /// <summary>
+        /// The job is added to Jobs here, as the engine only subscribes to it.
+        /// </summary>
         public IVerificationJob CreateVerificationJob(ITransfer transferJob)
         {
-            throw new NotImplementedException("Verification jobs are not built yet");
+            var verificationJob = new VerificationJob(transferJob);
+            Jobs.Add(verificationJob);
+            return verificationJob;
         }
 
+        /// <summary>
+        /// Repairs the file the failed verification result names. The job is added to Jobs here,
+        /// as the engine only subscribes to it.
+        /// </summary>
         public IRepairJob CreateRepairJob(IVerificationJob verificationJob, IProcessResult verificationResult)
         {
-            throw new NotImplementedException("Repair jobs are not built yet");
+            var repairJob = new RepairJob(this, ((VerificationJob)verificationJob).Transfer, verificationResult.Source);
+            Jobs.Add(repairJob);
+            return repairJob;
         }
     }
 }
