@@ -1,0 +1,117 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using BrateNix;
+using BusinessLogic.Engine;
+using Xunit;
+
+namespace Offload.Tests
+{
+    /// <summary>
+    /// The engine as the main program's start (OffloadStart) drives it, run the way the README
+    /// says, and the engine's drive lists in this process.
+    /// </summary>
+    public class EngineTests : IDisposable
+    {
+        private readonly string m_Root = Path.Combine(Path.GetTempPath(), "engine-" + Guid.NewGuid().ToString("N"));
+
+        public EngineTests()
+        {
+            // A destination's folder is remembered on its drive and set again on the next start
+            // while this is on; each test sets its own destinations.
+            SettingProvider.Instance.GetSetting("AutoDestinationEnabled").SetValue(false);
+        }
+
+        public void Dispose()
+        {
+            if (Directory.Exists(m_Root))
+            {
+                Directory.Delete(m_Root, true);
+            }
+        }
+
+        private string Folder(string name, params string[] files)
+        {
+            var folder = Path.Combine(m_Root, name);
+            Directory.CreateDirectory(folder);
+            foreach (var file in files)
+            {
+                File.WriteAllText(Path.Combine(folder, file), file);
+            }
+            return folder;
+        }
+
+        private static Tuple<int, string> Start(params string[] args)
+        {
+            var start = new ProcessStartInfo("mono", "OffloadStart.exe " + string.Join(" ", args.Select(arg => "\"" + arg + "\"")))
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory
+            };
+            start.EnvironmentVariables["MONO_IOMAP"] = "all";
+            using (var process = Process.Start(start))
+            {
+                var output = process.StandardOutput.ReadToEnd();
+                Assert.True(process.WaitForExit(60000));
+                return Tuple.Create(process.ExitCode, output);
+            }
+        }
+
+        [Fact]
+        public void TheStartCopiesASourceToTwoDestinationsAndVerifiesThem()
+        {
+            var source = Folder("A001", "clip1.mov", "clip2.mov");
+            var destinations = new[] { Folder("dst1"), Folder("dst2") };
+
+            var result = Start(source, destinations[0], destinations[1]);
+
+            Assert.Equal(0, result.Item1);
+            foreach (var destination in destinations)
+            {
+                Assert.Contains(Path.Combine(destination, "A001") + ": Done, 2 files copied, 0 failed, log " + Path.Combine(destination, "A001", "Transfer Log"), result.Item2);
+                Assert.Equal("clip2.mov", File.ReadAllText(Path.Combine(destination, "A001", "clip2.mov")));
+            }
+        }
+
+        [Fact]
+        public void TheStartRefusesAFileAsDestinationAndAMissingPath()
+        {
+            var source = Folder("A002", "clip.mov");
+            var file = Path.Combine(source, "clip.mov");
+            var missing = Path.Combine(m_Root, "missing");
+
+            var fileDestination = Start(source, file);
+            var missingSource = Start(missing, Folder("dst"));
+
+            Assert.Equal(1, fileDestination.Item1);
+            Assert.Contains("Refused: ", fileDestination.Item2);
+            Assert.Contains(file, fileDestination.Item2);
+            Assert.Equal(1, missingSource.Item1);
+            Assert.Contains("Refused: ", missingSource.Item2);
+            Assert.Contains(missing, missingSource.Item2);
+        }
+
+        [Fact]
+        public void TheMachinesDriveLoadsAndIsHiddenAndShownAgain()
+        {
+            var engine = SFIEngineProvider.Instance;
+            engine.LoadDrives(true);
+            Assert.True(SpinWait.SpinUntil(() => engine.DrivesLoaded, 20000));
+            var drive = Assert.Single(engine.VisibleDisks.Where(disk => disk.RootPath == "/"));
+            Assert.Contains(engine.Unused, node => node.Storage == drive);
+
+            engine.HideDisk(drive);
+            Assert.Contains(drive, engine.HiddenDisks);
+            Assert.DoesNotContain(engine.Unused, node => node.Storage == drive);
+            Assert.Contains(drive.VolumeName, SettingProvider.Instance.GetSetting("HideDisks").GetValue<string>());
+
+            engine.ShowDisk(drive);
+            Assert.Contains(drive, engine.VisibleDisks);
+            Assert.Contains(engine.Unused, node => node.Storage == drive);
+            Assert.DoesNotContain(drive.VolumeName, SettingProvider.Instance.GetSetting("HideDisks").GetValue<string>());
+        }
+    }
+}
