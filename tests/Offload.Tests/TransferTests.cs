@@ -165,7 +165,11 @@ namespace Offload.Tests
             Assert.Equal(JobStatus.COMPLETED, transfer.Status);
             Assert.Equal(TransferType.CHECKPOINT_TRANSFER, transfer.TransferType);
             Assert.Equal("clip2.mov content", File.ReadAllText(Path.Combine(destination, "A003", "clip2.mov")));
-            Assert.True(Eventually(() => transfer.ValidationProgress == 100));
+            Assert.All(transfer.ProcessResults.OfType<CopyFileResultSucces>(), result =>
+            {
+                Assert.NotEmpty(result.HashValues.VerificationDestinationHash);
+                Assert.Equal(result.HashValues.CopyReadHash, result.HashValues.VerificationDestinationHash);
+            });
         }
 
         [Fact]
