@@ -85,6 +85,7 @@ namespace Offload.Tests
 
             var fileDestination = Start(source, file);
             var missingSource = Start(missing, Folder("dst"));
+            var emptySource = Start(Folder("A003"), Folder("dst"));
 
             Assert.Equal(1, fileDestination.Item1);
             Assert.Contains("Refused: ", fileDestination.Item2);
@@ -92,6 +93,27 @@ namespace Offload.Tests
             Assert.Equal(1, missingSource.Item1);
             Assert.Contains("Refused: ", missingSource.Item2);
             Assert.Contains(missing, missingSource.Item2);
+            Assert.Equal(1, emptySource.Item1);
+            Assert.Contains("Cannot transfer: Source A003 is empty.", emptySource.Item2);
+        }
+
+        [Fact]
+        public async System.Threading.Tasks.Task CancellingAllJobsEndsTheTransfersCancelled()
+        {
+            var engine = SFIEngineProvider.Instance;
+            engine.LoadDrives(true);
+            Assert.True(SpinWait.SpinUntil(() => engine.DrivesLoaded, 20000));
+            var source = Folder("A004");
+            File.WriteAllBytes(Path.Combine(source, "clip.mov"), new byte[64 * 1024 * 1024]);
+            var drive = engine.VisibleDisks.Single(disk => disk.RootPath == "/");
+            engine.HandleDroppedNode(engine.Sources, new IBusinessLogic.Entities.Nodes.Node(drive, IBusinessLogic.Entities.Nodes.NodeLocation.Unused, new[] { source }), null);
+            engine.HandleDroppedNode(engine.Destinations, new IBusinessLogic.Entities.Nodes.Node(drive, IBusinessLogic.Entities.Nodes.NodeLocation.Unused, new[] { Folder("dst") }), null);
+
+            engine.Transfer();
+            await engine.CancelAllJobs();
+
+            Assert.True(SpinWait.SpinUntil(() => engine.Transfers.All(transfer => transfer.EndTime != null), 30000));
+            Assert.All(engine.Transfers, transfer => Assert.Equal(Resources.Types.JobStatus.Cancelled, transfer.Status));
         }
 
         [Fact]
