@@ -22,6 +22,11 @@ namespace Offload.Tests
             // A destination's folder is remembered on its drive and set again on the next start
             // while this is on; each test sets its own destinations.
             SettingProvider.Instance.GetSetting("AutoDestinationEnabled").SetValue(false);
+            // Mono writes the registry to its files a little later; the start reads them at once.
+            using (var key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\Hedge\AutoDestinationEnabled", true))
+            {
+                key.Flush();
+            }
         }
 
         public void Dispose()
