@@ -5,6 +5,7 @@ using System.Threading;
 using BrateNix;
 using BusinessLogic.Engine;
 using ExecutionLogic.Process;
+using FenleNex.Win.SharedDependencies.Connect;
 using IBusinessLogic.Entities.Nodes;
 using IBusinessLogic.Entities.Process;
 using IBusinessLogic.Exceptions;
@@ -67,6 +68,11 @@ namespace OffloadStart
             {
                 var log = Directory.Exists(transfer.FinalDestinationRoot) ? Directory.GetFiles(transfer.FinalDestinationRoot, "Transfer Log*").LastOrDefault() : null;
                 Console.WriteLine($"{transfer.FinalDestinationRoot}: {transfer.Status}, {transfer.ProcessResults.OfType<CopyFileResultSucces>().Count()} files copied, {transfer.ProcessResults.OfType<IProcessFailure>().Count()} failed, log {log ?? "none"}");
+            }
+            if (SettingProvider.Instance.GetSetting("Connect").GetValue<bool>("Enabled"))
+            {
+                // Like the window when it closes: what Connect still has queued is sent first.
+                ConnectController.Instance.CancelTransfers();
             }
             return engine.Transfers.All(transfer => transfer.Status == Resources.Types.JobStatus.Done) ? 0 : 1;
         }

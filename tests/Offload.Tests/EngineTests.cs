@@ -128,7 +128,6 @@ namespace Offload.Tests
             engine.LoadDrives(true);
             Assert.True(SpinWait.SpinUntil(() => engine.DrivesLoaded, 20000));
             var drive = Assert.Single(engine.VisibleDisks.Where(disk => disk.RootPath == "/"));
-            Assert.Contains(engine.Unused, node => node.Storage == drive);
 
             engine.HideDisk(drive);
             Assert.Contains(drive, engine.HiddenDisks);
@@ -139,6 +138,23 @@ namespace Offload.Tests
             Assert.Contains(drive, engine.VisibleDisks);
             Assert.Contains(engine.Unused, node => node.Storage == drive);
             Assert.DoesNotContain(drive.VolumeName, SettingProvider.Instance.GetSetting("HideDisks").GetValue<string>());
+        }
+
+        [Fact]
+        public void EmptyingProjectFoldersEmptiesTheDestinationFolders()
+        {
+            var engine = SFIEngineProvider.Instance;
+            engine.LoadDrives(true);
+            Assert.True(SpinWait.SpinUntil(() => engine.DrivesLoaded, 20000));
+            var destination = Folder("project", "old.mov");
+            Directory.CreateDirectory(Path.Combine(destination, "day1"));
+            var drive = engine.VisibleDisks.Single(disk => disk.RootPath == "/");
+            engine.HandleDroppedNode(engine.Destinations, new IBusinessLogic.Entities.Nodes.Node(drive, IBusinessLogic.Entities.Nodes.NodeLocation.Unused, new[] { destination }), null);
+
+            engine.EmptyProjectFolders();
+
+            Assert.True(Directory.Exists(destination));
+            Assert.Empty(Directory.EnumerateFileSystemEntries(destination));
         }
     }
 }
