@@ -114,11 +114,14 @@ namespace Offload.Tests
             engine.HandleDroppedNode(engine.Sources, new IBusinessLogic.Entities.Nodes.Node(drive, IBusinessLogic.Entities.Nodes.NodeLocation.Unused, new[] { source }), null);
             engine.HandleDroppedNode(engine.Destinations, new IBusinessLogic.Entities.Nodes.Node(drive, IBusinessLogic.Entities.Nodes.NodeLocation.Unused, new[] { Folder("dst") }), null);
 
+            var earlier = engine.Transfers.Count;
             engine.Transfer();
             await engine.CancelAllJobs();
 
-            Assert.True(SpinWait.SpinUntil(() => engine.Transfers.All(transfer => transfer.EndTime != null), 30000));
-            Assert.All(engine.Transfers, transfer => Assert.Equal(Resources.Types.JobStatus.Cancelled, transfer.Status));
+            var transfers = engine.Transfers.Skip(earlier).ToList();
+            Assert.NotEmpty(transfers);
+            Assert.True(SpinWait.SpinUntil(() => transfers.All(transfer => transfer.EndTime != null), 30000));
+            Assert.All(transfers, transfer => Assert.Equal(Resources.Types.JobStatus.Cancelled, transfer.Status));
         }
 
         [Fact]
@@ -155,6 +158,26 @@ namespace Offload.Tests
 
             Assert.True(Directory.Exists(destination));
             Assert.Empty(Directory.EnumerateFileSystemEntries(destination));
+        }
+
+        [Fact]
+        public void ATransferMakesItsDiskBusyAndThenIdleInTheEventLog()
+        {
+            var events = new log4net.Appender.MemoryAppender();
+            ((log4net.Repository.Hierarchy.Hierarchy)log4net.LogManager.GetRepository()).Root.AddAppender(events);
+            ((log4net.Repository.Hierarchy.Hierarchy)log4net.LogManager.GetRepository()).Configured = true;
+            var engine = SFIEngineProvider.Instance;
+            engine.LoadDrives(true);
+            Assert.True(SpinWait.SpinUntil(() => engine.DrivesLoaded, 20000));
+            var drive = engine.VisibleDisks.Single(disk => disk.RootPath == "/");
+            engine.HandleDroppedNode(engine.Sources, new IBusinessLogic.Entities.Nodes.Node(drive, IBusinessLogic.Entities.Nodes.NodeLocation.Unused, new[] { Folder("A005", "clip.mov") }), null);
+            engine.HandleDroppedNode(engine.Destinations, new IBusinessLogic.Entities.Nodes.Node(drive, IBusinessLogic.Entities.Nodes.NodeLocation.Unused, new[] { Folder("dst") }), null);
+
+            engine.Transfer();
+
+            Func<string[]> logged = () => events.GetEvents().Select(e => e.RenderedMessage).Where(message => message.StartsWith("DiskBusy:") || message.StartsWith("DiskIdle:")).ToArray();
+            Assert.True(SpinWait.SpinUntil(() => logged().Any(message => message.StartsWith("DiskIdle:")), 30000));
+            Assert.StartsWith("DiskBusy:", logged().First());
         }
     }
 }
