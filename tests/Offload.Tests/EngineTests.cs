@@ -179,5 +179,26 @@ namespace Offload.Tests
             Assert.True(SpinWait.SpinUntil(() => logged().Any(message => message.StartsWith("DiskIdle:")), 30000));
             Assert.StartsWith("DiskBusy:", logged().First());
         }
-    }
+    
+        [Fact]
+        public void AFileDamagedAfterItsCopyIsRepairedAfterVerification()
+        {
+            var engine = SFIEngineProvider.Instance;
+            engine.LoadDrives(true);
+            Assert.True(SpinWait.SpinUntil(() => engine.DrivesLoaded, 20000));
+            var source = Folder("A006", "clip1.mov");
+            File.WriteAllBytes(Path.Combine(source, "clip2.mov"), new byte[256 * 1024 * 1024]);
+            var destination = Folder("dst");
+            var drive = engine.VisibleDisks.Single(disk => disk.RootPath == "/");
+            engine.HandleDroppedNode(engine.Sources, new IBusinessLogic.Entities.Nodes.Node(drive, IBusinessLogic.Entities.Nodes.NodeLocation.Unused, new[] { source }), null);
+            engine.HandleDroppedNode(engine.Destinations, new IBusinessLogic.Entities.Nodes.Node(drive, IBusinessLogic.Entities.Nodes.NodeLocation.Unused, new[] { destination }), null);
+            var copy = Path.Combine(destination, "A006", "clip1.mov");
+
+            engine.Transfer();
+            Assert.True(SpinWait.SpinUntil(() => File.Exists(Path.Combine(destination, "A006", "clip2.mov")) && File.Exists(copy) && File.ReadAllText(copy) == "clip1.mov", 30000));
+            File.WriteAllText(copy, "CLIP1.MOV");
+
+            Assert.True(SpinWait.SpinUntil(() => engine.Transfers.All(transfer => transfer.EndTime != null) && !engine.TransfersOrRepairsInProgressOrWaiting && !engine.VerificationInProgress && File.ReadAllText(copy) == "clip1.mov", 60000));
+        }
+}
 }

@@ -230,25 +230,5 @@ namespace Offload.Tests
             Assert.IsType<JobExecutionEventArgs>(Run(verificationJob));
             Assert.Equal(JobStatus.Done, verificationJob.Status);
         }
-
-        [Fact]
-        public void ADamagedCopyFailsVerificationAndIsRepairedFromTheSource()
-        {
-            var plan = MakePlan(MakeTree("A007", "clip1.mov", "clip2.mov"), WorkFlowHelper.GetDefaultWorkFlowCopy(), MakeTree("dst"));
-            var transfer = Copy(plan).Single();
-            var clip = Path.Combine(m_Root, "dst", "A007", "clip2.mov");
-            File.WriteAllText(clip, "clip2.mov CONTENT");
-            var verificationJob = plan.CreateVerificationJob(transfer);
-
-            var failed = Assert.IsType<VerificationFailedEventArgs>(Run(verificationJob));
-            Assert.Equal(JobStatus.Failed, verificationJob.Status);
-            var repairJob = plan.CreateRepairJob(verificationJob, failed.VerificationResult);
-            repairJob.DetermineSourceToRepairFrom(new List<IStorage> { transfer.SourceNode.Storage });
-
-            Run(repairJob);
-            Assert.Equal(JobStatus.Done, repairJob.Status);
-            Assert.Equal("clip2.mov content", File.ReadAllText(clip));
-            Assert.IsType<JobExecutionEventArgs>(Run(Assert.IsAssignableFrom<IVerificationJob>(plan.Jobs.Last())));
-        }
     }
 }
