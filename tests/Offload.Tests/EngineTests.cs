@@ -22,10 +22,20 @@ namespace Offload.Tests
             // A destination's folder is remembered on its drive and set again on the next start
             // while this is on; each test sets its own destinations.
             SettingProvider.Instance.GetSetting("AutoDestinationEnabled").SetValue(false);
-            // Mono writes the registry to its files a little later; the start reads them at once.
-            using (var key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\Hedge\AutoDestinationEnabled", true))
+            Flush("AutoDestinationEnabled");
+        }
+
+        /// <summary>
+        /// Mono writes the registry to its files a little later; the start reads them at once.
+        /// </summary>
+        private static void Flush(params string[] settings)
+        {
+            foreach (var setting in settings)
             {
-                key.Flush();
+                using (var key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\Hedge\" + setting, true))
+                {
+                    key.Flush();
+                }
             }
         }
 
@@ -78,6 +88,40 @@ namespace Offload.Tests
             {
                 Assert.Contains(Path.Combine(destination, "A001") + ": Done, 2 files copied, 0 failed, log " + Path.Combine(destination, "A001", "Transfer Log"), result.Item2);
                 Assert.Equal("clip2.mov", File.ReadAllText(Path.Combine(destination, "A001", "clip2.mov")));
+            }
+        }
+
+        [Fact]
+        public void WithNoPresetSelectedTheStartCopiesByTheCheckpointMhlAndFilterSettings()
+        {
+            var source = Folder("A007", "clip.mov", "x.tmp");
+            var destinations = new[] { Folder("dst1"), Folder("dst2") };
+            var settings = SettingProvider.Instance;
+            settings.GetSetting("Checkpoint").SetValue(true, "Enabled");
+            settings.GetSetting("Checkpoint").SetValue(Resources.Types.CheckpointMode.CHECKPOINT, "Mode");
+            settings.GetSetting("MHL").SetValue(Resources.Types.MHLType.ASC_MHL_V2);
+            settings.GetSetting("Sidecar").SetValue(true, "MHL");
+            settings.GetSetting("Filter").SetValue("[{\"filterRule\":\"extension\",\"comparison\":\"is not\",\"extensions\":[\".tmp\"]}]", "Rules");
+            Flush("Checkpoint", "MHL", "Sidecar", "Filter");
+            try
+            {
+                Assert.Equal(0, Start(source, destinations[0], destinations[1]).Item1);
+            }
+            finally
+            {
+                settings.GetSetting("Checkpoint").SetValue(false, "Enabled");
+                settings.GetSetting("MHL").SetValue(Resources.Types.MHLType.NONE);
+                settings.GetSetting("Sidecar").SetValue(false, "MHL");
+                settings.GetSetting("Filter").SetValue(string.Empty, "Rules");
+                Flush("Checkpoint", "MHL", "Sidecar", "Filter");
+            }
+
+            foreach (var destination in destinations)
+            {
+                var copy = Path.Combine(destination, "A007");
+                Assert.Equal(new[] { "clip.mov" }, Directory.GetFiles(copy, "*.*").Select(Path.GetFileName).Where(name => !name.StartsWith("Transfer Log")));
+                Assert.Single(Directory.GetFiles(Path.Combine(copy, "ascmhl"), "*.mhl"));
+                Assert.Matches("Checkpoint: +CHECKPOINT", File.ReadAllText(Directory.GetFiles(copy, "Transfer Log*").Single()));
             }
         }
 

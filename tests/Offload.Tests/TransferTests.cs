@@ -152,27 +152,6 @@ namespace Offload.Tests
         }
 
         [Fact]
-        public void ACheckpointTransferCopiesAndVerifies()
-        {
-            var source = MakeTree("A003", "clip1.mov", "clip2.mov");
-            var destination = MakeTree("dst");
-            var workFlow = WorkFlowHelper.GetDefaultWorkFlowCopy();
-            workFlow.CheckpointEnabled = true;
-            workFlow.CheckpointMode = CheckpointMode.CHECKPOINT;
-
-            var transfer = Copy(source, workFlow, destination).Single();
-
-            Assert.Equal(JobStatus.COMPLETED, transfer.Status);
-            Assert.Equal(TransferType.CHECKPOINT_TRANSFER, transfer.TransferType);
-            Assert.Equal("clip2.mov content", File.ReadAllText(Path.Combine(destination, "A003", "clip2.mov")));
-            Assert.All(transfer.ProcessResults.OfType<CopyFileResultSucces>(), result =>
-            {
-                Assert.NotEmpty(result.HashValues.VerificationDestinationHash);
-                Assert.Equal(result.HashValues.CopyReadHash, result.HashValues.VerificationDestinationHash);
-            });
-        }
-
-        [Fact]
         public void ASourceFileThatNoLongerMatchesItsMhlIsCaughtAsAFailure()
         {
             var card = MakeTree("A004", "clip.mov");

@@ -1302,6 +1302,10 @@ namespace IBusinessLogic.Entities.WorkFlow
         {
             var workFlow = new WorkFlowCopy();
             workFlow.HashType = BrateNix.SettingProvider.Instance.GetSetting("Hashing").GetValue<HashTypeEnum>("HashType");
+            workFlow.CheckpointEnabled = BrateNix.SettingProvider.Instance.GetSetting("Checkpoint").GetValue<bool>("Enabled");
+            workFlow.CheckpointMode = BrateNix.SettingProvider.Instance.GetSetting("Checkpoint").GetValue<CheckpointMode>("Mode");
+            workFlow.MHLType = BrateNix.SettingProvider.Instance.GetSetting("MHL").GetValue<MHLType>();
+            workFlow.CreateMHLSidecars = BrateNix.SettingProvider.Instance.GetSetting("Sidecar").GetValue<bool>("MHL");
             workFlow.RenamePattern = string.Empty;
             workFlow.FolderFormat = string.Empty;
             workFlow.LabelPattern = string.Empty;

@@ -30,10 +30,10 @@ namespace IBusinessLogic.Entities.WorkFlow
             get
             {
                 var name = SettingProvider.Instance.GetSetting("SessionVariable").GetValue<string>("SelectedPreset");
-                if (m_SelectedPreset == null || m_SelectedPreset.Name != name)
+                if (m_SelectedPreset == null || (m_SelectedPreset.Name ?? string.Empty) != name)
                 {
-                    m_SelectedPreset = PresetHelper.LoadPresets(PresetsFolder).MapToWorkflows(false).OfType<WorkFlowCopy>().FirstOrDefault(workFlow => workFlow.Name == name)
-                                       ?? WorkFlowHelper.GetDefaultWorkFlowCopy();
+                    m_SelectedPreset = PresetHelper.LoadPresets(PresetsFolder).MapToWorkflows(SettingProvider.Instance.GetSetting("Iconik").GetValue<bool>("Enabled")).OfType<WorkFlowCopy>().FirstOrDefault(workFlow => workFlow.Name == name)
+                                       ?? WorkFlowHelper.GetDefaultWorkFlowCopy().PopulatedWithOrganizeSettings();
                 }
                 return m_SelectedPreset;
             }
