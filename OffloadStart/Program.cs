@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -6,9 +7,11 @@ using BrateNix;
 using BusinessLogic.Engine;
 using ExecutionLogic.Process;
 using FenleNex.Win.SharedDependencies.Connect;
+using IBusinessLogic.Entities.Job;
 using IBusinessLogic.Entities.Nodes;
 using IBusinessLogic.Entities.Process;
 using IBusinessLogic.Exceptions;
+using Resources.Types;
 using Utilities.ExtendedClasses;
 using Utilities.FileSystem;
 
@@ -58,16 +61,31 @@ namespace OffloadStart
                 return 1;
             }
 
+            Print("Source", engine.Sources);
+            Print("Destination", engine.Destinations);
+
+            // The engine subscribes to each transfer before it lists it, so this handler runs after
+            // the engine's: a transfer counts as ended once the engine has queued its verification.
+            var ended = new ConcurrentDictionary<ITransfer, bool>();
+            engine.Transfers.CollectionChanged += (sender, e) =>
+            {
+                foreach (var transfer in e.NewItems?.Cast<ITransfer>() ?? Enumerable.Empty<ITransfer>())
+                {
+                    transfer.ExecutionEvent += (job, args) => ended[transfer] = transfer.EndTime != null;
+                }
+            };
             engine.Transfer();
-            while (engine.Transfers.Any(transfer => transfer.EndTime == null) || engine.TransfersOrRepairsInProgressOrWaiting || engine.VerificationInProgress)
+            while (engine.Transfers.Any(transfer => !ended.TryGetValue(transfer, out var end) || !end) || engine.TransfersOrRepairsInProgressOrWaiting || engine.VerificationInProgress)
             {
                 Thread.Sleep(200);
             }
 
             foreach (var transfer in engine.Transfers)
             {
-                var log = Directory.Exists(transfer.FinalDestinationRoot) ? Directory.GetFiles(transfer.FinalDestinationRoot, "Transfer Log*").LastOrDefault() : null;
-                Console.WriteLine($"{transfer.FinalDestinationRoot}: {transfer.Status}, {transfer.ProcessResults.OfType<CopyFileResultSucces>().Count()} files copied, {transfer.ProcessResults.OfType<IProcessFailure>().Count()} failed, log {log ?? "none"}");
+                var filtered = transfer.ProcessResults.Count(result => (result as CopyFileResultFailure)?.Reason == CopyFileFailureReason.FILTEREDFILE || (result as CopyDirectoryResultFailure)?.Reason == CopyDirectoryFailureReason.FILTEREDFOLDER);
+                var reason = transfer.Status == JobStatus.Cancelled || transfer.Status == JobStatus.Failed ? $" ({transfer.GetErrorDescription()})" : string.Empty;
+                var log = (transfer as ExecutionLogic.Job.Transfer)?.TransferLogFileName;
+                Console.WriteLine($"{transfer.FinalDestinationRoot}: {transfer.Status}{reason}, {transfer.ProcessResults.OfType<CopyFileResultSucces>().Count()} files copied, {transfer.ProcessResults.OfType<IProcessFailure>().Count() - filtered} failed, {filtered} filtered, log {(string.IsNullOrEmpty(log) ? "none" : log)}");
             }
             if (SettingProvider.Instance.GetSetting("Connect").GetValue<bool>("Enabled"))
             {
@@ -83,10 +101,18 @@ namespace OffloadStart
         /// </summary>
         private static void Drop(SFIEngineProvider engine, AsyncObservableCollection<Node> nodeList, string path)
         {
+            // Without the trailing separator that the window's paths never have.
             var fullPath = Path.GetFullPath(path);
+            fullPath = fullPath.Length > 1 ? fullPath.TrimEnd(Path.DirectorySeparatorChar) : fullPath;
             if (!fullPath.FileOrFolderExists())
             {
                 throw new InvalidNodeException(InvalidReasonType.DoesNotExist, fullPath);
+            }
+
+            if (nodeList.Any(set => set.Paths?.Contains(fullPath) == true))
+            {
+                Console.WriteLine($"Skipped: {fullPath} is set already");
+                return;
             }
 
             var drive = engine.ConnectedStorage.Where(storage => fullPath.StartsWith(storage.Name)).OrderByDescending(storage => storage.Name.Length).First();
@@ -96,6 +122,18 @@ namespace OffloadStart
                 throw new InvalidNodeException(InvalidReasonType.FileDestination, fullPath);
             }
             engine.HandleDroppedNode(nodeList, node, null);
+        }
+
+        /// <summary>
+        /// Each node of the list as the window shows it: its label, then its paths, or the drive's
+        /// root when the whole drive is set.
+        /// </summary>
+        private static void Print(string role, AsyncObservableCollection<Node> nodeList)
+        {
+            foreach (var node in nodeList)
+            {
+                Console.WriteLine($"{role}: {node.DisplayLabel} ({string.Join(", ", node.Paths ?? new[] { node.Storage.RootPath })})");
+            }
         }
     }
 }

@@ -81,12 +81,14 @@ namespace Offload.Tests
             var source = Folder("A001", "clip1.mov", "clip2.mov");
             var destinations = new[] { Folder("dst1"), Folder("dst2") };
 
-            var result = Start(source, destinations[0], destinations[1]);
+            var result = Start(source, destinations[0], destinations[1], destinations[0]);
 
             Assert.Equal(0, result.Item1);
             foreach (var destination in destinations)
             {
-                Assert.Contains(Path.Combine(destination, "A001") + ": Done, 2 files copied, 0 failed, log " + Path.Combine(destination, "A001", "Transfer Log"), result.Item2);
+                var line = result.Item2.Split('\n').Single(candidate => candidate.StartsWith(Path.Combine(destination, "A001") + ": "));
+                Assert.StartsWith(Path.Combine(destination, "A001") + ": Done, 2 files copied, 0 failed, 0 filtered, log ", line);
+                Assert.EndsWith(" - A001 - " + Path.GetFileName(destination) + ".txt", line.Trim());
                 Assert.Equal("clip2.mov", File.ReadAllText(Path.Combine(destination, "A001", "clip2.mov")));
             }
         }
@@ -103,9 +105,10 @@ namespace Offload.Tests
             settings.GetSetting("Sidecar").SetValue(true, "MHL");
             settings.GetSetting("Filter").SetValue("[{\"filterRule\":\"extension\",\"comparison\":\"is not\",\"extensions\":[\".tmp\"]}]", "Rules");
             Flush("Checkpoint", "MHL", "Sidecar", "Filter");
+            Tuple<int, string> result;
             try
             {
-                Assert.Equal(0, Start(source, destinations[0], destinations[1]).Item1);
+                result = Start(source, destinations[0], destinations[1]);
             }
             finally
             {
@@ -116,9 +119,11 @@ namespace Offload.Tests
                 Flush("Checkpoint", "MHL", "Sidecar", "Filter");
             }
 
+            Assert.Equal(0, result.Item1);
             foreach (var destination in destinations)
             {
                 var copy = Path.Combine(destination, "A007");
+                Assert.Contains(copy + ": Done, 1 files copied, 0 failed, 1 filtered, log ", result.Item2);
                 Assert.Equal(new[] { "clip.mov" }, Directory.GetFiles(copy, "*.*").Select(Path.GetFileName).Where(name => !name.StartsWith("Transfer Log")));
                 Assert.Single(Directory.GetFiles(Path.Combine(copy, "ascmhl"), "*.mhl"));
                 Assert.Matches("Checkpoint: +CHECKPOINT", File.ReadAllText(Directory.GetFiles(copy, "Transfer Log*").Single()));

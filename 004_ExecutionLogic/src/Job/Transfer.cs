@@ -269,6 +269,11 @@ namespace ExecutionLogic.Job
         private IExecutionLog m_IExecutionLog;
         private string m_TransferLogFileName;
 
+        /// <summary>
+        /// The transfer log this transfer wrote; empty or null when it wrote none.
+        /// </summary>
+        public string TransferLogFileName => m_TransferLogFileName;
+
         private String m_ErrorDescription;
         public String GetErrorDescription()
         {

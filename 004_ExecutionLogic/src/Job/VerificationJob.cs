@@ -174,10 +174,13 @@ namespace ExecutionLogic.Job
         }
 
         /// <summary>
-        /// Ends the job once and tells the engine, with the failure when it failed.
+        /// Ends the job once and tells the engine, with the failure when it failed. A failure that
+        /// the engine repairs (any but Structure) is told before it shows, so the repair job is
+        /// listed before this job is seen as ended.
         /// </summary>
         private void End(JobStatus status)
         {
+            var repairFirst = status == JobStatus.Failed && m_Failure.Reason != VerificationFailureReason.Structure;
             lock (m_Lock)
             {
                 if (m_Ended)
@@ -186,10 +189,11 @@ namespace ExecutionLogic.Job
                 }
                 m_Ended = true;
                 m_EndTime = DateTime.Now;
-                Status = status;
+                Status = repairFirst ? Status : status;
             }
 
             ExecutionEvent?.Invoke(this, status == JobStatus.Failed ? new VerificationFailedEventArgs(m_Failure) : new JobExecutionEventArgs());
+            Status = status;
         }
     }
 }
