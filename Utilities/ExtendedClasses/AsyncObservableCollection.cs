@@ -11,7 +11,7 @@ namespace Utilities.ExtendedClasses
     /// on the synchronization context it was created on (the UI thread), or directly where there is
     /// none.
     /// </summary>
-    public class AsyncObservableCollection<T> : ObservableCollection<T>
+    public class AsyncObservableCollection<T> : ObservableCollection<T>, IEnumerable<T>
     {
         private readonly SynchronizationContext m_SynchronizationContext = SynchronizationContext.Current;
 
@@ -31,6 +31,25 @@ namespace Utilities.ExtendedClasses
             var items = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(this, match));
             items.ForEach(item => Remove(item));
             return items.Count > 0;
+        }
+
+        /// <summary>
+        /// Walks a copy of the items, so the collection may change while it is walked, on this
+        /// thread or another.
+        /// </summary>
+        public new IEnumerator<T> GetEnumerator()
+        {
+            return new List<T>(Items).GetEnumerator();
+        }
+
+        IEnumerator<T> IEnumerable<T>.GetEnumerator()
+        {
+            return GetEnumerator();
+        }
+
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
+        {
+            return GetEnumerator();
         }
 
         protected override void OnCollectionChanged(NotifyCollectionChangedEventArgs e)

@@ -19,6 +19,7 @@ namespace ConnectServer
         private static readonly HashSet<string> Clients = new HashSet<string>();
         private static readonly Random Random = new Random();
         private static TextWriter Log;
+        private static volatile bool Stopping;
 
         public static int Main(string[] args)
         {
@@ -42,7 +43,9 @@ namespace ConnectServer
             {
             }
 
+            Stopping = true;
             listener.Close();
+            serveThread.Join();
             Log.Dispose();
             return 0;
         }
@@ -56,7 +59,7 @@ namespace ConnectServer
                 {
                     context = listener.GetContext();
                 }
-                catch (Exception) when (!listener.IsListening)
+                catch (Exception) when (Stopping)
                 {
                     return;
                 }

@@ -193,6 +193,30 @@ namespace Offload.Tests
         }
 
         [Fact]
+        public void ResettingTheNodesMovesEverySourceAndDestinationToUnused()
+        {
+            var engine = SFIEngineProvider.Instance;
+            engine.LoadDrives(true);
+            Assert.True(SpinWait.SpinUntil(() => engine.DrivesLoaded, 20000));
+            var drive = engine.VisibleDisks.Single(disk => disk.RootPath == "/");
+            foreach (var source in new[] { Folder("A008", "clip.mov"), Folder("A009", "clip.mov") })
+            {
+                engine.HandleDroppedNode(engine.Sources, new IBusinessLogic.Entities.Nodes.Node(drive, IBusinessLogic.Entities.Nodes.NodeLocation.Unused, new[] { source }), null);
+            }
+            foreach (var destination in new[] { Folder("dst1"), Folder("dst2") })
+            {
+                engine.HandleDroppedNode(engine.Destinations, new IBusinessLogic.Entities.Nodes.Node(drive, IBusinessLogic.Entities.Nodes.NodeLocation.Unused, new[] { destination }), null);
+            }
+            Assert.True(engine.Sources.Count >= 2 && engine.Destinations.Count >= 2);
+
+            engine.ResetNodes();
+
+            Assert.Empty(engine.Sources);
+            Assert.Empty(engine.Destinations);
+            Assert.Contains(engine.Unused, node => node.Storage == drive);
+        }
+
+        [Fact]
         public void EmptyingProjectFoldersEmptiesTheDestinationFolders()
         {
             var engine = SFIEngineProvider.Instance;
