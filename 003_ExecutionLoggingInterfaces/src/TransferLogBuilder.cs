@@ -10,6 +10,7 @@ using IBusinessLogic.Entities.Hash;
 using IBusinessLogic.Entities.Nodes;
 using Resources.Types;
 using Utilities.Enums;
+using Utilities.Formatting;
 
 namespace ExecutionLogging
 {
@@ -108,7 +109,7 @@ namespace ExecutionLogging
             sb.AppendLine("Started:            " + FormatDate(report.Started));
             sb.AppendLine("Finished:           " + FormatDate(report.Finished));
             var duration = report.Finished - report.Started;
-            sb.AppendLine($"Duration:           {(int)duration.TotalHours}:{duration.Minutes:D2}:{duration.Seconds:D2}");
+            sb.AppendLine($"Duration:           {duration.ToFormattedString()}");
             sb.AppendLine("Checksum:           " + m_HashType + (m_LegacyChecksums != null && m_LegacyChecksums.Count > 0 ? " (legacy: " + string.Join(", ", m_LegacyChecksums) + ")" : string.Empty));
             sb.AppendLine("Checkpoint:         " + (m_CheckpointEnabled ? m_CheckpointMode.ToString() : "Off"));
             sb.AppendLine("License:            " + m_LicenseState);

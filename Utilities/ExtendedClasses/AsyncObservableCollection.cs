@@ -15,13 +15,6 @@ namespace Utilities.ExtendedClasses
     {
         private readonly SynchronizationContext m_SynchronizationContext = SynchronizationContext.Current;
 
-        public AsyncObservableCollection()
-        {
-        }
-
-        public AsyncObservableCollection(IEnumerable<T> items) : base(items)
-        {
-        }
 
         /// <summary>
         /// Removes every item that matches; true when one was removed.

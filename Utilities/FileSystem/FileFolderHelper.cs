@@ -179,8 +179,8 @@ namespace Utilities.FileSystem
             var relativePath = path.StartsWith(rootPath, StringComparison.InvariantCultureIgnoreCase) ? path.Substring(rootPath.Length) : path;
             var candidate = (volumeName + "\\" + relativePath.Replace('/', '\\').Trim('\\')).TrimEnd('\\');
             return searchPattern.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries)
-                .Select(pattern => "^" + Regex.Escape(pattern.Trim().Replace('/', '\\').Trim('\\')).Replace("\\*", ".*").Replace("\\?", ".") + @"(\\.*)?$")
-                .Any(pattern => Regex.IsMatch(candidate, pattern, RegexOptions.IgnoreCase));
+                .Select(pattern => pattern.Trim().Replace('/', '\\').Trim('\\'))
+                .Any(pattern => Like(candidate, pattern) || Like(candidate, pattern + "\\*"));
         }
 
         /// <summary>

@@ -15,12 +15,5 @@ namespace BrateNix.Setting
 
             return (T) Convert.ChangeType((CascadingType) GetRegistryValue((int) CascadingType.None), typeof(T));
         }
-
-        public override void SetValue<T>(T newValue)
-        {
-            ValidateIsOfType<T>(typeof(CascadingType));
-
-            SetRegistryKeyValue(Convert.ToInt32(newValue));
-        }
     }
 }

@@ -35,28 +35,5 @@ namespace BrateNix.Setting
 
             return (T) Convert.ChangeType(string.Empty, typeof(T));
         }
-
-        public override void SetValue<T>(T newValue, string settingDetail)
-        {
-            if (string.IsNullOrWhiteSpace(settingDetail))
-            {
-                throw new ArgumentException("The provided string is empty");
-            }
-
-            switch (settingDetail.ToUpper())
-            {
-                case "CURRENT":
-                    ValidateIsOfType<T>(typeof(DateTime));
-                    SetRegistryKeyValue(((DateTime) (object) newValue).ToString("o", CultureInfo.InvariantCulture), "Current");
-                    break;
-                case "OFFSET":
-                    ValidateIsOfType<T>(typeof(TimeSpan));
-                    SetRegistryKeyValue(((TimeSpan) (object) newValue).ToString("c", CultureInfo.InvariantCulture), "Offset");
-                    break;
-                default:
-                    ThrowArgumentException("Setting Detail: " + settingDetail + " does not exists");
-                    break;
-            }
-        }
     }
 }

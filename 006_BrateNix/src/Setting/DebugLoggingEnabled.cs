@@ -13,12 +13,5 @@ namespace BrateNix.Setting
 
             return GetRegistryValue((T) Convert.ChangeType(false, typeof(T)));
         }
-
-        public override void SetValue<T>(T newValue)
-        {
-            ValidateIsBoolean(newValue);
-
-            SetRegistryKeyValue(newValue);
-        }
     }
 }

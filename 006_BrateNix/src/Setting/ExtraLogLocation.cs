@@ -14,12 +14,5 @@ namespace BrateNix.Setting
 
             return GetRegistryValue((T) Convert.ChangeType(string.Empty, typeof(T)));
         }
-
-        public override void SetValue<T>(T newValue)
-        {
-            ValidateIsString(newValue);
-
-            SetRegistryKeyValue(newValue);
-        }
     }
 }

@@ -37,44 +37,5 @@ namespace BrateNix.Setting
 
             return (T) Convert.ChangeType(string.Empty, typeof(T));
         }
-
-        public override void SetValue<T>(T newValue, string settingDetail)
-        {
-            if (string.IsNullOrWhiteSpace(settingDetail))
-            {
-                throw new ArgumentException("The provided string is empty");
-            }
-
-            switch (settingDetail.ToUpper())
-            {
-                case "ENABLED":
-                    ValidateIsBoolean(newValue);
-                    SetRegistryKeyValue(newValue, "Enabled");
-                    break;
-                case "INSTALLLOCATION":
-                    ValidateIsString(newValue);
-                    SetRegistryKeyValue(newValue, "InstallLocation");
-                    break;
-                case "DESTINATIONS":
-                    ValidateIsString(newValue);
-                    SetRegistryKeyValue(newValue, "Destinations");
-                    break;
-                case "REPORTLOCATION":
-                    ValidateIsString(newValue);
-                    SetRegistryKeyValue(newValue, "ReportLocation");
-                    break;
-                case "REPORTNAME":
-                    ValidateIsString(newValue);
-                    SetRegistryKeyValue(newValue, "ReportName");
-                    break;
-                case "REPORTDESCRIPTION":
-                    ValidateIsString(newValue);
-                    SetRegistryKeyValue(newValue, "ReportDescription");
-                    break;
-                default:
-                    ThrowArgumentException("Setting Detail: " + settingDetail + " does not exists");
-                    break;
-            }
-        }
     }
 }

@@ -15,12 +15,5 @@ namespace BrateNix.Setting
 
             return (T) Convert.ChangeType((IgnoreFoldersType) GetRegistryValue((int) IgnoreFoldersType.Preserve), typeof(T));
         }
-
-        public override void SetValue<T>(T newValue)
-        {
-            ValidateIsOfType<T>(typeof(IgnoreFoldersType));
-
-            SetRegistryKeyValue(Convert.ToInt32(newValue));
-        }
     }
 }

@@ -25,24 +25,5 @@ namespace BrateNix.Setting
 
             return (T) Convert.ChangeType(string.Empty, typeof(T));
         }
-
-        public override void SetValue<T>(T newValue, string settingDetail)
-        {
-            if (string.IsNullOrWhiteSpace(settingDetail))
-            {
-                throw new ArgumentException("The provided string is empty");
-            }
-
-            switch (settingDetail.ToUpper())
-            {
-                case "PATTERN":
-                    ValidateIsString(newValue);
-                    SetRegistryKeyValue(newValue, "Pattern");
-                    break;
-                default:
-                    ThrowArgumentException("Setting Detail: " + settingDetail + " does not exists");
-                    break;
-            }
-        }
     }
 }

@@ -39,44 +39,5 @@ namespace BrateNix.Setting
 
             return (T) Convert.ChangeType(string.Empty, typeof(T));
         }
-
-        public override void SetValue<T>(T newValue, string settingDetail)
-        {
-            if (string.IsNullOrWhiteSpace(settingDetail))
-            {
-                throw new ArgumentException("The provided string is empty");
-            }
-
-            switch (settingDetail.ToUpper())
-            {
-                case "APISERVER":
-                    ValidateIsString(newValue);
-                    SetRegistryKeyValue(newValue, "ApiServer");
-                    break;
-                case "HEDGESTORE":
-                    ValidateIsString(newValue);
-                    SetRegistryKeyValue(newValue, "HedgeStore");
-                    break;
-                case "HEDGELICENSEMANAGER":
-                    ValidateIsString(newValue);
-                    SetRegistryKeyValue(newValue, "HedgeLicenseManager");
-                    break;
-                case "LMAPISERVER":
-                    ValidateIsString(newValue);
-                    SetRegistryKeyValue(newValue, "LmApiServer");
-                    break;
-                case "VERSION":
-                    ValidateIsString(newValue);
-                    SetRegistryKeyValue(newValue, "Version");
-                    break;
-                case "PROGRESSSTATE":
-                    ValidateIsOfType<T>(typeof(LicenseProgressState));
-                    SetRegistryKeyValue(Convert.ToInt32(newValue), "ProgressState");
-                    break;
-                default:
-                    ThrowArgumentException("Setting Detail: " + settingDetail + " does not exists");
-                    break;
-            }
-        }
     }
 }

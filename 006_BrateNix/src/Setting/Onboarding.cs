@@ -3,8 +3,8 @@ using System;
 namespace BrateNix.Setting
 {
     /// <summary>
-    /// Onboarding state: the "OffShootFirstLaunch" flag (false when missing; set on upgrade and
-    /// removed by the onboarding dialog) and the "WhatsNewVersion" last shown (empty when missing).
+    /// Onboarding state: the "OffShootFirstLaunch" flag (set on upgrade and removed by the
+    /// onboarding dialog; never read) and the "WhatsNewVersion" last shown (empty when missing).
     /// </summary>
     class Onboarding : SpecificSettingKeyBase
     {
@@ -17,8 +17,6 @@ namespace BrateNix.Setting
 
             switch (settingDetail.ToUpper())
             {
-                case "OFFSHOOTFIRSTLAUNCH":
-                    return GetRegistryValueSpecialization((T) Convert.ChangeType(false, typeof(T)), "OffShootFirstLaunch");
                 case "WHATSNEWVERSION":
                     return GetRegistryValueSpecialization((T) Convert.ChangeType(string.Empty, typeof(T)), "WhatsNewVersion");
                 default:
