@@ -83,7 +83,7 @@ namespace OffloadStart
             foreach (var transfer in engine.Transfers)
             {
                 var filtered = transfer.ProcessResults.Count(result => (result as CopyFileResultFailure)?.Reason == CopyFileFailureReason.FILTEREDFILE || (result as CopyDirectoryResultFailure)?.Reason == CopyDirectoryFailureReason.FILTEREDFOLDER);
-                var reason = transfer.Status == JobStatus.Cancelled || transfer.Status == JobStatus.Failed ? $" ({transfer.GetErrorDescription()})" : string.Empty;
+                var reason = (transfer.Status == JobStatus.Cancelled || transfer.Status == JobStatus.Failed) && !string.IsNullOrEmpty(transfer.GetErrorDescription()) ? $" ({transfer.GetErrorDescription()})" : string.Empty;
                 var log = (transfer as ExecutionLogic.Job.Transfer)?.TransferLogFileName;
                 Console.WriteLine($"{transfer.FinalDestinationRoot}: {transfer.Status}{reason}, {transfer.ProcessResults.OfType<CopyFileResultSucces>().Count()} files copied, {transfer.ProcessResults.OfType<IProcessFailure>().Count() - filtered} failed, {filtered} filtered, log {(string.IsNullOrEmpty(log) ? "none" : log)}");
             }
