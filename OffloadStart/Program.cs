@@ -71,11 +71,17 @@ namespace OffloadStart
             {
                 foreach (var transfer in e.NewItems?.Cast<ITransfer>() ?? Enumerable.Empty<ITransfer>())
                 {
-                    transfer.ExecutionEvent += (job, args) => ended[transfer] = transfer.EndTime != null;
+                    transfer.ExecutionEvent += (job, args) =>
+                    {
+                        if (transfer.EndTime != null)
+                        {
+                            ended[transfer] = true;
+                        }
+                    };
                 }
             };
             engine.Transfer();
-            while (engine.Transfers.Any(transfer => !ended.TryGetValue(transfer, out var end) || !end) || engine.TransfersOrRepairsInProgressOrWaiting || engine.VerificationInProgress)
+            while (engine.Transfers.Any(transfer => !ended.ContainsKey(transfer)) || engine.TransfersOrRepairsInProgressOrWaiting || engine.VerificationInProgress)
             {
                 Thread.Sleep(200);
             }

@@ -15,7 +15,6 @@ namespace Utilities.ExtendedClasses
     {
         private readonly SynchronizationContext m_SynchronizationContext = SynchronizationContext.Current;
 
-
         /// <summary>
         /// Removes every item that matches; true when one was removed.
         /// </summary>
