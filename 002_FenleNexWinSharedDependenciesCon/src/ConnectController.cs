@@ -329,14 +329,16 @@ namespace FenleNex.Win.SharedDependencies.Connect
                     }
 
                     // The worker sleeps only when every list is empty; a Pulse sent while it is
-                    // busy is lost, but it checks the lists again on the next cycle.
-                    if (SendListsEmpty())
+                    // busy is lost, but it checks the lists again on the next cycle. They are
+                    // checked under the lock that the Pulse takes, so a message queued after the
+                    // check wakes the wait.
+                    lock (_sendThreadSync)
                     {
-                        if (_dispose)
-                            break;
-
-                        lock (_sendThreadSync)
+                        if (SendListsEmpty())
                         {
+                            if (_dispose)
+                                break;
+
                             Monitor.Wait(_sendThreadSync);
                         }
                     }
@@ -352,9 +354,10 @@ namespace FenleNex.Win.SharedDependencies.Connect
                     }
 
                     // While disposing, an exception ends the loop so the waiting shutdown call is
-                    // released; otherwise the loop keeps running.
+                    // released; otherwise the loop keeps running, after the same wait as any cycle.
                     if (_dispose)
                         break;
+                    Thread.Sleep((int)Math.Max(0, Math.Round((decimal)_rateLimit / 60 * 1000) - timeDelayStopwatch.ElapsedMilliseconds));
                 }
             }
         }
@@ -384,14 +387,14 @@ namespace FenleNex.Win.SharedDependencies.Connect
         private void PulseSendThread()
         {
             // The thread is started lazily by the first queued call; later calls only wake it.
-            if (!_sendThread.IsAlive)
+            lock (_sendThreadSync)
             {
-                _logger.Debug("Thread start");
-                _sendThread.Start();
-            }
-            else
-            {
-                lock (_sendThreadSync)
+                if ((_sendThread.ThreadState & System.Threading.ThreadState.Unstarted) != 0)
+                {
+                    _logger.Debug("Thread start");
+                    _sendThread.Start();
+                }
+                else
                 {
                     Monitor.Pulse(_sendThreadSync);
                 }

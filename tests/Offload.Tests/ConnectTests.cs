@@ -70,6 +70,50 @@ namespace Offload.Tests
         }
 
         [Fact]
+        public void CallsAfterTheTransfersWereCancelledDoNotThrow()
+        {
+            var controller = new ConnectController();
+            controller.CreateClient("Hedge", "test", Guid.NewGuid(), string.Empty, m_Url);
+            Assert.True(controller.CancelTransfers());
+            // The worker ends just after it releases the cancel.
+            Thread.Sleep(500);
+
+            controller.UpdateTransfer(Guid.NewGuid(), "dst", 5, 5, 0, 0, 1, TransferStatus.SUCCEEDED);
+            Assert.True(controller.CancelTransfers());
+        }
+
+        [Fact]
+        public void AServiceThatDropsEveryCallIsCalledAtTheRateLimitsPace()
+        {
+            // The service takes each connection and closes it without an answer, so every call fails.
+            var service = new TcpListener(IPAddress.Loopback, 0);
+            service.Start();
+            var controller = new ConnectController();
+            controller.CreateClient("Hedge", "test", Guid.NewGuid(), string.Empty, $"http://127.0.0.1:{((IPEndPoint)service.LocalEndpoint).Port}/");
+            controller.UpdateTransfer(Guid.NewGuid(), "dst", 5, 1, 0, 0, 1, TransferStatus.PROCESSING);
+
+            var calls = 0;
+            var watch = Stopwatch.StartNew();
+            while (watch.ElapsedMilliseconds < 3000)
+            {
+                if (service.Pending())
+                {
+                    service.AcceptTcpClient().Close();
+                    calls++;
+                }
+                else
+                {
+                    Thread.Sleep(10);
+                }
+            }
+            service.Stop();
+            controller.CancelTransfers();
+
+            // One call a second (the default rate limit of 60).
+            Assert.InRange(calls, 1, 5);
+        }
+
+        [Fact]
         public void ATransferFromTheStartRegistersItsClientAndReportsItsEndState()
         {
             var source = Path.Combine(m_Root, "A001");
