@@ -4,6 +4,7 @@ using System.Linq;
 using System.Net;
 using System.Text.RegularExpressions;
 using Amazon.S3;
+using Amazon.S3.Model;
 using BrateNix;
 using BusinessLogic.Engine;
 using DialogComponent;
@@ -149,6 +150,22 @@ namespace Offload.Tests
             {
                 SetServerChecksKeysAfter(previous);
             }
+        }
+
+        [Fact]
+        public async System.Threading.Tasks.Task CheckConnectionAnswersNoWritePermissionWhenOnlyAnotherAccountMayWrite()
+        {
+            using (var client = new AmazonS3Client(AccessKey, SecretKey, new AmazonS3Config { ServiceURL = Endpoint }))
+            {
+                // The keys' account, the bucket's owner, keeps read; another account gets full control.
+                var acl = (await client.GetACLAsync(m_BucketName)).AccessControlList;
+                acl.Grants.Clear();
+                acl.AddGrant(new S3Grantee { CanonicalUser = acl.Owner.Id }, S3Permission.READ);
+                acl.AddGrant(new S3Grantee { CanonicalUser = "79a59df900b949e55d96a1e698fbacedfd6e09d98eacf8f8d5218e7cd47ef2be" }, S3Permission.FULL_CONTROL);
+                await client.PutACLAsync(new PutACLRequest { BucketName = m_BucketName, AccessControlList = acl });
+            }
+
+            Assert.Equal(ConnectionStatus.NO_WRITE_PERMISSION, S3ClientProvider.GetS3Client(Endpoint, m_BucketName, AccessKey, SecretKey).CheckConnection());
         }
 
         [Fact]

@@ -72,9 +72,12 @@ namespace FenleNex.Win.SharedDependencies.S3Controller.Client
                 var task = Task.Run(() => this._amazonS3Client.GetACLAsync(this.Bucket, cancellationToken));
                 GetACLResponse response = task.Result;
 
-                // FULL_CONTROL counts as both read and write, so one such grant alone yields OK.
-                bool hasRead = response.AccessControlList.Grants.Any(grant => grant.Permission == S3Permission.READ || grant.Permission == S3Permission.FULL_CONTROL);
-                bool hasWrite = response.AccessControlList.Grants.Any(grant => grant.Permission == S3Permission.WRITE || grant.Permission == S3Permission.FULL_CONTROL);
+                // Only the grants to the bucket's owner, whose account's keys read its ACL, are taken
+                // as the caller's; a grant to another grantee gives the caller nothing. FULL_CONTROL
+                // counts as both read and write, so one such grant alone yields OK.
+                var ownerGrants = response.AccessControlList.Grants.Where(grant => grant.Grantee.CanonicalUser == response.AccessControlList.Owner.Id);
+                bool hasRead = ownerGrants.Any(grant => grant.Permission == S3Permission.READ || grant.Permission == S3Permission.FULL_CONTROL);
+                bool hasWrite = ownerGrants.Any(grant => grant.Permission == S3Permission.WRITE || grant.Permission == S3Permission.FULL_CONTROL);
                 if (hasRead && hasWrite)
                 {
                     return ConnectionStatus.OK;
