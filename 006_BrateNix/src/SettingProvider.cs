@@ -76,6 +76,7 @@ namespace BrateNix
             m_SpecificSettings.Add(new HideDisks());
             m_SpecificSettings.Add(new BrokenMediaAlertAutoContinueEnabled());
             m_SpecificSettings.Add(new CloudIntegration());
+            m_SpecificSettings.Add(new SourceReview());
         }
 
         #endregion Constructors

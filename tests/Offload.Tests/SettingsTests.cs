@@ -37,6 +37,15 @@ namespace Offload.Tests
         }
 
         [Fact]
+        public void TheCurrentSettingsAreListed()
+        {
+            var settings = SettingProvider.GetCurrentSettings();
+
+            Assert.Equal(string.Empty, settings["Source Review"]);
+            Assert.Equal(SettingProvider.Instance.GetSetting("Rename").GetValue<string>("Pattern"), settings["Rename Pattern"]);
+        }
+
+        [Fact]
         public void RecentSourcesKeepTheNewestFirstAndAreCleared()
         {
             SettingProvider.Instance.ClearRecentSources();

@@ -11,9 +11,9 @@ namespace BrateNix.Setting
     {
         protected T GetRegistryValueSpecialization<T>(T defaultValue, string specialization)
         {
-            // The default is returned when the key or value is missing, then converted to T, so a
-            // stored DWord can be read back as bool.
-            return (T) Convert.ChangeType(Registry.GetValue(@"HKEY_CURRENT_USER\Software\Hedge\" + SettingName, specialization, defaultValue), typeof (T));
+            // The default is returned when the key or value is missing (GetValue gives null for a
+            // missing key), then converted to T, so a stored DWord can be read back as bool.
+            return (T) Convert.ChangeType(Registry.GetValue(@"HKEY_CURRENT_USER\Software\Hedge\" + SettingName, specialization, defaultValue) ?? defaultValue, typeof (T));
         }
 
         protected bool RegistryKeyExists(string specialization)
