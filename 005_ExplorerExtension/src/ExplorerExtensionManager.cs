@@ -149,16 +149,16 @@ namespace ExplorerExtension
                     {
                         if (paths[p].Contains('*'))
                         {
-                            // DeleteSubKeyTree throws when the named key is absent, which skips
-                            // every later deletion through the catch.
-                            mainKey.DeleteSubKeyTree(GetSubParent(Localization.Hedge.ContextSetAsSource));
-                            mainKey.DeleteSubKeyTree(GetSubParent(Localization.Hedge.ContextCopyToClipboard));
+                            // An absent root or entry is skipped, so every other entry is still
+                            // deleted.
+                            mainKey?.DeleteSubKeyTree(GetSubParent(Localization.Hedge.ContextSetAsSource), false);
+                            mainKey?.DeleteSubKeyTree(GetSubParent(Localization.Hedge.ContextCopyToClipboard), false);
                         }
                         else
                         {
                             for (int c = 0; c < commands.Length; ++c)
                             {
-                                mainKey.DeleteSubKeyTree(GetSubParent(commands[c]));
+                                mainKey?.DeleteSubKeyTree(GetSubParent(commands[c]), false);
                             }
                         }
                     }

@@ -424,7 +424,7 @@ namespace BrateNix
         /// the deprecated tokens are not included.
         /// </summary>
         public string[] DefaultVariables { get { return new string[] { VAR_SOURCENAME, VAR_SOURCECOUNTER, VAR_YEAR4, VAR_YEAR2, VAR_MONTH, VAR_DAY, VAR_HOUR, VAR_MINUTE, VAR_SECOND,
-                                                                       VAR_FILECOUNTER, VAR_FILENAME, VAR_FILE_NAME, VAR_FILECOUNTER, VAR_FILE_EXTENSION, VAR_FILE_YEAR4, VAR_FILE_YEAR2, VAR_FILE_MONTH, VAR_FILE_DAY, VAR_FILE_HOUR, VAR_FILE_MINUTE, VAR_FILE_SECOND,
+                                                                       VAR_FILENAME, VAR_FILE_NAME, VAR_FILECOUNTER, VAR_FILE_EXTENSION, VAR_FILE_YEAR4, VAR_FILE_YEAR2, VAR_FILE_MONTH, VAR_FILE_DAY, VAR_FILE_HOUR, VAR_FILE_MINUTE, VAR_FILE_SECOND,
                                                                        VAR_DATE }; }
         }
 
@@ -915,7 +915,7 @@ namespace BrateNix
                         !string.IsNullOrEmpty(filters))
                     {
                         FileFolderHelper.CreateFolderIfNotExists(Path.Combine(HedgeApplicationDataFolder, PRESETS_FOLDERNAME));
-                        File.Create(Path.Combine(HedgeApplicationDataFolder, PRESETS_FOLDERNAME, CREATE_FIRST_PRESET));
+                        File.Create(Path.Combine(HedgeApplicationDataFolder, PRESETS_FOLDERNAME, CREATE_FIRST_PRESET)).Dispose();
                     }
                 }
                 catch { }
@@ -974,16 +974,18 @@ namespace BrateNix
                 // The writes below happen only when the app's SOFTWARE key is absent. Once the key
                 // exists, nothing here is written again, so stored executable and icon paths are
                 // not refreshed on later starts.
-                if (Registry.CurrentUser.OpenSubKey("SOFTWARE\\" + keyHive) == null)
+                RegistryKey existingKey = Registry.CurrentUser.OpenSubKey("SOFTWARE\\" + keyHive);
+                existingKey?.Dispose();
+                if (existingKey == null)
                 {
                     // The key is created before the remaining writes. If a later write throws, the
                     // catch swallows it and the missing entries are not attempted on any later
                     // start.
-                    Registry.CurrentUser.CreateSubKey("SOFTWARE\\" + keyHive);
-                    // This entry applies only to a process whose file name equals the value name
-                    // built from keyHive.
+                    Registry.CurrentUser.CreateSubKey("SOFTWARE\\" + keyHive).Dispose();
+                    // This entry applies only to a process whose file name equals the value name,
+                    // EXECUTABLE.
                     Registry.SetValue("HKEY_CURRENT_USER\\SOFTWARE\\Microsoft\\Internet Explorer\\Main\\FeatureControl\\FEATURE_BROWSER_EMULATION",
-                        keyHive + ".exe", "11001", RegistryValueKind.DWord);
+                        EXECUTABLE, "11001", RegistryValueKind.DWord);
 
                     // Register the operating system protocol
                     Registry.SetValue("HKEY_CURRENT_USER\\SOFTWARE\\Classes\\" + protocolName, string.Empty, "URL:" + protocolName + " Protocol", RegistryValueKind.String);
