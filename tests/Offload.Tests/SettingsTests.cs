@@ -95,6 +95,18 @@ namespace Offload.Tests
         }
 
         [Fact]
+        public void AVersionZeroReviewParameterWithoutADefaultValueIsUpgraded()
+        {
+            ResetPresetsFolder();
+            File.WriteAllText(Path.Combine(PresetsFolder, "Old.hedge"), "[{\"name\":\"Old\",\"sourceReviewParameters\":[{\"parameterName\":\"{Camera}\",\"value\":\"A\"}]}]");
+
+            var element = Assert.Single(PresetHelper.LoadPresets(PresetsFolder)).SourceReviewElements.Single();
+
+            Assert.Equal("{Camera}", element.Name);
+            Assert.Null(element.Type);
+        }
+
+        [Fact]
         public void TheExplorerExtensionIsInstalledAndUninstalled()
         {
             Assert.NotNull(SettingProvider.Instance);

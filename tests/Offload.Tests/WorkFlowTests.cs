@@ -1,9 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using IBusinessLogic.Entities.FileSystem;
 using IBusinessLogic.Entities.Filter;
 using IBusinessLogic.Entities.Node;
+using IBusinessLogic.Entities.Preset;
 using IBusinessLogic.Entities.Review;
 using IBusinessLogic.Entities.WorkFlow;
 using Resources.Types;
@@ -40,6 +42,20 @@ namespace Offload.Tests
         }
 
         [Fact]
+        public void RulesOfAnotherKindInTheFilterJsonLeaveTheDecisionToTheExtensionRule()
+        {
+            var workFlow = new WorkFlowCopy();
+            Assert.False(workFlow.FileFilterIsUsed);
+            workFlow.FilterRules = "[{\"filterRule\":\"hidden\",\"comparison\":\"is true\"},{\"filterRule\":\"extension\",\"comparison\":\"is not\",\"extensions\":[\".tmp\"]}]".JsonToFilterRules();
+
+            var copy = workFlow.DeepCopy();
+
+            Assert.True(copy.FileFilterIsUsed);
+            Assert.True(Passes(copy.FilterRules, "A001.mov"));
+            Assert.False(Passes(copy.FilterRules, "x.tmp"));
+        }
+
+        [Fact]
         public void FolderAndRenamePatternsFillTheirVariables()
         {
             var workFlow = WorkFlowHelper.GetDefaultWorkFlowCopy();
@@ -63,6 +79,69 @@ namespace Offload.Tests
             camera.SetValue("B-Cam ");
 
             Assert.Equal(@"B-Cam\A001", workFlow.GetFolderFormat("A001", "A001", Date, true));
+        }
+
+        [Fact]
+        public void PresetReviewElementsWithoutDefaultOrOptionsBecomeFields()
+        {
+            var preset = new Preset
+            {
+                Name = "Cam",
+                SourceReviewElements = new[]
+                {
+                    new ReviewElement { Name = "{Camera}", Type = ReviewElementType.String, Value = "B-Cam" },
+                    new ReviewElement { Name = "{Reel}", Type = ReviewElementType.Selection, Value = "R1" }
+                }
+            };
+
+            var workFlow = (WorkFlowCopy)new[] { preset }.ToList().MapToWorkflows(false).Single();
+
+            Assert.Equal("B-Cam", workFlow.SourceReview.Fields.OfType<ReviewFieldString>().Single().Value);
+            Assert.Empty(workFlow.SourceReview.Fields.OfType<ReviewFieldSelection>().Single().Options);
+        }
+
+        [Fact]
+        public void ACopiedReviewKeepsAlwaysShowAndTellsOnlyItsOwnListeners()
+        {
+            var review = new ReviewCollection { AlwaysShow = true };
+            review.Fields.Add(new ReviewFieldString { Header = "Camera", Value = "A" });
+            var changes = 0;
+            review.Fields[0].PropertyChanged += (sender, args) => changes++;
+
+            var copy = review.DeepCopy();
+            copy.Fields[0].SetValue("B");
+
+            Assert.True(copy.AlwaysShow);
+            Assert.Equal(0, changes);
+        }
+
+        [Fact]
+        public void ResettingAnEditedFieldTellsItsListeners()
+        {
+            var changed = new List<string>();
+            foreach (var field in new IReviewField[] { new ReviewFieldString { DefaultValue = "A" }, new ReviewFieldSelection { DefaultValue = "R1" } })
+            {
+                field.SetValue("edited");
+                field.PropertyChanged += (sender, args) => changed.Add(((IReviewField)sender).ValueToString());
+                field.ResetValue();
+            }
+
+            Assert.Equal(new[] { "A", "R1" }, changed);
+        }
+
+        [Fact]
+        public void AReviewWithDateAndSelectionFieldsIsReadBackFromItsJson()
+        {
+            var review = new ReviewCollection();
+            review.Fields.Add(new ReviewFieldString { Header = "Camera", Value = "A" });
+            review.Fields.Add(new ReviewFieldDateTime { Header = "Shot", Value = new DateTime(2024, 3, 7) });
+            review.Fields.Add(new ReviewFieldSelection { Header = "Reel", Value = "R1", Options = new Dictionary<string, string> { { "R1", "Reel 1" } } });
+
+            var read = review.ReviewCollectionToJson().JsonToReviewCollection();
+
+            Assert.Equal(new[] { "Camera", "Shot", "Reel" }, read.Fields.Select(field => field.Header));
+            Assert.Equal("2024-03-07", read.Fields[1].ValueToString());
+            Assert.Equal("Reel 1", ((ReviewFieldSelection)read.Fields[2]).Options["R1"]);
         }
     }
 }

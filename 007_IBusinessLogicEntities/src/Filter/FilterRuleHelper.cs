@@ -27,7 +27,7 @@ namespace IBusinessLogic.Entities.Filter
             var pass = (bool?)null;
             foreach (var fr in filterRules)
             {
-                var passes = fr.Passes(fileSystemInformation);
+                var passes = fr?.Passes(fileSystemInformation);
                 if (passes != null)
                 {
                     pass = passes.Value;

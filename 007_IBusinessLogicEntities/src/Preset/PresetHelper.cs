@@ -206,11 +206,11 @@ namespace IBusinessLogic.Entities.Preset
                                 {
                                     preset.SourceReviewElements[idx].Type = ReviewElementType.AutoIncrement;
                                 }
-                                else if (srp.DefaultValue.ToLowerInvariant().In("true", "false"))
+                                else if (srp.DefaultValue != null && srp.DefaultValue.ToLowerInvariant().In("true", "false"))
                                 {
                                     preset.SourceReviewElements[idx].Type = ReviewElementType.CheckBox;
                                 }
-                                else if (srp.DefaultValue.ToLowerInvariant() == "{date}")
+                                else if (srp.DefaultValue?.ToLowerInvariant() == "{date}")
                                 {
                                     preset.SourceReviewElements[idx].Type = ReviewElementType.Date;
                                 }

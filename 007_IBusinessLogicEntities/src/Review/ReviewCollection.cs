@@ -28,7 +28,7 @@ namespace IBusinessLogic.Entities.Review
         {
             // Each field copies itself, so edits on the copy leave the original fields alone.
             // Fields must not be null.
-            var result = new ReviewCollection();
+            var result = new ReviewCollection { AlwaysShow = AlwaysShow };
 
             foreach (var field in Fields)
             {

@@ -82,9 +82,10 @@ namespace IBusinessLogic.Entities.Review
 
         public virtual IReviewField DeepCopy()
         {
-            // Copies every field, including the PropertyChanged handlers, before the strings are
-            // replaced.
+            // Copies every field before the strings are replaced; the copy starts without the
+            // original's PropertyChanged handlers.
             var result = (ReviewFieldBase)MemberwiseClone();
+            result.PropertyChanged = null;
             result.Header = SafeStringCopy(Header);
             result.Variable = SafeStringCopy(Variable);
             return result;

@@ -4,6 +4,8 @@ namespace IBusinessLogic.Entities.Review
 {
     public class ReviewFieldBoolean : ReviewFieldBase
     {
+        public ReviewFieldBoolean() : base() { Type = "bool"; }
+
         [JsonProperty(PropertyName = "defaultValue")]
         public bool DefaultValue { get; set; }
 
@@ -53,9 +55,7 @@ namespace IBusinessLogic.Entities.Review
 
         public override void ResetValue()
         {
-            // Writes the backing field directly, so no PropertyChanged is raised and bound views
-            // are not told.
-            m_Value = DefaultValue;
+            Value = DefaultValue;
             IsPristine = true;
         }
     }

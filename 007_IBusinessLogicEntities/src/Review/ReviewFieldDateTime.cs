@@ -10,7 +10,7 @@ namespace IBusinessLogic.Entities.Review
 	/// </summary>
 	public class ReviewFieldDateTime : ReviewFieldBase
 	{
-		public ReviewFieldDateTime() : base() { }
+		public ReviewFieldDateTime() : base() { Type = "datetime"; }
 
         [JsonIgnore]
         public bool DateEnabled { get; set; }
@@ -136,8 +136,7 @@ namespace IBusinessLogic.Entities.Review
 
         public override void ResetValue()
         {
-            // Writes the field directly, so no Value change notice is raised, unlike SetValue.
-            m_Value = null;
+            Value = null;
             IsPristine = true;
         }
 	}

@@ -9,7 +9,7 @@ namespace IBusinessLogic.Entities.Review
 	/// </summary>
 	public class ReviewFieldHidden : ReviewFieldBase
 	{
-		public ReviewFieldHidden() : base() { }
+		public ReviewFieldHidden() : base() { Type = "hidden"; }
 
         [JsonProperty(PropertyName = "defaultValue")]
         public string DefaultValue { get; set; }

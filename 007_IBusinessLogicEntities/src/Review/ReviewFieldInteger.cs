@@ -7,6 +7,8 @@ namespace IBusinessLogic.Entities.Review
 {
     public class ReviewFieldInteger : ReviewFieldBase
     {
+        public ReviewFieldInteger() : base() { Type = "int"; }
+
         [JsonProperty(PropertyName = "autoIncrement")]
         public bool AutoIncrement { get; set; }
 
@@ -82,8 +84,9 @@ namespace IBusinessLogic.Entities.Review
 
         public override void ResetValue()
         {
-            // Bypasses the numeric check and raises no PropertyChanged.
+            // Bypasses the numeric check.
             m_Value = DefaultValue;
+            NotifyPropertyChanged("Value");
             IsPristine = true;
         }
     }

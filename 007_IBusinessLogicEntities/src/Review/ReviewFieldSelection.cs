@@ -7,6 +7,8 @@ namespace IBusinessLogic.Entities.Review
 {
     public class ReviewFieldSelection : ReviewFieldBase
     {
+        public ReviewFieldSelection() : base() { Type = "selection"; }
+
         [JsonProperty(PropertyName = "defaultValue")]
         public string DefaultValue { get; set; }
 
@@ -46,11 +48,14 @@ namespace IBusinessLogic.Entities.Review
             result.DefaultValue = DefaultValue;
             result.Value = Value;
 
-            // Options are rebuilt so the copy can change them alone. A null Options throws here.
-            result.Options = new Dictionary<string, string>();
-            foreach (var entry in Options)
+            // Options are rebuilt so the copy can change them alone; null Options stay null.
+            if (Options != null)
             {
-                result.Options.Add(SafeStringCopy(entry.Key), SafeStringCopy(entry.Value));
+                result.Options = new Dictionary<string, string>();
+                foreach (var entry in Options)
+                {
+                    result.Options.Add(SafeStringCopy(entry.Key), SafeStringCopy(entry.Value));
+                }
             }
 
             return result;
@@ -65,8 +70,7 @@ namespace IBusinessLogic.Entities.Review
 
         public override void ResetValue()
         {
-            // Bypasses the setter, so no PropertyChanged is raised.
-            m_Value = DefaultValue;
+            Value = DefaultValue;
             IsPristine = true;
         }
     }

@@ -9,7 +9,7 @@ namespace IBusinessLogic.Entities.Review
 {
 	public class ReviewFieldString : ReviewFieldBase
 	{
-		public ReviewFieldString() : base() { }
+		public ReviewFieldString() : base() { Type = "string"; }
 
         [JsonProperty(PropertyName = "defaultValue")]
         public string DefaultValue { get; set; }
@@ -90,8 +90,7 @@ namespace IBusinessLogic.Entities.Review
 
         public override void ResetValue()
         {
-            // Writes the field directly, so bound views get no Value change notice on reset.
-            m_Value = DefaultValue;
+            Value = DefaultValue;
             IsPristine = true;
         }
 	}

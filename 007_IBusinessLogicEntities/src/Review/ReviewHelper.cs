@@ -151,30 +151,33 @@ namespace IBusinessLogic.Entities.Review
 		/// <returns>A ReviewElement list</returns>
 		public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
 		{
+			var elems = new List<IReviewField>();
 			try
 			{
 				// Expects the whole Fields array at this point, not a single field object.
 				var array = JArray.Load(reader);
-				var elems = new List<IReviewField>();
 
 				foreach (var token in array.Children<JObject>())
 				{
-					// A field object without a "type" property throws here, and the whole list
-					// comes back as null.
+					// A field object without a "type" property throws here, and only the fields
+					// before it come back.
 					string type = token.Property("type").Value.ToString().ToLowerInvariant();
-					// Type names match regardless of case; any type other than string, bool and
-					// int is dropped without an error.
+					// Type names match regardless of case; any other type is dropped without an
+					// error.
 					if (type.Equals("string")) elems.Add(token.ToObject<ReviewFieldString>());
 					else if (type.Equals("bool")) elems.Add(token.ToObject<ReviewFieldBoolean>());
 					else if (type.Equals("int")) elems.Add(token.ToObject<ReviewFieldInteger>());
+					else if (type.Equals("datetime")) elems.Add(token.ToObject<ReviewFieldDateTime>());
+					else if (type.Equals("selection")) elems.Add(token.ToObject<ReviewFieldSelection>());
+					else if (type.Equals("hidden")) elems.Add(token.ToObject<ReviewFieldHidden>());
 				}
 				return elems;
 			}
 			catch (Exception ex)
 			{
                 m_Logger.Error("Exception occured in ReadJson. Message: " + ex.Message);
-				// Any failure returns null for the whole list rather than a partial one.
-				return null;
+				// Any failure returns the fields read before it.
+				return elems;
 			}
 		}
 
@@ -193,6 +196,7 @@ namespace IBusinessLogic.Entities.Review
             catch (Exception ex)
             {
                 m_Logger.Error("Exception occured in WriteJson. Message: " + ex.Message);
+                throw;
             }
         }
 

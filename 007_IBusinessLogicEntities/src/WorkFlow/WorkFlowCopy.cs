@@ -156,8 +156,8 @@ namespace IBusinessLogic.Entities.WorkFlow
 
                 for (var i = 0; i < FilterRules.Length; i++)
                 {
-                    // Each rule makes its own copy. A null element in FilterRules throws here.
-                    result.FilterRules[i] = FilterRules[i].DeepCopy();
+                    // Each rule makes its own copy; a null entry stays null.
+                    result.FilterRules[i] = FilterRules[i]?.DeepCopy();
                 }
             }
 
@@ -211,9 +211,9 @@ namespace IBusinessLogic.Entities.WorkFlow
         #region RenamingPatternSettings
 
         /// <summary>
-        /// Only an empty array counts as no filter. A null FilterRules is treated as used.
+        /// A null or empty array counts as no filter.
         /// </summary>
-        public bool FileFilterIsUsed => FilterRules == null || FilterRules.Length > 0;
+        public bool FileFilterIsUsed => FilterRules != null && FilterRules.Length > 0;
 
         /// <summary>
         /// Renaming counts as unused only when the whole pattern equals the file name variable,

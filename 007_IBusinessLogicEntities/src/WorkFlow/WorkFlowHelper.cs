@@ -987,7 +987,7 @@ namespace IBusinessLogic.Entities.WorkFlow
                     {
                         DefaultValue = rp.DefaultValue,
                         Value = string.IsNullOrEmpty(rp.Value) ? rp.DefaultValue : rp.Value,
-                        Options = rp.Options.GroupBy(option => option.Name).ToDictionary(group => group.Key, group => group.First().Value)
+                        Options = (rp.Options ?? new ReviewOption[0]).GroupBy(option => option.Name).ToDictionary(group => group.Key, group => group.First().Value)
                     };
                 }
 
@@ -1052,9 +1052,7 @@ namespace IBusinessLogic.Entities.WorkFlow
                         Value = string.IsNullOrEmpty(rp.Value) ? rp.DefaultValue : rp.Value
                     };
 
-                    // A string field with no default value is not checked for null before Equals
-                    // is called.
-                    if ((field as ReviewFieldString).DefaultValue.Equals(BrateNix.SettingProvider.Instance.VAR_SOURCENAME))
+                    if (BrateNix.SettingProvider.Instance.VAR_SOURCENAME.Equals((field as ReviewFieldString).DefaultValue))
                     {
                         (field as ReviewFieldString).Persistent = PersistenceType.Persistent;
                     }
