@@ -232,6 +232,33 @@ namespace Offload.Tests
             Assert.Equal(new[] { @"day1\cards" }, directories);
         }
 
+        [Fact]
+        public void AnUpdatedBucketListsTheFilesOfTheBucketItNowNames()
+        {
+            var bucket = NewBucket();
+            var otherName = m_BucketName + "-other";
+            using (var client = new AmazonS3Client(AccessKey, SecretKey, new AmazonS3Config { ServiceURL = Endpoint }))
+            {
+                client.PutBucketAsync(otherName).GetAwaiter().GetResult();
+            }
+            new Bucket("S3Bucket_" + otherName, S3ProviderType.GENERIC, Endpoint, otherName, null, "Other", AccessKey, SecretKey).CopyFile(LocalFile("clip.mov", 10), "clip.mov");
+
+            bucket.UpdateBucket(Endpoint, otherName, null, "Other", AccessKey, SecretKey);
+
+            Assert.True(bucket.GetItemsFromDirectory(string.Empty, out var files, out _, out _, out _, out _));
+            Assert.Equal(new[] { "clip.mov" }, files);
+        }
+
+        [Fact]
+        public void ABucketsDataIsWhatIsNoLongerAvailable()
+        {
+            var bucket = NewBucket();
+
+            bucket.BytesAvailable = long.MaxValue - 1000;
+
+            Assert.Equal(1000, bucket.TotalBytesOfData);
+        }
+
         private class TestDialog : IDialog
         {
             public bool? DialogResult { get; set; }

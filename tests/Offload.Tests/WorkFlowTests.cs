@@ -8,6 +8,7 @@ using IBusinessLogic.Entities.Node;
 using IBusinessLogic.Entities.Preset;
 using IBusinessLogic.Entities.Review;
 using IBusinessLogic.Entities.WorkFlow;
+using Microsoft.Win32;
 using Resources.Types;
 using Xunit;
 
@@ -65,6 +66,29 @@ namespace Offload.Tests
 
             Assert.Equal(@"2024-03-07\A_B_007", workFlow.GetFolderFormat("A:B", "A:B", Date, false));
             Assert.Equal("A_B_000042_clip.mov", workFlow.GetRenamePattern("A:B", "A:B", Date, "clip.mov", 42));
+        }
+
+        [Fact]
+        public void BeforeTheDayOffsetTheHourCountsOnFromTheDayBefore()
+        {
+            // 02:00 today with the day starting at 06:00 is 26:00 of yesterday.
+            Registry.SetValue(@"HKEY_CURRENT_USER\Software\Hedge\Date", "Current", DateTime.Today.AddHours(2).ToString("o"));
+            Registry.SetValue(@"HKEY_CURRENT_USER\Software\Hedge\Date", "Offset", "06:00:00");
+            try
+            {
+                var workFlow = WorkFlowHelper.GetDefaultWorkFlowCopy();
+                workFlow.FolderFormat = "{DD}-{HH}";
+
+                Assert.Equal(DateTime.Today.AddDays(-1).ToString("dd") + "-26", workFlow.GetFolderFormat("A001", "A001", new CustomDateTime(), false));
+            }
+            finally
+            {
+                using (var key = Registry.CurrentUser.OpenSubKey(@"Software\Hedge\Date", true))
+                {
+                    key.DeleteValue("Current");
+                    key.DeleteValue("Offset");
+                }
+            }
         }
 
         [Fact]

@@ -21,8 +21,9 @@ namespace IBusinessLogic.Entities.Node
         /// <summary>
         /// Reads the "Current" and "Offset" values of the "Date" setting. A stored date other than
         /// today is used as is. Otherwise the day comes from the time minus the offset, so 02:00
-        /// today with a 06:00 offset yields yesterday. Hour, Minute and Second always come from the
-        /// stored time without the offset.
+        /// today with a 06:00 offset yields yesterday. Hour, Minute and Second come from the
+        /// stored time without the offset; on such a day before, the hour counts on past 24, so
+        /// 02:00 gives 26.
         /// </summary>
         public CustomDateTime()
         {
@@ -48,10 +49,10 @@ namespace IBusinessLogic.Entities.Node
             Month = dateTime.Month;
             Day = dateTime.Day;
 
-            //because we can't decrease the day by subtracting timespans but we need a smaller number in case the current time is less then the offset
+            //the day is the one before, so its hours count on past 24 in case the current time is less then the offset
             if (currentTime < dayOffset)
             {
-                Millisecond = 24;
+                Hour += 24;
             }
         }
 

@@ -636,7 +636,7 @@ namespace IBusinessLogic.Entities.Nodes
         {
             get
             {
-                var md5 = MD5.Create();
+                using var md5 = MD5.Create();
 
                 if (Paths != null)
                 {

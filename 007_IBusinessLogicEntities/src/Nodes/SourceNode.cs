@@ -141,9 +141,8 @@ namespace IBusinessLogic.Entities.Nodes
                         // "clip.mov". With no backslash, the whole path is used.
                         return string.IsNullOrEmpty(DisplayLabel) ? Paths[0].Substring(Paths[0].LastIndexOf("\\") + 1) ?? "" : DisplayLabel;
                     case NodeType.FOLDER:
-                        // Here the cut starts at the backslash itself, so "D:\Shoot" gives
-                        // "\Shoot".
-                        return string.IsNullOrEmpty(DisplayLabel) ? Paths[0].Substring(Paths[0].LastIndexOf("\\")) ?? "" : DisplayLabel;
+                        // The same cut as for a file, so "D:\Shoot" gives "Shoot".
+                        return string.IsNullOrEmpty(DisplayLabel) ? Paths[0].Substring(Paths[0].LastIndexOf("\\") + 1) ?? "" : DisplayLabel;
                     case NodeType.FILECOLLECTION:
                     case NodeType.FOLDERCOLLECTION:
                     case NodeType.MIXEDCOLLECTION:

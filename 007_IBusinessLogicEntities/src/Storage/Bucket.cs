@@ -31,7 +31,7 @@ namespace IBusinessLogic.Entities.Storage
         private string m_Url;
         private string m_AccessKey;
         private string m_SecretKey;
-        private readonly IS3Client _indexS3Client;
+        private IS3Client _indexS3Client;
         private string m_OptionalPath;
         private string m_VolumeName;
         private long m_BytesAvailable;
@@ -177,10 +177,10 @@ namespace IBusinessLogic.Entities.Storage
             m_SecretKey = secretKey;
             ExtendedInformation = GetExtendedInformation();
             HedgeEnabled = new HedgeEnabledModel(bucket);
-            // The index client is built once from these arguments. UpdateBucket does not replace
-            // it, so listings and lookups keep the endpoint, bucket and keys given here.
+            // The index client is built from these arguments, and again by UpdateBucket.
             _indexS3Client = S3ClientProvider.GetS3Client(endpoint, bucket, accessKey, secretKey);
 
+            TotalBytesSize = long.MaxValue;
             // The backing field is written directly, so no PropertyChanged is raised and
             // TotalBytesOfData is not recomputed.
             m_BytesAvailable = long.MaxValue; // Can't be empty at beginning for buckets, as it is the check to determine when bucket is actually accessible and indexing is done.
@@ -199,13 +199,14 @@ namespace IBusinessLogic.Entities.Storage
             OptionalPath = optionalPath;
             m_AccessKey = accessKey;
             m_SecretKey = secretKey;
+            _indexS3Client = S3ClientProvider.GetS3Client(endpoint, bucket, accessKey, secretKey);
         }
 
         public string GetFullPath(string relativePath)
         {
             // Strips a leading bucket name, ignoring case, then leading backslashes. With Name
-            // "media", "Media\day1\a.mov" gives "day1\a.mov".
-            if (relativePath.StartsWith(Name, StringComparison.InvariantCultureIgnoreCase))
+            // "media", "Media\day1\a.mov" gives "day1\a.mov", while "media2\a.mov" stays whole.
+            if (relativePath.Equals(Name, StringComparison.InvariantCultureIgnoreCase) || relativePath.StartsWith(Name + "\\", StringComparison.InvariantCultureIgnoreCase))
             {
                 return relativePath.Substring(Name.Length).TrimStart('\\');
             }

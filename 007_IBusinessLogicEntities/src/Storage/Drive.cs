@@ -210,12 +210,12 @@ namespace IBusinessLogic.Entities.Storage
             // The trailing backslash is dropped here but kept in Name, so "E:\" gives a RootPath
             // of "E:".
             Identifier = RootPath = Name.TrimEnd('\\');
+            m_SizeOfRecycleBin = RecycleBinHelper.GetSizeOfRecycleBin(RootPath);
             TotalBytesSize = driveInfo.TotalSize;
             BytesAvailable = driveInfo.TotalFreeSpace;
 
             DetermineStorageType(driveInfo);
             ExtendedInformation = HardDiskInformation.GetExtendedDriveInfo(RootPath, reloadExtendedInfo);
-            m_SizeOfRecycleBin = RecycleBinHelper.GetSizeOfRecycleBin(RootPath);
 
             SetEjectableState();
 
@@ -246,7 +246,7 @@ namespace IBusinessLogic.Entities.Storage
         public async Task<long> IndexSize(string[] paths, CancellationTokenSource cancellationTokenSource)
         {
             long indexedSize = 0;
-            CancellationTokenSource cts = new CancellationTokenSource();
+            CancellationTokenSource cts = cancellationTokenSource;
 
             if (paths == null)
             {
@@ -537,8 +537,8 @@ namespace IBusinessLogic.Entities.Storage
         /// <summary>
         /// If an eject is already running, this returns true without doing anything. State is set
         /// to EJECTING first so IsEjectable drops during the attempt. It stays EJECTING on success,
-        /// and the previous state is restored on failure or exception. Network drives are
-        /// disconnected rather than ejected.
+        /// and the previous state is restored on failure or exception, which is reported as a
+        /// failure with its message. Network drives are disconnected rather than ejected.
         /// </summary>
         public bool Eject(out string errorMessage)
         {
@@ -566,9 +566,11 @@ namespace IBusinessLogic.Entities.Storage
                         }
                     }
                 }
-                catch
+                catch (Exception e)
                 {
                     ProcessingState = processingStateBackup;
+                    isSuccessful = false;
+                    errorMessage = e.Message;
                 }
             }
 
