@@ -991,7 +991,7 @@ namespace BusinessLogic.Engine
                 else if (queuingType == QueuingType.FileQueuing)
                 {
                     //If one of the source sessions of the Source Node is still waiting for running don't execute this one. Wait for it to run.                    
-                    if (transferJob.TransferGroup.Transfers.Any(job => job.Status == JobStatus.Waiting || job.Status == JobStatus.WaitingForStart))
+                    if (transferJob.TransferGroup.Transfers.Any(job => job.Status == JobStatus.WaitingForStart))
                         continue;
                 }
 

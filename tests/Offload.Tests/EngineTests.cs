@@ -69,9 +69,14 @@ namespace Offload.Tests
             start.EnvironmentVariables["MONO_IOMAP"] = "all";
             using (var process = Process.Start(start))
             {
-                var output = process.StandardOutput.ReadToEnd();
-                Assert.True(process.WaitForExit(60000));
-                return Tuple.Create(process.ExitCode, output);
+                var output = process.StandardOutput.ReadToEndAsync();
+                var exited = process.WaitForExit(60000);
+                if (!exited)
+                {
+                    process.Kill();
+                }
+                Assert.True(exited);
+                return Tuple.Create(process.ExitCode, output.Result);
             }
         }
 
@@ -127,6 +132,31 @@ namespace Offload.Tests
                 Assert.Equal(new[] { "clip.mov" }, Directory.GetFiles(copy, "*.*").Select(Path.GetFileName).Where(name => !name.StartsWith("Transfer Log")));
                 Assert.Single(Directory.GetFiles(Path.Combine(copy, "ascmhl"), "*.mhl"));
                 Assert.Matches("Checkpoint: +CHECKPOINT", File.ReadAllText(Directory.GetFiles(copy, "Transfer Log*").Single()));
+            }
+        }
+
+        [Fact]
+        public void WithFileQueuingTheStartCopiesToEveryDestination()
+        {
+            var source = Folder("A010", "clip.mov");
+            var destinations = new[] { Folder("dst1"), Folder("dst2") };
+            SettingProvider.Instance.GetSetting("Queuing").SetValue(Resources.Types.QueuingType.FileQueuing);
+            Flush("Queuing");
+            Tuple<int, string> result;
+            try
+            {
+                result = Start(source, destinations[0], destinations[1]);
+            }
+            finally
+            {
+                SettingProvider.Instance.GetSetting("Queuing").SetValue(Resources.Types.QueuingType.AutoQueuing);
+                Flush("Queuing");
+            }
+
+            Assert.Equal(0, result.Item1);
+            foreach (var destination in destinations)
+            {
+                Assert.Contains(Path.Combine(destination, "A010") + ": Done, 1 files copied, 0 failed, 0 filtered, log ", result.Item2);
             }
         }
 
