@@ -1966,6 +1966,8 @@ namespace BusinessLogic.Engine
         /// </summary>
         public void LoadDrives(bool clearDrives)
 		{
+			// False from the call on, so a caller waiting for DrivesLoaded sees the drives this load gives.
+			DrivesLoaded = false;
 			new Thread(async delegate()
 			{
                 if (RalleLorProvider.Instance.ServiceState == ServiceState.Started)
@@ -1979,6 +1981,8 @@ namespace BusinessLogic.Engine
 
 					if (clearDrives)
 					{
+						ConnectedStorage.Clear();
+						VisibleDisks.Clear();
 						Unused.Clear();
 						Sources.Clear();
 						Destinations.Clear();

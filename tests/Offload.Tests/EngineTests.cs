@@ -223,6 +223,20 @@ namespace Offload.Tests
         }
 
         [Fact]
+        public void ReloadingTheDrivesWithClearingGivesTheDriveItsNodeAgain()
+        {
+            var engine = SFIEngineProvider.Instance;
+            engine.LoadDrives(true);
+            Assert.True(SpinWait.SpinUntil(() => engine.DrivesLoaded && engine.VisibleDisks.Any(disk => disk.RootPath == "/"), 20000));
+            var source = Folder("A011", "clip.mov");
+            engine.HandleDroppedNode(engine.Sources, new IBusinessLogic.Entities.Nodes.Node(engine.VisibleDisks.Single(disk => disk.RootPath == "/"), IBusinessLogic.Entities.Nodes.NodeLocation.Unused, new[] { source }), null);
+
+            engine.LoadDrives(true);
+
+            Assert.True(SpinWait.SpinUntil(() => !engine.Sources.Any(node => node.Paths?.Contains(source) == true) && engine.Unused.Concat(engine.Sources).Concat(engine.Destinations).Any(node => node.Storage.RootPath == "/"), 20000));
+        }
+
+        [Fact]
         public void ResettingTheNodesMovesEverySourceAndDestinationToUnused()
         {
             var engine = SFIEngineProvider.Instance;
