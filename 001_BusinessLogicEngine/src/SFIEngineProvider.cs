@@ -1747,6 +1747,8 @@ namespace BusinessLogic.Engine
             if (string.IsNullOrEmpty(volumeLabel))
                 volumeLabel = "UNTITLED";
 
+            // ConnectedStorage changes under m_DrivesLock, which ProcessDriveStates and LoadDrives hold.
+            lock (m_DrivesLock)
             lock (m_DriveLock)
             {
                 var storage = ConnectedStorage.FirstOrDefault(s => s.RootPath == driveLetter);
