@@ -137,8 +137,9 @@ namespace RalleLor
                 {
                     var partitionLetter = GetDiskLetter(device);
                     // Add throws on a duplicate drive name, and the rethrow below then aborts the
-                    // whole update.
-                    _mappedDevices.Add(partitionLetter, device);
+                    // whole update. A card with no partition or no mounted volume is left out.
+                    if (partitionLetter != null)
+                        _mappedDevices.Add(partitionLetter, device);
                 }
                 catch (Exception ex)
                 {
@@ -174,9 +175,10 @@ namespace RalleLor
             {
                 using (var diskSearcher = new ManagementObjectSearcher(diskQueryStr))
                 {
-                    // If the disk has no partition, disk is null and the indexer below throws,
-                    // which is logged and rethrown.
+                    // If the disk has no partition, disk is null and the card has no drive name.
                     ManagementObject disk = diskSearcher.Get().OfType<ManagementObject>().FirstOrDefault();
+                    if (disk == null)
+                        return null;
 
                     // From device ID, get the corresponding partition object
                     string deviceID = disk["DeviceID"].ToString().Replace("'", "\\'");
@@ -187,7 +189,7 @@ namespace RalleLor
                         var partition = partitionSearcher.Get().OfType<ManagementObject>().FirstOrDefault();
 
                         // Returning the drive name
-                        return partition["Name"].ToString();
+                        return partition?["Name"].ToString();
                     }
                 }
             }

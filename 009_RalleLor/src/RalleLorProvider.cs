@@ -171,8 +171,7 @@ namespace RalleLor
                 await client.SendMessageAsync(letter);
                 m_Logger.Info($"Sanitize requested for drive: '{letter}'");
                 var result = await client.RecieveMessageAsync<bool>();
-                // Raised only when a result actually arrives. On any exception the handler is
-                // never called, so subscribers get no failure notice.
+                // Raised with the result that arrives; on any exception it is raised with false.
                 SanitizeFinished?.Invoke(this, result);
 
                 m_Logger.Info($"Sanitize result: '{result}'");
@@ -180,6 +179,7 @@ namespace RalleLor
             catch (Exception e)
             {
                 m_Logger.Error($"Exception occured in SanitizeDeviceAsync. Message: {e.Message}");
+                SanitizeFinished?.Invoke(this, false);
             }
             finally
             {

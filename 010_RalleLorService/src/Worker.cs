@@ -43,9 +43,10 @@ namespace RalleLorService
 
         private void ProcessNextClient()
         {
+            PipeServer server = null;
             try
             {
-                var server = new PipeServer(_pipeName);
+                server = new PipeServer(_pipeName);
                 _logger.Debug($"Server '{_pipeName}' waiting for connection");
                 server.WaitForConnection();
                 _logger.Debug($"Connection established with message of type: '{server.MessageType}'");
@@ -56,6 +57,7 @@ namespace RalleLorService
             catch (Exception e)
             {
                 _logger.Warn("Exception occured in ProcessNextClient. Message: " + e.Message);
+                server?.Close();
             }
         }
 

@@ -72,7 +72,7 @@ namespace Offload.Tests
         }
 
         [Fact]
-        public async Task SanitizeDeviceAnswersTrueOnlyForAListedCardThatSupportsIt()
+        public async Task SanitizeDeviceAnswersTrueOnlyForAListedCardThatSupportsItAndFalseWithNoService()
         {
             var results = new List<bool>();
             EventHandler<bool> finished = (sender, sanitized) => results.Add(sanitized);
@@ -86,12 +86,13 @@ namespace Offload.Tests
                     await RalleLorProvider.Instance.SanitizeDeviceAsync("F:");
                     await RalleLorProvider.Instance.SanitizeDeviceAsync("Z:");
                 });
+                await RalleLorProvider.Instance.SanitizeDeviceAsync("E:");
             }
             finally
             {
                 RalleLorProvider.Instance.SanitizeFinished -= finished;
             }
-            Assert.Equal(new[] { true, false, false }, results);
+            Assert.Equal(new[] { true, false, false, false }, results);
         }
     }
 }
