@@ -149,6 +149,8 @@ namespace Offload.Tests
             var second = Copy(source, workFlow, destination).Single();
             Assert.Equal(JobStatus.CANCELED, second.Status);
             Assert.Equal(Localization.Hedge.TransferCanceledReasonAlreadyTransferred, second.GetErrorDescription());
+            // The job whose transfers all ended while indexing finishes, so it can start again.
+            Assert.True(Eventually(() => second.TransferGroup.Start()));
         }
 
         [Fact]

@@ -2,11 +2,16 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
+using ExecutionLogic.Process;
+using FenleNex.Win.SharedDependencies.MHL;
 using IBusinessLogic.Entities.FileSystem;
 using IBusinessLogic.Entities.Filter;
 using IBusinessLogic.Entities.Node;
+using IBusinessLogic.Entities.Nodes;
 using IBusinessLogic.Entities.Preset;
 using IBusinessLogic.Entities.Review;
+using IBusinessLogic.Entities.Storage;
 using IBusinessLogic.Entities.WorkFlow;
 using Microsoft.Win32;
 using Resources.Types;
@@ -66,6 +71,23 @@ namespace Offload.Tests
 
             Assert.Equal(@"2024-03-07\A_B_007", workFlow.GetFolderFormat("A:B", "A:B", Date, false));
             Assert.Equal("A_B_000042_clip.mov", workFlow.GetRenamePattern("A:B", "A:B", Date, "clip.mov", 42));
+
+            // Indexing names each file by the pattern; the extension variable places the extension
+            // once.
+            workFlow.RenamePattern = "{Source Name}_{Filename}{File Extension}";
+            var source = Path.Combine(Path.GetTempPath(), "workflow-" + Guid.NewGuid().ToString("N"), "A001");
+            Directory.CreateDirectory(source);
+            File.WriteAllText(Path.Combine(source, "clip.mov"), "clip");
+            try
+            {
+                var sourceNode = new SourceNode(new Node(new Drive(source), NodeLocation.SOURCES, new[] { source }) { WorkFlow = workFlow });
+                var file = IOLogic.BuildFileAndFolderQueue(sourceNode, CancellationToken.None, new MhlController()).ProcessList.OfType<ProcessFile>().Single();
+                Assert.Equal("A001_clip.mov", file.RenamedFileName);
+            }
+            finally
+            {
+                Directory.Delete(Path.GetDirectoryName(source), true);
+            }
         }
 
         [Fact]

@@ -849,9 +849,8 @@ namespace ExecutionLogic.Job
                 m_TransferLogFileName = m_IExecutionLog.Finish(FinalDestinationRoot, TransferGroup.GetAscMhlScopesOnSource(), Status == JobStatus.CANCELED);
             }
 
-            // If no log was created, the file name keeps its earlier value, and a null name also
-            // counts as a log being available.
-            TransferLogAvailable = m_TransferLogFileName != string.Empty;
+            // If no log was created, the file name stays null and no log is available.
+            TransferLogAvailable = !string.IsNullOrEmpty(m_TransferLogFileName);
 
             m_FileCopyInformation.FinalState = Status.ToString();
             m_FileCopyInformation.SecondsRemaining = ExpectedTimeRemaining.TotalSeconds;

@@ -270,7 +270,7 @@ namespace ExecutionLogic.Job
                     // Stop execution because of LowDiskSpace Alert
                     if (Transfers.Any(stj => stj.Status == JobStatus.CANCELED && !string.IsNullOrWhiteSpace(stj.GetErrorDescription())))
                     {
-                        foreach (Transfer transfer in Transfers.Where(stj => (stj.Status == JobStatus.CANCELED) && (stj.ProcessList.Count > 0) && stj.ContinueWithBrokenMediaFiles))
+                        foreach (Transfer transfer in Transfers.Where(stj => (stj.Status == JobStatus.CANCELED) && !string.IsNullOrWhiteSpace(stj.GetErrorDescription()) && (stj.ProcessList.Count > 0) && stj.ContinueWithBrokenMediaFiles))
                         {
 	                        void ShowDestination() => FileFolderHelper.ShowFileOrFolderInExplorer(transfer.DestinationNode.Storage.RootPath);
 
@@ -289,6 +289,7 @@ namespace ExecutionLogic.Job
                     // Transfers with other statuses go on to the transfer step.
                     if (Transfers.All(stj => stj.Status == JobStatus.CANCELED && !string.IsNullOrWhiteSpace(stj.GetErrorDescription())))
                     {
+                        m_State = State.FINISHED;
                         return;
                     }
 
@@ -299,6 +300,7 @@ namespace ExecutionLogic.Job
                         (m_ProcessQueue.Peek() as ProcessFolder).DirectoryInformation.FullPath == SourceNode.Paths[0])
                     {
                         Transfers.ForEach(stj => stj.Cancel(Hedge.TransferCanceledReasonAllFilesFiltered));
+                        m_State = State.FINISHED;
                         return;
                     }
 
@@ -542,9 +544,8 @@ namespace ExecutionLogic.Job
 			catch (Exception e)
 			{
 				m_Logger.Debug("Exception during indexing of " + (SourceNode.Paths.Length > 1 ? $"{SourceNode.Paths.Length} items in " : "") + SourceNode.CommonPath);
-				// Passes the inner exception to Finish, which may be null for exceptions that have
-				// no inner exception.
-				Transfers.ForEach(stj => stj.Finish(e.InnerException));
+				// Passes the inner exception to Finish, or the exception itself when it has none.
+				Transfers.ForEach(stj => stj.Finish(e.InnerException ?? e));
 			}
 
             if (m_IndexingTokenSource.IsCancellationRequested)

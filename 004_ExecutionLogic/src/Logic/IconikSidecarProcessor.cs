@@ -25,6 +25,7 @@ namespace ExecutionLogic.Logic
         private Dictionary<string, string> m_IconikParameters;
         private Dictionary<string, Dictionary<string, string>> m_ClipReviewValues;
         private string[] m_IconikSidecarExtensions;
+        private static readonly log4net.ILog m_Logger = log4net.LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
         #endregion
         public IconikSidecarProcessor(Dictionary<string, string> iconikParameters, Dictionary<string, Dictionary<string, string>> clipReviewValues, string[] iconikSidecarExtensions)
         {
@@ -97,7 +98,7 @@ namespace ExecutionLogic.Logic
 
         private void ProcessSidecarIconik(Tuple<string, string> sidecar)
         {
-            // Any failure for this file is ignored so the worker keeps draining the queue.
+            // A failure for this file is logged and the worker keeps draining the queue.
             try
             {
                 // Example: D:\Card\A001.mov becomes D:\Card\A001.json. FileMode.Create replaces an
@@ -112,8 +113,9 @@ namespace ExecutionLogic.Logic
                     }
                 }
             }
-            catch
+            catch (Exception e)
             {
+                m_Logger.Error($"Writing the Iconik sidecar for '{sidecar.Item2}' failed: {e.Message}");
             }
         }
 

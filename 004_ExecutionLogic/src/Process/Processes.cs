@@ -77,6 +77,8 @@ namespace ExecutionLogic.Process
                     flattenFolders ? "\\" + Path.GetFileName(file) : file.Replace(root.TrimEnd('\\'), string.Empty);
             }
 
+            // A pattern that places the extension itself does not get it appended again below.
+            var patternHasExtension = renamePattern.Contains(SettingProvider.Instance.VAR_FILE_EXTENSION);
             // Unlike the folder pattern, the extension here keeps its dot.
             renamePattern = renamePattern
                            .Replace(SettingProvider.Instance.VAR_FILENAME, Path.GetFileNameWithoutExtension(FileName))
@@ -101,16 +103,16 @@ namespace ExecutionLogic.Process
             renamePattern = renamePattern
                            .Replace(SettingProvider.Instance.VAR_FILE_MINUTE,
                                     FileInformation.CreationTimeUtc.ToLocalTime().ToString("mm"));
-            // The original extension is always appended after the pattern, so a pattern holding
-            // the extension variable ends with it twice.
+            // The original extension is appended after the pattern unless the pattern holds the
+            // extension variable.
             RenamedFileName = renamePattern
                                   .Replace(SettingProvider.Instance.VAR_FILE_SECOND,
                                            FileInformation.CreationTimeUtc.ToLocalTime().ToString("ss")) +
-                              Path.GetExtension(FileName);
+                              (patternHasExtension ? string.Empty : Path.GetExtension(FileName));
 
-            // Replaces every occurrence of the file name in the path, including a matching folder
-            // name.
-            RenamedRelativePath = RelativePath.Replace(FileName, RenamedFileName);
+            // Only the file name at the end of the path is renamed; folder names are kept. A repair's
+            // empty relative path stays empty.
+            RenamedRelativePath = RelativePath.EndsWith(FileName) ? RelativePath.Remove(RelativePath.Length - FileName.Length) + RenamedFileName : RelativePath;
         }
 
         public IFileInformation FileInformation { get; private set; }

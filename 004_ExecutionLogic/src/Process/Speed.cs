@@ -65,9 +65,9 @@ namespace ExecutionLogic.Process
 
             if (serieDurationInMilliseconds > 0)
             {
-                // Integer division runs before the multiply, so under 1 byte per millisecond gives
-                // 0; 5,000 bytes over 2,000 ms gives 2 * 1000 = 2,000 bytes per second.
-                Currentspeed = serieByteProcessed / serieDurationInMilliseconds * 1000;
+                // The multiply runs before the division, so 5,000 bytes over 2,000 ms gives 2,500
+                // bytes per second.
+                Currentspeed = serieByteProcessed * 1000 / serieDurationInMilliseconds;
             }
 
             // Whole seconds only; under one second elapsed the average keeps its previous value,
