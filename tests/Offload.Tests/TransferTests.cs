@@ -181,6 +181,51 @@ namespace Offload.Tests
         }
 
         [Fact]
+        public async System.Threading.Tasks.Task ADestinationsLegacyChecksumIsTakenFromTheWrittenBlocks()
+        {
+            var source = MakeTree("A007", "clip1.mov");
+            File.WriteAllBytes(Path.Combine(source, "clip2.mov"), new byte[20 * 1024 * 1024]);
+            var workFlow = WorkFlowHelper.GetDefaultWorkFlowCopy();
+            workFlow.MHLType = MHLType.ASC_MHL_V2;
+            workFlow.LegacyChecksums = new List<HashTypeEnum> { HashTypeEnum.XXHASH };
+
+            // The copy runs on its own thread, as a writer waiting for hashers that never come
+            // would hold this one.
+            var copy = System.Threading.Tasks.Task.Run(() => Copy(source, workFlow, MakeTree("dst")).Single());
+            Assert.Same(copy, await System.Threading.Tasks.Task.WhenAny(copy, System.Threading.Tasks.Task.Delay(TimeSpan.FromSeconds(60))));
+
+            var transfer = await copy;
+            Assert.Equal(JobStatus.COMPLETED, transfer.Status);
+            var copies = transfer.ProcessResults.OfType<CopyFileResultSucces>().ToList();
+            Assert.Equal(2, copies.Count);
+            Assert.All(copies, result => Assert.Equal(new[] { result.HashValues.CopyWriteHash }, result.LegacyChecksums));
+        }
+
+        [Fact]
+        public void ACheckpointTransferWithoutWriteHashingCopies()
+        {
+            var source = MakeTree("A008", "clip.mov");
+            var workFlow = WorkFlowHelper.GetDefaultWorkFlowCopy();
+            workFlow.CheckpointEnabled = true;
+            workFlow.CheckpointMode = CheckpointMode.CHECKPOINT;
+            var hashing = BrateNix.SettingProvider.Instance.GetSetting("Hashing");
+            var writeHashing = hashing.GetValue<bool>("WriteHashing");
+            hashing.SetValue(false, "WriteHashing");
+            ITransfer transfer;
+            try
+            {
+                transfer = Copy(source, workFlow, MakeTree("dst")).Single();
+            }
+            finally
+            {
+                hashing.SetValue(writeHashing, "WriteHashing");
+            }
+
+            Assert.Equal(JobStatus.COMPLETED, transfer.Status);
+            Assert.Equal("clip.mov content", File.ReadAllText(Path.Combine(m_Root, "dst", "A008", "clip.mov")));
+        }
+
+        [Fact]
         public void AFinishedCopyRunsTheFileCopyCompletedEventScript()
         {
             var source = MakeTree("A005", "clip1.mov", "clip2.mov");

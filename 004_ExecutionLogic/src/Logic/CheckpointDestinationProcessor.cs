@@ -19,8 +19,9 @@ namespace ExecutionLogic.Logic
     public partial class CheckpointDestinationProcessor : IThreadProcessor
     {
         /// <summary>
-        /// Public so the coordinating code can share the token; every wait loop below also checks
-        /// it, so cancellation wakes blocked threads instead of leaving them stuck on the monitor.
+        /// Public so the coordinating code can share the token; every block wait below also checks
+        /// it. The wait for the next process needs none: the manager always publishes the next
+        /// process, or null at the end.
         /// </summary>
         public CancellationToken m_CancelToken;
 
@@ -307,6 +308,7 @@ namespace ExecutionLogic.Logic
                 {
                     // A reason of NoError means the failure could not be classified, so the file
                     // is opened once more, only to obtain a classifiable exception from the open.
+                    inputStream?.Close();
                     try
                     {
                         inputStream = Utilities.FileSystem.StreamHelper.GetInputStream(

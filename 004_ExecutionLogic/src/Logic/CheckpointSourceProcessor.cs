@@ -287,6 +287,7 @@ namespace ExecutionLogic.Logic
                 //so the assumption is that this will avoid opening the inputstream against a locked file.
                 if (reason == CopyFileFailureReason.NoError)
                 {
+                    inputStream?.Close();
                     try
                     {
                         if (verification)

@@ -168,6 +168,7 @@ namespace ExecutionLogic.Logic
 
                 //wait until end of processing
                 WaitHandle.WaitAll(m_WaitHandles);
+                Array.ForEach(m_WaitHandles, waitHandle => waitHandle.Dispose());
             }
 
             // This returns false only after a producer fatal exception was seen for some item.

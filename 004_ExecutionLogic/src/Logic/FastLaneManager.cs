@@ -159,7 +159,7 @@ namespace ExecutionLogic.Logic
 
                     for (int index = 0; index < destinationTransferInformation.LegacyChecksums.Count; index++)
                     {
-                        processors.Add(new HashProcessor(copyThreadIndex + 1 + index, "FastLane Write Legacy HashProcessor", ref m_FastLaneProcessSynchronization, ref m_FastLaneBlockSynchronization, m_WriteCancelTokenSources[queueIndex].Token, destinationTransferInformation.LegacyChecksums[index], m_FileCopyParameters.UseDynamicBufferSize, false));
+                        processors.Add(new HashProcessor(copyThreadIndex + 4 + index, "FastLane Write Legacy HashProcessor", ref m_FastLaneProcessSynchronization, ref m_WriteHashSyncs[queueIndex], m_WriteCancelTokenSources[queueIndex].Token, destinationTransferInformation.LegacyChecksums[index], m_FileCopyParameters.UseDynamicBufferSize, false));
                     }
                 }
 
@@ -236,6 +236,7 @@ namespace ExecutionLogic.Logic
 
                 //wait until end of processing
                 WaitHandle.WaitAll(m_WaitHandles);
+                Array.ForEach(m_WaitHandles, waitHandle => waitHandle.Dispose());
             }
         }
 

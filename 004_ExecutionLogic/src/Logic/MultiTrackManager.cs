@@ -118,7 +118,7 @@ namespace ExecutionLogic.Logic
             }
             else
             {
-                this.m_DestinationHashSyncs = new ThreadBlockSynchronization[0];
+                this.m_DestinationHashSyncs = new ThreadBlockSynchronization[destinationTransferInformationList.Count];
             }
 
             this.m_WriteCancelTokenSources = new CancellationTokenSource[destinationTransferInformationList.Count];
@@ -285,6 +285,7 @@ namespace ExecutionLogic.Logic
                 var waitHandles = this.m_WaitHandles;
                 // Blocks until every processor and the manager loop have exited.
                 WaitHandle.WaitAll(waitHandles);
+                Array.ForEach(waitHandles, waitHandle => waitHandle.Dispose());
             }
         }
 
@@ -323,7 +324,7 @@ namespace ExecutionLogic.Logic
             {
                 if (this.m_LastReportedByteProgress[i] != minProgress)
                 {
-                    this.m_VerificationByteProgress[i].Report(byteProgress);
+                    this.m_VerificationByteProgress[i].Report(new ByteProgress(byteProgress.FileName, minProgress, byteProgress.ElapsedMilliseconds, byteProgress.Index));
                     this.m_LastReportedByteProgress[i] = minProgress;
                 }
             }

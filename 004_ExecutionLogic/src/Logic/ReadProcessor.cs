@@ -222,6 +222,7 @@ namespace ExecutionLogic.Logic
                 var endReason = GetFailureReasonByException(ex, true, out string diagnoseText, out int hundredNano);
                 if (endReason == CopyFileFailureReason.NoFailure)
                 {
+                    inputFile?.Close();
                     try
                     {
                         //if we are really unlucky, the source is a network share and the ex was about accessing it.

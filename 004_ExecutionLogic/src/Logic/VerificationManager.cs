@@ -134,6 +134,7 @@ namespace ExecutionLogic.Logic
                 //Wait until all is completed
                 ManualResetEvent[] mres = m_WaitHandles;
                 WaitHandle.WaitAll(mres);
+                Array.ForEach(mres, waitHandle => waitHandle.Dispose());
             }
         }
 
