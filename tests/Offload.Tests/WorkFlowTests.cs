@@ -75,6 +75,7 @@ namespace Offload.Tests
             // Indexing names each file by the pattern; the extension variable places the extension
             // once.
             workFlow.RenamePattern = "{Source Name}_{Filename}{File Extension}";
+            Assert.Equal("A_B_clip.mov", workFlow.GetRenamePattern("A:B", "A:B", Date, "clip.mov"));
             var source = Path.Combine(Path.GetTempPath(), "workflow-" + Guid.NewGuid().ToString("N"), "A001");
             Directory.CreateDirectory(source);
             File.WriteAllText(Path.Combine(source, "clip.mov"), "clip");

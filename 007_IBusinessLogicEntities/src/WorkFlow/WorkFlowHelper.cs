@@ -605,9 +605,10 @@ namespace IBusinessLogic.Entities.WorkFlow
 
             if (!string.IsNullOrEmpty(renamePattern) && !string.IsNullOrEmpty(fileName))
             {
-                // The original extension is always appended, even when the pattern has no file
-                // name token.
-                renamePattern = renamePattern.Replace(BrateNix.SettingProvider.Instance.VAR_FILENAME, Path.GetFileNameWithoutExtension(fileName)) + Path.GetExtension(fileName);
+                // The original extension is appended, even when the pattern has no file name token,
+                // unless the pattern places it with the extension variable.
+                renamePattern = renamePattern.Replace(BrateNix.SettingProvider.Instance.VAR_FILENAME, Path.GetFileNameWithoutExtension(fileName)) + (renamePattern.Contains(BrateNix.SettingProvider.Instance.VAR_FILE_EXTENSION) ? string.Empty : Path.GetExtension(fileName));
+                renamePattern = renamePattern.Replace(BrateNix.SettingProvider.Instance.VAR_FILE_EXTENSION, Path.GetExtension(fileName));
             }
 
             return renamePattern;
