@@ -104,6 +104,17 @@ namespace Offload.Tests
             }, 10000);
         }
 
+        /// <summary>
+        /// The MHL worker writes on after its transfer has ended, the chain file last. A history
+        /// whose chain was left alone for a second is written; reading it sooner could make the
+        /// worker's next write fail, as Mono lets no one write a file that is open.
+        /// </summary>
+        private static bool HistoryWritten(string folder)
+        {
+            var chain = Path.Combine(folder, "ascmhl", "ascmhl_chain.xml");
+            return File.Exists(chain) && DateTime.UtcNow - File.GetLastWriteTimeUtc(chain) > TimeSpan.FromSeconds(1);
+        }
+
         [Fact]
         public void AFolderTreeIsCopiedToTwoDestinationsByThePresetsPatterns()
         {
@@ -123,9 +134,8 @@ namespace Offload.Tests
             {
                 Assert.Equal("clip1.mov content", File.ReadAllText(Path.Combine(destination, "A001_day1", "A001_clip1.mov")));
                 Assert.Equal("sub/clip2.mov content", File.ReadAllText(Path.Combine(destination, "A001_day1", "sub", "A001_clip2.mov")));
-                // The sidecar workers write on after the transfer has ended.
-                var history = Path.Combine(destination, "A001_day1", "ascmhl");
-                Assert.True(Eventually(() => File.ReadAllText(Directory.GetFiles(history, "*.mhl").Single()).Contains("sub/A001_clip2.mov")));
+                var history = Path.Combine(destination, "A001_day1");
+                Assert.True(Eventually(() => HistoryWritten(history) && File.ReadAllText(Directory.GetFiles(Path.Combine(history, "ascmhl"), "*.mhl").Single()).Contains("sub/A001_clip2.mov")));
             }
             Assert.All(transfers, transfer => Assert.True(transfer.TransferLogAvailable));
             Assert.All(transfers.SelectMany(transfer => transfer.ProcessResults).OfType<CopyFileResultSucces>(), result => Assert.Equal(result.HashValues.CopyReadHash, result.HashValues.CopyWriteHash));
@@ -163,7 +173,7 @@ namespace Offload.Tests
             Copy(card, workFlow, MakeTree("backup"));
             var source = Path.Combine(m_Root, "backup", "A004");
             var clip = Path.Combine(source, "clip.mov");
-            Assert.True(Eventually(() => Directory.GetFiles(Path.Combine(source, "ascmhl"), "*.mhl").Length == 1));
+            Assert.True(Eventually(() => HistoryWritten(source)));
             var written = File.GetLastWriteTimeUtc(clip);
             File.WriteAllText(clip, "clip.mov CONTENT");
             File.SetLastWriteTimeUtc(clip, written);
