@@ -248,9 +248,12 @@ namespace ExecutionLogic.Logic
 
                 m_BytesProcessedAfterUpdate = 0;
 
-                // Ends the sequence when the loop stopped because all critical consumers had
-                // failed, so consumers still waiting are released.
-                if (threadBlockSynchronization.HasCriticalConsumers
+                // Ends the sequence when the loop stopped before the last block because all
+                // critical consumers had failed, so consumers still waiting are released. After the
+                // last block a writer that is done with the file counts as one that left it, and
+                // ending the sequence then would fail the hashers still finishing that file.
+                if (readLength == bufferLength
+                    && threadBlockSynchronization.HasCriticalConsumers
                     && (!threadBlockSynchronization.CriticalConsumersActive
                         || threadBlockSynchronization.ExceptionOnAllCriticalConsumers))
                 {
