@@ -286,8 +286,12 @@ namespace Offload.Tests
             var engine = SFIEngineProvider.Instance;
             engine.LoadDrives(true);
             Assert.True(SpinWait.SpinUntil(() => engine.DrivesLoaded, 20000));
+            // A clip of a few bytes can be copied and verified before the engine looks at the
+            // disk's state after starting the transfer; this one keeps the disk busy a while.
+            var source = Folder("A005");
+            File.WriteAllBytes(Path.Combine(source, "clip.mov"), new byte[32 * 1024 * 1024]);
             var drive = engine.VisibleDisks.Single(disk => disk.RootPath == "/");
-            engine.HandleDroppedNode(engine.Sources, new IBusinessLogic.Entities.Nodes.Node(drive, IBusinessLogic.Entities.Nodes.NodeLocation.Unused, new[] { Folder("A005", "clip.mov") }), null);
+            engine.HandleDroppedNode(engine.Sources, new IBusinessLogic.Entities.Nodes.Node(drive, IBusinessLogic.Entities.Nodes.NodeLocation.Unused, new[] { source }), null);
             engine.HandleDroppedNode(engine.Destinations, new IBusinessLogic.Entities.Nodes.Node(drive, IBusinessLogic.Entities.Nodes.NodeLocation.Unused, new[] { Folder("dst") }), null);
 
             engine.Transfer();
