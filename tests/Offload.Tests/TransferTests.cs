@@ -111,7 +111,7 @@ namespace Offload.Tests
         /// </summary>
         private static bool HistoryWritten(string folder)
         {
-            var chain = Path.Combine(folder, "ascmhl", "ascmhl_chain.xml");
+            var chain = Path.Combine(folder, FenleNex.Win.SharedDependencies.MHL.Tools.AscMhlFile.FolderName, FenleNex.Win.SharedDependencies.MHL.Tools.AscMhlFile.ChainFileName);
             return File.Exists(chain) && DateTime.UtcNow - File.GetLastWriteTimeUtc(chain) > TimeSpan.FromSeconds(1);
         }
 
