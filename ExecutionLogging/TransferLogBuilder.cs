@@ -37,14 +37,14 @@ namespace ExecutionLogging
                 m_FileName = BuildFileName("Transfer Log ", ".txt");
             }
 
-            var text = Encoding.UTF8.GetBytes(BuildText(report, finaldestinationRootFolder, mhlScopes));
+            var bytes = Encoding.UTF8.GetBytes(BuildText(report, finaldestinationRootFolder, mhlScopes));
 
             if (writeToDestinationFolder)
             {
                 var fileName = Path.Combine(finaldestinationRootFolder, m_FileName);
                 using (var stream = m_Storage.StreamProvider.GetStream(fileName, FileMode.Create, FileAccess.Write))
                 {
-                    stream.Write(text, 0, text.Length);
+                    stream.Write(bytes, 0, bytes.Length);
                 }
 
                 return fileName;
@@ -53,7 +53,7 @@ namespace ExecutionLogging
             var folder = Path.Combine(SettingProvider.Instance.HedgeApplicationDataFolder, SettingProvider.TRANSFER_LOGS_FOLDERNAME);
             Directory.CreateDirectory(folder);
             var logFileName = Path.Combine(folder, m_FileName);
-            File.WriteAllBytes(logFileName, text);
+            File.WriteAllBytes(logFileName, bytes);
 
             var extraLogLocation = SettingProvider.Instance.GetSetting("ExtraLogLocation").GetValue<string>();
             if (!string.IsNullOrWhiteSpace(extraLogLocation))
@@ -61,7 +61,7 @@ namespace ExecutionLogging
                 try
                 {
                     Directory.CreateDirectory(extraLogLocation);
-                    File.WriteAllBytes(Path.Combine(extraLogLocation, m_FileName), text);
+                    File.WriteAllBytes(Path.Combine(extraLogLocation, m_FileName), bytes);
                 }
                 catch (Exception e)
                 {
