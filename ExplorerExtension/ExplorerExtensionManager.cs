@@ -22,8 +22,8 @@ namespace ExplorerExtension
             @"SOFTWARE\Classes\Directory\shell\"
         };
         /// <summary>
-        /// The order must match comms in Install, because both arrays are read with the same index
-        /// c.
+        /// The order must match commandArguments in Install, because both arrays are read with the
+        /// same index c.
         /// </summary>
         private static readonly string[] commands =
         {
@@ -40,7 +40,7 @@ namespace ExplorerExtension
                 // The shell replaces %v with the clicked path. Each string follows the quoted
                 // executable path, so the command runs the executable with a URL-protocol
                 // argument.
-                string[] comms =
+                string[] commandArguments =
                 {
                    $" \"{urlProtocol}copyToClipboard?path=\"%v\"\"&showHedge=False",
                    $" \"{urlProtocol}pasteFromClipboard?path=\"%v\"\"",
@@ -66,7 +66,7 @@ namespace ExplorerExtension
                     {
                         RegistryKey sub = null;
                         // The any-file root gets only the copy and set-as-source entries, with
-                        // their values written out here rather than taken from comms.
+                        // their values written out here rather than taken from commandArguments.
                         if (paths[p].Contains('*'))
                         {
                             string subParent = GetSubParent(Localization.Hedge.ContextCopyToClipboard);
@@ -92,7 +92,7 @@ namespace ExplorerExtension
                         else
                         {
                             // Folder and background roots get all four entries, built from
-                            // commands and comms by the same index.
+                            // commands and commandArguments by the same index.
                             for (int c = 0; c < commands.Length; ++c)
                             {
                                 string subParent = GetSubParent(commands[c]);
@@ -125,7 +125,7 @@ namespace ExplorerExtension
                                 }
                                 sub.SetValue("Position", "Bottom");
 
-                                sub.CreateSubKey("command").SetValue("", $"{icon}" + comms[c]);
+                                sub.CreateSubKey("command").SetValue("", $"{icon}" + commandArguments[c]);
                             }
                         }
                     }
