@@ -25,7 +25,7 @@ namespace FenleNex.Win.SharedDependencies.StorageBrowserDialog.ViewModels
 		private string _selectedFolder = null;
 		private StorageBrowserFolderViewModel _selectedFolderViewModel = null;
 
-		private Visibility _fileCheckboxVisibility = Visibility.Collapsed;
+		private Visibility _newFolderVisibility = Visibility.Collapsed;
 		private Visibility _selectionVisibility = Visibility.Collapsed;
 		private Visibility _noSelectionVisibility = Visibility.Collapsed;
 
@@ -91,11 +91,11 @@ namespace FenleNex.Win.SharedDependencies.StorageBrowserDialog.ViewModels
 		{
 			get
 			{
-				return _fileCheckboxVisibility;
+				return _newFolderVisibility;
 			}
 			set
 			{
-				_fileCheckboxVisibility = value;				
+				_newFolderVisibility = value;				
 				OnPropertyChanged("NewFolderVisibility");
 			}
 		}
