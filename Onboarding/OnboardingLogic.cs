@@ -489,7 +489,7 @@ namespace Onboarding
                 var htmlParser = new HtmlTextParser(m_Html);
                 bool processing = true;
                 htmlParser.FindFirst(DOCTYPE);
-                while (processing && !(htmlParser.Current != null && htmlParser.Current.Attributes.TryGetValue("id", out string newResult) && newResult == node))
+                while (processing && !(htmlParser.Current != null && htmlParser.Current.Attributes.TryGetValue("id", out string id) && id == node))
                 {
                     processing = htmlParser.Traverse();
                 }
