@@ -494,7 +494,7 @@ namespace Onboarding
                     processing = htmlParser.Traverse();
                 }
 
-                if ((htmlParser.Current != null))
+                if (htmlParser.Current != null)
                 {
                     htmlParser.Current.Attributes.TryGetValue(attribute, out result);
                 }
