@@ -868,11 +868,11 @@ namespace BrateNix
                     object value = Registry.GetValue(string.Concat("HKEY_CURRENT_USER\\", subKey), "FolderFormatPattern_V19.3", null);
                     if (value != null)
                     {
-                        using (RegistryKey currentUser = Registry.CurrentUser.OpenSubKey(subKey, true))
+                        using (RegistryKey hedgeKey = Registry.CurrentUser.OpenSubKey(subKey, true))
                         {
-                            if (currentUser != null)
+                            if (hedgeKey != null)
                             {
-                                currentUser.DeleteValue("FolderFormatPattern_V19.3");
+                                hedgeKey.DeleteValue("FolderFormatPattern_V19.3");
                             }
                         }
                         Registry.SetValue(string.Concat("HKEY_CURRENT_USER\\", subKey), "FolderFormatPattern", value.ToString(), RegistryValueKind.String);
@@ -882,22 +882,22 @@ namespace BrateNix
 
                 try
                 {
-                    string subKey1 = "Software\\Hedge";
-                    int? nullable = (int?)Registry.GetValue(string.Concat("HKEY_CURRENT_USER\\", subKey1), "FolderFormatIncrementer", null);
-                    if (nullable.HasValue)
+                    string subKey = "Software\\Hedge";
+                    int? incrementer = (int?)Registry.GetValue(string.Concat("HKEY_CURRENT_USER\\", subKey), "FolderFormatIncrementer", null);
+                    if (incrementer.HasValue)
                     {
-                        using (RegistryKey currentUser1 = Registry.CurrentUser.OpenSubKey(subKey1, true))
+                        using (RegistryKey hedgeKey = Registry.CurrentUser.OpenSubKey(subKey, true))
                         {
-                            if (currentUser1 != null)
+                            if (hedgeKey != null)
                             {
-                                currentUser1.DeleteValue("FolderFormatIncrementer");
+                                hedgeKey.DeleteValue("FolderFormatIncrementer");
                             }
                         }
                         // The old DWORD is rewritten as a string zero-padded to three digits. For
                         // example, 7 becomes "007", and 1234 stays "1234" because PadLeft never
                         // truncates. A value not stored as an integer fails the cast and skips
                         // this step.
-                        Registry.SetValue(string.Concat("HKEY_CURRENT_USER\\", subKey1), "FolderFormatIncrementer", nullable.ToString().PadLeft(3, '0'), RegistryValueKind.String);
+                        Registry.SetValue(string.Concat("HKEY_CURRENT_USER\\", subKey), "FolderFormatIncrementer", incrementer.ToString().PadLeft(3, '0'), RegistryValueKind.String);
                     }
                 }
                 catch { }
