@@ -47,7 +47,7 @@ namespace BrateNix.Setting
             throw new NotSupportedException(string.Format("This setting does not support ReleaseTypeEnum: {0}", m_ReleaseType));
         }
 
-        public override void SetValue<T>(T beta)
+        public override void SetValue<T>(T newValue)
         {
             // Any attempt to change the channel at run time throws.
             throw new NotImplementedException("This type can only be set hard coded");
