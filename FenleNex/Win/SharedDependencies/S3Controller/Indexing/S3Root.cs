@@ -15,7 +15,7 @@ namespace FenleNex.Win.SharedDependencies.S3Controller.Indexing
         /// With the default null path the root maps to the bucket top level, assuming ParseToS3Path
         /// accepts null.
         /// </summary>
-        public S3Root(IS3Client _s3Client, string optionalPath = null) : base(optionalPath, null, _s3Client)
+        public S3Root(IS3Client s3Client, string optionalPath = null) : base(optionalPath, null, s3Client)
         {
 
         }
