@@ -161,7 +161,7 @@ namespace FenleNex.Win.SharedDependencies.S3Controller.Client
                     var task = Task.Run(() => this._amazonS3Client.ListObjectsV2Async(request));
                     response = task.Result;
 
-                    filesList.AddRange(response.S3Objects.Select(s3obj => s3obj.Key.ParseToWindowsPath(isDirectory: false)).ToList());
+                    filesList.AddRange(response.S3Objects.Select(s3obj => s3obj.Key.ParseToWindowsPath(isDirectory: false)));
                     directoriesList.AddRange(response.CommonPrefixes.Select(cpf => cpf.ParseToWindowsPath(isDirectory: true)));
 
                     request.ContinuationToken = response.NextContinuationToken;
