@@ -161,8 +161,8 @@ namespace FenleNex.Win.SharedDependencies.S3Controller.Client
                     var task = Task.Run(() => this._amazonS3Client.ListObjectsV2Async(request));
                     response = task.Result;
 
-                    filesList.AddRange(response.S3Objects.Select(s3obj => s3obj.Key.ParseToWindowsPath(isDirectory: false)));
-                    directoriesList.AddRange(response.CommonPrefixes.Select(cpf => cpf.ParseToWindowsPath(isDirectory: true)));
+                    filesList.AddRange(response.S3Objects.Select(s3Object => s3Object.Key.ParseToWindowsPath(isDirectory: false)));
+                    directoriesList.AddRange(response.CommonPrefixes.Select(commonPrefix => commonPrefix.ParseToWindowsPath(isDirectory: true)));
 
                     request.ContinuationToken = response.NextContinuationToken;
                 }
