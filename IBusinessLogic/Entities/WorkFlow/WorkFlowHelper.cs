@@ -749,7 +749,7 @@ namespace IBusinessLogic.Entities.WorkFlow
             // Splitting uses the platform separator, which relies on cleanup having already turned
             // every "/" into "\".
             string[] folders = pattern.Split(Path.DirectorySeparatorChar);
-            string csf = string.Empty;
+            string result = string.Empty;
 
             foreach (var folder in folders)
             {
@@ -764,9 +764,9 @@ namespace IBusinessLogic.Entities.WorkFlow
                     break;
                 }
 
-                csf += folder + "\\";
+                result += folder + "\\";
             }
-            return csf.TrimEnd('\\');
+            return result.TrimEnd('\\');
         }
 
         /// <summary>
@@ -775,7 +775,7 @@ namespace IBusinessLogic.Entities.WorkFlow
         public static string FromSortIntoFoldersVariables(this string pattern)
         {
             string[] folders = pattern.Split(Path.DirectorySeparatorChar);
-            string csf = string.Empty;
+            string result = string.Empty;
 
             bool start = false;
             foreach (var folder in folders)
@@ -793,10 +793,10 @@ namespace IBusinessLogic.Entities.WorkFlow
 
                 if (start)
                 {
-                    csf += folder + "\\";
+                    result += folder + "\\";
                 }
             }
-            return csf.TrimEnd('\\');
+            return result.TrimEnd('\\');
         }
 
         private static string SetCasingForVariable(string pattern, string variable)
@@ -1090,10 +1090,10 @@ namespace IBusinessLogic.Entities.WorkFlow
                 {
                     foreach (string iconikParameter in iconikParams)
                     {
-                        var keyValuePair = workFlow.ClipReview.Fields.FirstOrDefault(f => f.Variable.Equals(iconikParameter, StringComparison.InvariantCultureIgnoreCase));
-                        if (keyValuePair != null)
+                        var reviewField = workFlow.ClipReview.Fields.FirstOrDefault(f => f.Variable.Equals(iconikParameter, StringComparison.InvariantCultureIgnoreCase));
+                        if (reviewField != null)
                         {
-                            iconikParameters.Add(keyValuePair.Header, string.Empty);
+                            iconikParameters.Add(reviewField.Header, string.Empty);
                         }
                     }
                 }
@@ -1112,17 +1112,17 @@ namespace IBusinessLogic.Entities.WorkFlow
                         }
                         else
                         {
-                            var keyValuePair = workFlow.SourceReview.Fields.FirstOrDefault(f => f.Variable.Equals(iconikParameter, StringComparison.InvariantCultureIgnoreCase));
-                            if (keyValuePair != null)
+                            var reviewField = workFlow.SourceReview.Fields.FirstOrDefault(f => f.Variable.Equals(iconikParameter, StringComparison.InvariantCultureIgnoreCase));
+                            if (reviewField != null)
                             {
-                                string value = keyValuePair.ValueToString();
-                                if (iconikParameters.ContainsKey(keyValuePair.Header))
+                                string value = reviewField.ValueToString();
+                                if (iconikParameters.ContainsKey(reviewField.Header))
                                 {
-                                    iconikParameters[keyValuePair.Header] = value ?? string.Empty;
+                                    iconikParameters[reviewField.Header] = value ?? string.Empty;
                                 }
                                 else
                                 {
-                                    iconikParameters.Add(keyValuePair.Header, value ?? string.Empty);
+                                    iconikParameters.Add(reviewField.Header, value ?? string.Empty);
                                 }
                             }
                         }
@@ -1373,10 +1373,10 @@ namespace IBusinessLogic.Entities.WorkFlow
         {
             // Runs the whole regex again for each variable. A group that is missing or empty is
             // skipped, so only tokens present in the label pattern reach the dictionary.
-            var match = regex.Match(label).Groups[variable.GetRegexGroupName()].Value;
-            if (!String.IsNullOrEmpty(match))
+            var value = regex.Match(label).Groups[variable.GetRegexGroupName()].Value;
+            if (!String.IsNullOrEmpty(value))
             {
-                variables.Add(variable, match);
+                variables.Add(variable, value);
             }
         }
 
