@@ -1206,10 +1206,9 @@ namespace IBusinessLogic.Entities.WorkFlow
                 field.ResetValue();
             }
 
-            int i = 1;
             // The incrementer resets to 1, padded to its current width with at least three digits.
             // "00042" becomes "00001", and "7" becomes "001".
-            workFlow.Incrementer = i.ToString("D" + Math.Max(3, workFlow.Incrementer.Length));
+            workFlow.Incrementer = 1.ToString("D" + Math.Max(3, workFlow.Incrementer.Length));
         }
 
         /// <summary>
