@@ -246,7 +246,6 @@ namespace IBusinessLogic.Entities.Storage
         public async Task<long> IndexSize(string[] paths, CancellationTokenSource cancellationTokenSource)
         {
             long indexedSize = 0;
-            CancellationTokenSource cts = cancellationTokenSource;
 
             if (paths == null)
             {
@@ -272,9 +271,7 @@ namespace IBusinessLogic.Entities.Storage
                     DirectoryInfo directoryInfo = new DirectoryInfo(path);
                     if (Directory.Exists(directoryInfo.FullName))
                     {
-                        long currentIndexedSize = indexedSize;
-                        long addedIndexedSize = await Task.Run(() => FileFolderHelper.IndexFolderSize(path, 0, cts.Token)).ConfigureAwait(false);
-                        indexedSize = currentIndexedSize + addedIndexedSize;
+                        indexedSize += await Task.Run(() => FileFolderHelper.IndexFolderSize(path, 0, cancellationTokenSource.Token)).ConfigureAwait(false);
                     }
                 }
             }
