@@ -69,7 +69,7 @@ namespace IBusinessLogic.Entities.TransferStartFailureInformation
         /// <returns>A string with gives the user more information about the problem</returns>
         public string GetUserMessage()
         {
-            var messageBuilder = default(StringBuilder);
+            StringBuilder messageBuilder = null;
             // A source reason takes priority. Only the first source is reported, and the
             // destination list is not read.
             if (Reason == BlockingType.SOURCE_NOT_AVAILABLE)
@@ -87,8 +87,7 @@ namespace IBusinessLogic.Entities.TransferStartFailureInformation
                 // and B give "A\nB\n".
                 foreach (var invalidDestination in InvalidDestinations)
                 {
-                    var blockReason = invalidDestination.BlockReason;
-                    switch (blockReason)
+                    switch (invalidDestination.BlockReason)
                     {
                         case BlockingType.DESTINATION_NOT_AVAILABLE:
                             // Not-available destinations are named by their first path, so Paths
