@@ -45,7 +45,7 @@ namespace IBusinessLogic.Entities.Nodes
             // (e.g. a root like "D:\"); for buckets an optional path is used when set.
             if (node.Paths == null || node.Paths.Length == 0 || CalculatedLabel == string.Empty)
             {
-                if ((node.Storage as Storage.Bucket) is Storage.Bucket bucket && !String.IsNullOrEmpty(bucket.OptionalPath))
+                if (node.Storage is Storage.Bucket bucket && !String.IsNullOrEmpty(bucket.OptionalPath))
                     Path = bucket.OptionalPath;
                 else
                     Path = node.Storage.Name;
