@@ -33,17 +33,17 @@ namespace IBusinessLogic.Entities.Preset
             {
                 if (FileFolderHelper.IsFolder(path))
                 {
-                    FileFolderHelper.GetFilesFromDirectory(path, out var f, out _, out _, false, "*.hedge");
+                    FileFolderHelper.GetFilesFromDirectory(path, out var files, out _, out _, false, "*.hedge");
                     // first preset file creation
-                    if (f.Length == 1 && Path.GetFileName(f[0]).Equals("CreateFirstPreset.hedge"))
+                    if (files.Length == 1 && Path.GetFileName(files[0]).Equals("CreateFirstPreset.hedge"))
                     {
                         // The placeholder file is swapped for the path of the newly written first
                         // preset, so the loop below reads that file instead.
-                        f[0] = CreateMyFirstTemplate();
+                        files[0] = CreateMyFirstTemplate();
                     }
                     // remove all presets with same name
                     var presets = new List<Preset>();
-                    foreach (var file in f)
+                    foreach (var file in files)
                     {
                         try
                         {
@@ -294,7 +294,7 @@ namespace IBusinessLogic.Entities.Preset
                                             {
                                                 using (TextWriter writer = new StreamWriter(fs))
                                                 {
-                                                    writer.WriteLine(JsonConvert.SerializeObject(@group, Newtonsoft.Json.Formatting.Indented));
+                                                    writer.WriteLine(JsonConvert.SerializeObject(group, Newtonsoft.Json.Formatting.Indented));
                                                     // OpenOrCreate keeps the old bytes, so truncating at
                                                     // the write position stops leftover text from a
                                                     // longer earlier version.
