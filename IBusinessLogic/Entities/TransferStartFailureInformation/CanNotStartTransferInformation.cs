@@ -93,27 +93,27 @@ namespace IBusinessLogic.Entities.TransferStartFailureInformation
                             // Not-available destinations are named by their first path, so Paths
                             // needs at least one entry. Write-protected destinations use
                             // DisplayLabel.
-                            var message = string.Format(Localization.Hedge.InvalidNodeNotAvailable, invalidDestination.DestinationNode.Paths[0]);
+                            var notAvailableMessage = string.Format(Localization.Hedge.InvalidNodeNotAvailable, invalidDestination.DestinationNode.Paths[0]);
                             if (messageBuilder == null)
                             {
-                                messageBuilder = new StringBuilder(message);
+                                messageBuilder = new StringBuilder(notAvailableMessage);
                             }
                             else
                             {
                                 messageBuilder.AppendLine();
-                                messageBuilder.AppendLine(message);
+                                messageBuilder.AppendLine(notAvailableMessage);
                             }
                             break;
                         case BlockingType.WRITEPROTECTED:
-                            var message1 = string.Format(Localization.Hedge.InvalidDestinationWriteProtected, invalidDestination.DestinationNode.DisplayLabel);
+                            var writeProtectedMessage = string.Format(Localization.Hedge.InvalidDestinationWriteProtected, invalidDestination.DestinationNode.DisplayLabel);
                             if (messageBuilder == null)
                             {
-                                messageBuilder = new StringBuilder(message1);
+                                messageBuilder = new StringBuilder(writeProtectedMessage);
                             }
                             else
                             {
                                 messageBuilder.AppendLine();
-                                messageBuilder.AppendLine(message1);
+                                messageBuilder.AppendLine(writeProtectedMessage);
                             }
                             break;
                         default:
