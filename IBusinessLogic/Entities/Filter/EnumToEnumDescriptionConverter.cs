@@ -20,11 +20,11 @@ namespace IBusinessLogic.Entities.Filter
         /// </summary>
         public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
         {
-            var reval = reader.Value as string;
+            var text = reader.Value as string;
             foreach (var name in Enum.GetNames(typeof(FilterRuleComparisonType)))
             {
                 var ftype = (FilterRuleComparisonType)Enum.Parse(typeof(FilterRuleComparisonType), name);
-                if (ftype.GetEnumDescription().Equals(reval, StringComparison.InvariantCultureIgnoreCase))
+                if (ftype.GetEnumDescription().Equals(text, StringComparison.InvariantCultureIgnoreCase))
                 {
                     return ftype;
                 }
@@ -33,7 +33,7 @@ namespace IBusinessLogic.Entities.Filter
             foreach (var name in Enum.GetNames(typeof(FilterRuleOperator)))
             {
                 var ftype = (FilterRuleOperator)Enum.Parse(typeof(FilterRuleOperator), name);
-                if (ftype.GetEnumDescription().Equals(reval, StringComparison.InvariantCultureIgnoreCase))
+                if (ftype.GetEnumDescription().Equals(text, StringComparison.InvariantCultureIgnoreCase))
                 {
                     return ftype;
                 }
