@@ -46,12 +46,12 @@ namespace IBusinessLogic.Entities.BufferSize
                     return 0x1000000; //default when nothing can be loaded;
                 }
 
-                KeyValuePair<long, int> key = CacheRules.Where(kvp => kvp.Key <= fileSize).LastOrDefault();
-                if (!key.Equals(default(KeyValuePair<long, int>)))
-                    return key.Value;
+                KeyValuePair<long, int> cacheRule = CacheRules.Where(kvp => kvp.Key <= fileSize).LastOrDefault();
+                if (!cacheRule.Equals(default(KeyValuePair<long, int>)))
+                    return cacheRule.Value;
 
-                key = CacheRules.First();
-                return key.Value;
+                cacheRule = CacheRules.First();
+                return cacheRule.Value;
             }
 
             if (NoCacheRules.Count == 0)
@@ -59,12 +59,12 @@ namespace IBusinessLogic.Entities.BufferSize
                 return 0x02000000; //default when nothing can be loaded;
             }
 
-            KeyValuePair<long, int> key2 = NoCacheRules.Where(kvp => kvp.Key <= fileSize).LastOrDefault();
-            if (!key2.Equals(default(KeyValuePair<long, int>)))
-                return key2.Value;
+            KeyValuePair<long, int> noCacheRule = NoCacheRules.Where(kvp => kvp.Key <= fileSize).LastOrDefault();
+            if (!noCacheRule.Equals(default(KeyValuePair<long, int>)))
+                return noCacheRule.Value;
 
-            key2 = NoCacheRules.First();
-            return key2.Value;
+            noCacheRule = NoCacheRules.First();
+            return noCacheRule.Value;
         }
     }
 }
