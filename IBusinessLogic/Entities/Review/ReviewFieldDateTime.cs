@@ -110,13 +110,13 @@ namespace IBusinessLogic.Entities.Review
         {
             // The argument must be a Tuple of CustomDateTime and nullable DateTime; any other type
             // makes the cast give null and the next line throws.
-            var containorDatetime = value as Tuple<IBusinessLogic.Entities.Node.CustomDateTime, DateTime?>;
-            Value = containorDatetime.Item2;
-            if (containorDatetime.Item2 != null)
+            var referenceAndValue = value as Tuple<IBusinessLogic.Entities.Node.CustomDateTime, DateTime?>;
+            Value = referenceAndValue.Item2;
+            if (referenceAndValue.Item2 != null)
             {
                 // Only the calendar day is compared, so a new value that changes only the time
                 // still counts as constant and pristine.
-                if ((containorDatetime.Item1.Day != containorDatetime.Item2.Value.Day) || (containorDatetime.Item1.Month != containorDatetime.Item2.Value.Month) || (containorDatetime.Item1.Year != containorDatetime.Item2.Value.Year))
+                if ((referenceAndValue.Item1.Day != referenceAndValue.Item2.Value.Day) || (referenceAndValue.Item1.Month != referenceAndValue.Item2.Value.Month) || (referenceAndValue.Item1.Year != referenceAndValue.Item2.Value.Year))
                 {
                     Persistent = PersistenceType.user;
                     IsPristine = false;
