@@ -80,14 +80,14 @@ namespace IBusinessLogic.Entities.Nodes
                 Paths = null;
 
             // needed for updating the AutoLabel when drive labels are changing
-            Storage.PropertyChanged += Drive_PropertyChanged;
+            Storage.PropertyChanged += Storage_PropertyChanged;
         }
 
         #endregion
 
         public void Dispose()
         {
-            Storage.PropertyChanged -= Drive_PropertyChanged;
+            Storage.PropertyChanged -= Storage_PropertyChanged;
             Disposed?.Invoke(this, new EventArgs());
         }
 
@@ -675,7 +675,7 @@ namespace IBusinessLogic.Entities.Nodes
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
         }
 
-        private void Drive_PropertyChanged(object sender, PropertyChangedEventArgs e)
+        private void Storage_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
             // Unused and destination nodes report the storage's total data, so they must
             // recalculate when it changes.
