@@ -214,8 +214,8 @@ namespace IBusinessLogic.Entities.Filter
         {
             try
             {
-                var js = new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore };
-                return JsonConvert.SerializeObject(filterRules, js);
+                var settings = new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore };
+                return JsonConvert.SerializeObject(filterRules, settings);
             }
             catch (Exception e)
             {

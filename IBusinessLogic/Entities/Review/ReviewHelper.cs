@@ -28,8 +28,8 @@ namespace IBusinessLogic.Entities.Review
 			{
                 // Null members are left out, so a field with no value has no "value" key in the
                 // JSON.
-                var s = new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore };
-                return JsonConvert.SerializeObject(reviewCollection, s);
+                var settings = new JsonSerializerSettings { NullValueHandling = NullValueHandling.Ignore };
+                return JsonConvert.SerializeObject(reviewCollection, settings);
 			}
 			catch (Exception e)
 			{
