@@ -48,9 +48,9 @@ namespace IBusinessLogic.Entities.Filter
         public static bool ValidateFilterRule(IFilterRule[] filterRules)
         {
             var ruleUpdated = false;
-            for (var rule = 0; rule < filterRules.Length; rule++)
+            for (var i = 0; i < filterRules.Length; i++)
             {
-                for (IFilterRule fr = filterRules[rule]; fr != null; fr = fr.LinkedFilterRule)
+                for (IFilterRule fr = filterRules[i]; fr != null; fr = fr.LinkedFilterRule)
                 {
                     if (fr is FilterRuleExtension)
                     {
