@@ -277,7 +277,7 @@ namespace BusinessLogic.Engine
             lock (m_ActivePlans)
             {
                 return m_ActivePlans.Any(plan => plan.Jobs.Any(job => job is ITransfer &&
-                                                                        (job as ITransfer).SourceNode.Identifier == identifier &&
+                                                                        job.SourceNode.Identifier == identifier &&
                                                                         (job.Status == JobStatus.Waiting ||
                                                                         job.Status == JobStatus.WaitingForStart ||
                                                                         job.Status == JobStatus.Pauzed ||
@@ -905,7 +905,7 @@ namespace BusinessLogic.Engine
                     var status = transferJob.Status;
                     // Verification is queued for Failed and Cancelled transfers too, not only for
                     // Done ones.
-                    if ((status == JobStatus.Done || status == JobStatus.Failed || status == JobStatus.Cancelled) && (bool)SettingProvider.Instance.GetSetting("Hashing").GetValue<bool>("Verification"))
+                    if ((status == JobStatus.Done || status == JobStatus.Failed || status == JobStatus.Cancelled) && SettingProvider.Instance.GetSetting("Hashing").GetValue<bool>("Verification"))
                     {
                         CreateAndAddVerificationJob(transferJob);
                     }
@@ -968,7 +968,7 @@ namespace BusinessLogic.Engine
 
             Dictionary<string, StorageProcessingState> storageStates = ProcessDriveStates();
 
-            int maxConcurrency = (int)SettingProvider.Instance.GetSetting("IOParameters").GetValue<int>("ThreadConcurrency");
+            int maxConcurrency = SettingProvider.Instance.GetSetting("IOParameters").GetValue<int>("ThreadConcurrency");
             QueuingType queuingType = SettingProvider.Instance.GetSetting("Queuing").GetValue<QueuingType>();
 
             //First handle waiting transfers
@@ -1826,7 +1826,7 @@ namespace BusinessLogic.Engine
                         else
                         {
                             //Automatic destination has the highest priority
-                            if ((bool)SettingProvider.Instance.GetSetting("AutoDestinationEnabled").GetValue<bool>() == true && newDrive.HedgeEnabled.AutoDestinationEnabled == true)
+                            if (SettingProvider.Instance.GetSetting("AutoDestinationEnabled").GetValue<bool>() == true && newDrive.HedgeEnabled.AutoDestinationEnabled == true)
                             {
                                 if (!String.IsNullOrEmpty(newDrive.HedgeEnabled.SelectedPath) && LongPath.Path.Combine(newDrive.Name, newDrive.HedgeEnabled.SelectedPath).FileOrFolderExists())
                                 {
@@ -1837,7 +1837,7 @@ namespace BusinessLogic.Engine
 
                             if (nodeListToAdd != Destinations)
                             {
-                                if ((bool)SettingProvider.Instance.GetSetting("AutoSource").GetValue<bool>("RecentEnabled"))
+                                if (SettingProvider.Instance.GetSetting("AutoSource").GetValue<bool>("RecentEnabled"))
                                 {
                                     foreach (var recentSource in SettingProvider.Instance.RecentSources)
                                     {
@@ -1852,10 +1852,10 @@ namespace BusinessLogic.Engine
 
                                 if (nodeListToAdd != Sources)
                                 {
-                                    if ((bool)SettingProvider.Instance.GetSetting("AutoSource").GetValue<bool>("Enabled") == true)
+                                    if (SettingProvider.Instance.GetSetting("AutoSource").GetValue<bool>("Enabled") == true)
                                     {
                                         string autoSourcePath = string.Empty;
-                                        if (FileFolderHelper.SearchPatternExistsOnDrive(driveLetter, volumeLabel, (string)SettingProvider.Instance.GetSetting("AutoSource").GetValue<string>("SearchPattern"), out autoSourcePath))
+                                        if (FileFolderHelper.SearchPatternExistsOnDrive(driveLetter, volumeLabel, SettingProvider.Instance.GetSetting("AutoSource").GetValue<string>("SearchPattern"), out autoSourcePath))
                                         {
                                             // When the pattern matches the drive root, no path is
                                             // set and the whole drive becomes the source.
@@ -2111,7 +2111,7 @@ namespace BusinessLogic.Engine
 
             List<IStorage> bucketsToRemove = (from storage in ConnectedStorage
                                               where storage is Bucket
-                                              where !localS3Buckets.Any(bucket=>(bucket).Id == storage.Identifier)
+                                              where !localS3Buckets.Any(bucket=>bucket.Id == storage.Identifier)
                                               select storage).ToList();
         
             if (bucketsToRemove != null)
