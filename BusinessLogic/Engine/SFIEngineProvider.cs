@@ -881,12 +881,12 @@ namespace BusinessLogic.Engine
             else if (eventArgs is IBusinessLogic.Entities.Job.JobEventArgs.VerificationFailedEventArgs)
             {
                 IVerificationJob verificationJobEnded = (IVerificationJob)sender;
-                IBusinessLogic.Entities.Job.JobEventArgs.VerificationFailedEventArgs temp = (IBusinessLogic.Entities.Job.JobEventArgs.VerificationFailedEventArgs)eventArgs;
+                IBusinessLogic.Entities.Job.JobEventArgs.VerificationFailedEventArgs failedEventArgs = (IBusinessLogic.Entities.Job.JobEventArgs.VerificationFailedEventArgs)eventArgs;
 
-                if (((ExecutionLogic.Process.VerificationResultFailure)temp.VerificationResult).Reason != VerificationFailureReason.Structure)
+                if (((ExecutionLogic.Process.VerificationResultFailure)failedEventArgs.VerificationResult).Reason != VerificationFailureReason.Structure)
                 {
                     //Create Repair Job to fix failure
-                    CreateAndAddRepairJob(verificationJobEnded, temp.VerificationResult);
+                    CreateAndAddRepairJob(verificationJobEnded, failedEventArgs.VerificationResult);
                 }
             }
             else if (eventArgs != null) 
@@ -1202,9 +1202,9 @@ namespace BusinessLogic.Engine
         {
             if (jobToStart.Start())
             {
-                int availableWthreads, ioThreads;
-                ThreadPool.GetAvailableThreads(out availableWthreads, out ioThreads);
-                m_Logger.Info(String.Format("Starting job {0}, {1} threads available in pool", jobToStart.Identifier, availableWthreads));
+                int availableWorkerThreads, availableIoThreads;
+                ThreadPool.GetAvailableThreads(out availableWorkerThreads, out availableIoThreads);
+                m_Logger.Info(String.Format("Starting job {0}, {1} threads available in pool", jobToStart.Identifier, availableWorkerThreads));
 
                 return ThreadPool.QueueUserWorkItem(new WaitCallback(jobToStart.Execute));
             }
@@ -1218,7 +1218,7 @@ namespace BusinessLogic.Engine
         /// </summary>
         public CanNotStartTransferInformation ValidateTransferPossible()
         {
-            CanNotStartTransferInformation transferProgressInformation = null;
+            CanNotStartTransferInformation canNotStartInformation = null;
             long totalBytesToCopy = 0;
             if (TransferReviews.Count > 0)
             {
@@ -1234,42 +1234,42 @@ namespace BusinessLogic.Engine
                 //Handle Source Folder issue
                 if (TransferReviews[0].NodeType != NodeType.Source && !TransferReviews[0].SelectedItemsValid)
                 {
-                    transferProgressInformation = new CanNotStartTransferInformation(new List<Node>() { TransferReviews[0] }, 0);
-                    transferProgressInformation.Reason = BlockingType.SourceFolderProblem;
+                    canNotStartInformation = new CanNotStartTransferInformation(new List<Node>() { TransferReviews[0] }, 0);
+                    canNotStartInformation.Reason = BlockingType.SourceFolderProblem;
                 }
                 else if (TransferReviews[0].TotalBytesToCopy == 0 && TransferReviews[0].FilesToCopyCount == 0)
                 {
-                    transferProgressInformation = new CanNotStartTransferInformation(new List<Node>() { TransferReviews[0] }, 0);
-                    transferProgressInformation.Reason = BlockingType.NoFiles;
+                    canNotStartInformation = new CanNotStartTransferInformation(new List<Node>() { TransferReviews[0] }, 0);
+                    canNotStartInformation.Reason = BlockingType.NoFiles;
                 }
             }
 
             //If source does not have any issues continue with check destination for other issues.
-            if (transferProgressInformation == null)
+            if (canNotStartInformation == null)
             {
                 foreach (var destination in Destinations)
                 {
                     if (destination.Storage.WriteProtected)
                     {
-                        if (transferProgressInformation == null)
+                        if (canNotStartInformation == null)
                         {
                             // The byte total is carried along here, but a source problem above is
                             // reported with 0 bytes.
-                            transferProgressInformation = new CanNotStartTransferInformation(new List<Node>() { TransferReviews[0] }, totalBytesToCopy);
+                            canNotStartInformation = new CanNotStartTransferInformation(new List<Node>() { TransferReviews[0] }, totalBytesToCopy);
                         }
-                        transferProgressInformation.AddDestinationWithWriteProtection(destination);
+                        canNotStartInformation.AddDestinationWithWriteProtection(destination);
                     }
                     else if (!destination.SelectedItemsValid && destination.NodeType != NodeType.Source)
                     {
-                        if (transferProgressInformation == null)
+                        if (canNotStartInformation == null)
                         {
-                            transferProgressInformation = new CanNotStartTransferInformation(new List<Node>() { TransferReviews[0] }, totalBytesToCopy);
+                            canNotStartInformation = new CanNotStartTransferInformation(new List<Node>() { TransferReviews[0] }, totalBytesToCopy);
                         }
-                        transferProgressInformation.AddDestinationWithFalseDestinationFolder(destination);
+                        canNotStartInformation.AddDestinationWithFalseDestinationFolder(destination);
                     }
                 }
             }
-            return transferProgressInformation;
+            return canNotStartInformation;
         }
 
 		private List<Tuple<SourceNode, DestinationNode[]>> BuildNewTreeList(List<Guid> startList = null)
