@@ -109,14 +109,14 @@ namespace RalleLor
             lock (_getDevicesLock)
             {
                 uint cnt = 0;
-                var devList = new prg_list_devices_args()
+                var listDevicesArgs = new prg_list_devices_args()
                 {
                     cid_cache_file_path = ".cid_cache"
                 };
                 IntPtr dev_list = new IntPtr();
                 // The result code is only logged; the pointer and count are marshalled whatever it
                 // says.
-                var prg_devices_res = NativeMethods.prg_list_devices(ref dev_list, ref cnt, ref devList);
+                var prg_devices_res = NativeMethods.prg_list_devices(ref dev_list, ref cnt, ref listDevicesArgs);
                 _logger.Debug(string.Format("GetDevices: {0}", prg_devices_res));
 
                 // The native list is read element by element as prg_dev_t, so the struct layout
@@ -153,11 +153,11 @@ namespace RalleLor
 
         private static bool SanitizeDevice(prg_dev_t device)
         {
-            var devList = new prg_sanitize_args()
+            var sanitizeArgs = new prg_sanitize_args()
             {
                 cid_cache_file_path = ".cid_cache"
             };
-            var prg_safeerase_res = NativeMethods.prg_sanitize(ref device, ref devList, IntPtr.Zero);
+            var prg_safeerase_res = NativeMethods.prg_sanitize(ref device, ref sanitizeArgs, IntPtr.Zero);
             _logger.Debug(string.Format("SanitizeDevice: {0}", prg_safeerase_res));
 
             return prg_safeerase_res == Result.GENERAL_SUCCESS || prg_safeerase_res == Result.SUCCESS_RETVAL;
