@@ -175,21 +175,21 @@ namespace RalleLor
             {
                 using (var diskSearcher = new ManagementObjectSearcher(diskQueryStr))
                 {
-                    // If the disk has no partition, disk is null and the card has no drive name.
-                    ManagementObject disk = diskSearcher.Get().OfType<ManagementObject>().FirstOrDefault();
-                    if (disk == null)
+                    // If the disk has no partition, partition is null and the card has no drive name.
+                    ManagementObject partition = diskSearcher.Get().OfType<ManagementObject>().FirstOrDefault();
+                    if (partition == null)
                         return null;
 
-                    // From device ID, get the corresponding partition object
-                    string deviceID = disk["DeviceID"].ToString().Replace("'", "\\'");
+                    // From device ID, get the corresponding logical disk object
+                    string deviceID = partition["DeviceID"].ToString().Replace("'", "\\'");
                     using (var partitionSearcher = new ManagementObjectSearcher($"ASSOCIATORS OF {{Win32_DiskPartition.DeviceID='{deviceID}'}} WHERE AssocClass = Win32_LogicalDiskToPartition"))
                     {
                         // Only the first partition's logical disk is used, so a card with several
                         // volumes maps to one letter.
-                        var partition = partitionSearcher.Get().OfType<ManagementObject>().FirstOrDefault();
+                        var logicalDisk = partitionSearcher.Get().OfType<ManagementObject>().FirstOrDefault();
 
                         // Returning the drive name
-                        return partition?["Name"].ToString();
+                        return logicalDisk?["Name"].ToString();
                     }
                 }
             }
