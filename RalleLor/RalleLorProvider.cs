@@ -198,11 +198,11 @@ namespace RalleLor
             try
             {
                 await ServiceHelper.StartAsync(m_ServiceName, m_ServiceTimeout);
-                m_Logger.Debug($"'{_ralleLorProvider.m_ServiceName}' started");                
+                m_Logger.Debug($"'{m_ServiceName}' started");                
             }
             catch (Exception e)
             {
-                m_Logger.Error($"Exception occured in StartServiceASync. Message: {e.Message}"); ;
+                m_Logger.Error($"Exception occured in StartServiceASync. Message: {e.Message}");
             }
         }
 
