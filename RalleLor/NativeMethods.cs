@@ -16,8 +16,8 @@ namespace RalleLor
 
             for (int i = 0; i < length; i++)
             {
-                IntPtr ins = new IntPtr(unmanagedArray.ToInt64() + (i * size));
-                mangagedArray[i] = Marshal.PtrToStructure<T>(ins);
+                IntPtr elementPtr = new IntPtr(unmanagedArray.ToInt64() + (i * size));
+                mangagedArray[i] = Marshal.PtrToStructure<T>(elementPtr);
             }
         }
     }
