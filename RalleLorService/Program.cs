@@ -41,8 +41,7 @@ namespace RalleLorService
                 x.SetDisplayName(_serviceDisplayName);
             });
 
-            var exitCodeValue = (int)Convert.ChangeType(exitCode, exitCode.GetTypeCode());
-            Environment.ExitCode = exitCodeValue;
+            Environment.ExitCode = (int)Convert.ChangeType(exitCode, exitCode.GetTypeCode());
         }
 
         private static void SetupLoggers()
