@@ -46,8 +46,8 @@ namespace RalleLorService
 
         private static void SetupLoggers()
         {
-            var h = (log4net.Repository.Hierarchy.Hierarchy)LogManager.GetRepository();
-            h.Root.Level = Level.All;
+            var hierarchy = (log4net.Repository.Hierarchy.Hierarchy)LogManager.GetRepository();
+            hierarchy.Root.Level = Level.All;
 
             var patternLayout = new PatternLayout
             {
@@ -77,9 +77,9 @@ namespace RalleLorService
             roller.LockingModel = new FileAppender.MinimalLock();
             roller.ActivateOptions();
 
-            h.Root.AddAppender(roller);
+            hierarchy.Root.AddAppender(roller);
 
-            h.Configured = true;
+            hierarchy.Configured = true;
         }
     }
 }
