@@ -51,8 +51,8 @@ namespace RalleLorService
                 server.WaitForConnection();
                 _logger.Debug($"Connection established with message of type: '{server.MessageType}'");
 
-                var t = new Thread(ProcessClientThread);
-                t.Start(server);
+                var clientThread = new Thread(ProcessClientThread);
+                clientThread.Start(server);
             }
             catch (Exception e)
             {
@@ -61,9 +61,9 @@ namespace RalleLorService
             }
         }
 
-        private void ProcessClientThread(object obj)
+        private void ProcessClientThread(object state)
         {
-            var server = (PipeServer)obj;
+            var server = (PipeServer)state;
             try
             {
                 var message = PipeMessageProvider.Instance.GetPipeMessage(server.MessageType);
