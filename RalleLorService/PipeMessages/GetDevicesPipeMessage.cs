@@ -18,13 +18,13 @@ namespace RalleLorService.PipeMessages
 
         public void Execute(PipeServer server)
         {
-            var uuids = GetSanitizeSupportedDevices();
+            var sanitizeSupportedDevices = GetSanitizeSupportedDevices();
 
-            _logger.Info($"Found RalleLor devices: {uuids.Count}");
+            _logger.Info($"Found RalleLor devices: {sanitizeSupportedDevices.Count}");
 
-            server.SendMessage(uuids);
+            server.SendMessage(sanitizeSupportedDevices);
 
-            _logger.Debug($"Server sent message: '{string.Join(Environment.NewLine, uuids)}'");
+            _logger.Debug($"Server sent message: '{string.Join(Environment.NewLine, sanitizeSupportedDevices)}'");
         }
     }
 }

@@ -17,14 +17,14 @@ namespace RalleLorService.PipeMessages
 
         public void Execute(PipeServer server)
         {
-            var deviceUuid = server.ReceiveMessage<string>();
+            var driveLetter = server.ReceiveMessage<string>();
 
-            _logger.Debug($"Server recieved message: '{deviceUuid}'");
-            _logger.Info($"Started sanitizing: '{deviceUuid}'");
+            _logger.Debug($"Server recieved message: '{driveLetter}'");
+            _logger.Info($"Started sanitizing: '{driveLetter}'");
 
-            var sanitized = SanitizeSupportedDevice(deviceUuid);
+            var sanitized = SanitizeSupportedDevice(driveLetter);
 
-            _logger.Info($"Finished sanitizing: '{deviceUuid}'");
+            _logger.Info($"Finished sanitizing: '{driveLetter}'");
 
             server.SendMessage(sanitized);
             _logger.Debug($"Server sent message: '{sanitized}'");
