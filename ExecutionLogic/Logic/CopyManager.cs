@@ -78,17 +78,17 @@ namespace ExecutionLogic.Logic
         }
 
         /// <summary>
-        /// This handler only reports the failure; nothing is cancelled here. fe and fe2 are filled
-        /// by GetFailureReasonByException.
+        /// This handler only reports the failure; nothing is cancelled here. message and errorNumber
+        /// are filled by GetFailureReasonByException.
         /// </summary>
         private void WriteProcessor_FatalExceptionOccured(object sender, int index, FenleNex.Win.SharedDependencies.StorageBrowserComponent.FileSystemInfo.IFileInformation fileInformation, FileProcessFailure failure)
         {
-            string fe = string.Empty;
-            int fe2 = -1;
-            CopyFileResultFailure cfrf = new CopyFileResultFailure(fileInformation, failure.Target, failure.BytesProcessed,
-                IOLogic.GetFailureReasonByException(failure.Exception, false, out fe, out fe2), false, fe, fe2);
+            string message = string.Empty;
+            int errorNumber = -1;
+            CopyFileResultFailure copyFailure = new CopyFileResultFailure(fileInformation, failure.Target, failure.BytesProcessed,
+                IOLogic.GetFailureReasonByException(failure.Exception, false, out message, out errorNumber), false, message, errorNumber);
 
-            this.FatalExceptionOnProcessor?.Invoke(this, index, cfrf);
+            this.FatalExceptionOnProcessor?.Invoke(this, index, copyFailure);
         }
 
         public bool Execute()
@@ -219,7 +219,7 @@ namespace ExecutionLogic.Logic
         {
             // The results are copied into a fresh array because the next ResetSingleLaneThreads
             // clears the shared array, and that array has already been handed to the result queue.
-            IThreadProcessResult[] ignoreLocalProcessResults = new IThreadProcessResult[m_ProcessSynchronization.ThreadProcessResults.Length];
+            IThreadProcessResult[] results = new IThreadProcessResult[m_ProcessSynchronization.ThreadProcessResults.Length];
             Monitor.Enter(m_ProcessSynchronization);
             try
             {
@@ -232,7 +232,7 @@ namespace ExecutionLogic.Logic
                 // The fatal flag is read while the monitor is held, so it matches the results
                 // copied beside it.
                 m_FatalException = m_ProcessSynchronization.FatalExceptionOnProducer;
-                Array.Copy(m_ProcessSynchronization.ThreadProcessResults, ignoreLocalProcessResults, m_ProcessSynchronization.ThreadProcessResults.Length);
+                Array.Copy(m_ProcessSynchronization.ThreadProcessResults, results, m_ProcessSynchronization.ThreadProcessResults.Length);
             }
             catch
             {
@@ -242,7 +242,7 @@ namespace ExecutionLogic.Logic
             {
                 Monitor.Exit(m_ProcessSynchronization);
             }
-            return ignoreLocalProcessResults;
+            return results;
         }
 
         private void ResetSingleLaneThreads(IProcess process)

@@ -181,12 +181,12 @@ namespace ExecutionLogic.Logic
             // hashers are cancelled.
             m_WriteCancelTokenSources[index].Cancel(); // cancel only the current write run
 
-            string fe = string.Empty;
-            int fe2 = -1;
-            CopyFileResultFailure cfrf = new CopyFileResultFailure(fileInformation, failure.Target, failure.BytesProcessed,
-                IOLogic.GetFailureReasonByException(failure.Exception, false, out fe, out fe2), false, fe, fe2);
+            string message = string.Empty;
+            int errorNumber = -1;
+            CopyFileResultFailure copyFailure = new CopyFileResultFailure(fileInformation, failure.Target, failure.BytesProcessed,
+                IOLogic.GetFailureReasonByException(failure.Exception, false, out message, out errorNumber), false, message, errorNumber);
 
-            this.FatalExceptionOnProcessor?.Invoke(this, index, cfrf);
+            this.FatalExceptionOnProcessor?.Invoke(this, index, copyFailure);
         }
 
         public void Execute()
@@ -294,7 +294,7 @@ namespace ExecutionLogic.Logic
 
         private IThreadProcessResult[] GetResultsFromFastLaneThreads()
         {
-            IThreadProcessResult[] ignoreLocalProcessResults = new IThreadProcessResult[m_FastLaneProcessSynchronization.ThreadProcessResults.Length];
+            IThreadProcessResult[] results = new IThreadProcessResult[m_FastLaneProcessSynchronization.ThreadProcessResults.Length];
             Monitor.Enter(m_FastLaneProcessSynchronization);
             // Results are copied under the monitor into a fresh array, because the next reset
             // clears the shared array that has already been enqueued.
@@ -305,7 +305,7 @@ namespace ExecutionLogic.Logic
                     Monitor.Wait(m_FastLaneProcessSynchronization);
                 }
                 m_FatalException = m_FastLaneProcessSynchronization.FatalExceptionOnProducer;
-                Array.Copy(m_FastLaneProcessSynchronization.ThreadProcessResults, ignoreLocalProcessResults, m_FastLaneProcessSynchronization.ThreadProcessResults.Length);
+                Array.Copy(m_FastLaneProcessSynchronization.ThreadProcessResults, results, m_FastLaneProcessSynchronization.ThreadProcessResults.Length);
             }
             catch
             {
@@ -315,7 +315,7 @@ namespace ExecutionLogic.Logic
             {
                 Monitor.Exit(m_FastLaneProcessSynchronization);
             }
-            return ignoreLocalProcessResults;
+            return results;
         }
 
         private void ResetFastLaneThreads(IProcess process)

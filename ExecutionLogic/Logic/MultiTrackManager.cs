@@ -226,9 +226,9 @@ namespace ExecutionLogic.Logic
         {
             this.m_WriteCancelTokenSources[index].Cancel();
 
-            string errorOrigin = string.Empty;
+            string message = string.Empty;
             int errorNumber = -1;
-            var ioFailure = new CopyFileResultFailure(fileInformation, failure.Target, failure.BytesProcessed, IOLogic.GetFailureReasonByException(failure.Exception, false, out errorOrigin, out errorNumber), false, errorOrigin, errorNumber);
+            var ioFailure = new CopyFileResultFailure(fileInformation, failure.Target, failure.BytesProcessed, IOLogic.GetFailureReasonByException(failure.Exception, false, out message, out errorNumber), false, message, errorNumber);
             this.FatalExceptionOnProcessor?.Invoke(this, index, ioFailure);
         }
 
