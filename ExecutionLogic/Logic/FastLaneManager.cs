@@ -70,11 +70,11 @@ namespace ExecutionLogic.Logic
             // Each group reserves four slots plus one per legacy checksum, whether or not hashing
             // is on. For example, with 1 source legacy checksum and two destinations having 0 and
             // 2 legacy checksums, the count is 4+1 + (4+0) + (4+2) = 15.
-            int fastLaneCount = 4 + sourceReadInformation.LegacyChecksums.Count + destinationTransferInformationList.Sum(dtil => 4 + dtil.LegacyChecksums.Count);
+            int resultCount = 4 + sourceReadInformation.LegacyChecksums.Count + destinationTransferInformationList.Sum(dtil => 4 + dtil.LegacyChecksums.Count);
             // This counter is finished in the loop, where each destination adds 1 + copyHashCount.
             // For example, with read hashing, 1 source legacy checksum, and write-hashed
             // destinations with 0 and 2 legacy checksums: 2 + (1+1) + (1+3) = 8.
-            int fastLaneCountRefCount = m_FileCopyParameters.UseReadHashing
+            int consumersNeeded = m_FileCopyParameters.UseReadHashing
                 ? 1 + sourceReadInformation.LegacyChecksums.Count
                 : 0;
 
@@ -114,7 +114,7 @@ namespace ExecutionLogic.Logic
             // Writer indices start just past the source group, at 4 + source legacy count. For
             // example, with 1 source legacy checksum, the source legacy hasher sits at 4 and the
             // first writer at 5. Each step advances by 4 + that destination's legacy count,
-            // matching fastLaneCount.
+            // matching resultCount.
             int copyThreadIndex = 3 + sourceReadInformation.LegacyChecksums.Count + 1;
 
             //WriteProcessor, HashProcessors (and legacy HashProcessors) creation
@@ -130,7 +130,7 @@ namespace ExecutionLogic.Logic
 
                 // Each destination gets its own parameter copy, and its write cache is enabled
                 // only together with write hashing.
-                FileIOParameters lastWriteFileCopyParameters = new FileIOParameters(m_FileCopyParameters)
+                FileIOParameters destinationFileCopyParameters = new FileIOParameters(m_FileCopyParameters)
                 {
                     UseWriteHashing = useHashingWrite,
                     UseWriteCache = useHashingWrite,
@@ -148,10 +148,10 @@ namespace ExecutionLogic.Logic
                 // destination alone.
                 m_WriteCancelTokenSources[queueIndex] = new CancellationTokenSource();
 
-                processors.Add(new FastLaneWriteProcessor(copyThreadIndex, queueIndex, "FastLane WriteProcessor", destinationTransferInformation, ref m_FastLaneProcessSynchronization, ref m_FastLaneBlockSynchronization, ref m_WriteHashSyncs[queueIndex], m_WriteCancelTokenSources[queueIndex].Token, lastWriteFileCopyParameters, bufferSizeRules));
+                processors.Add(new FastLaneWriteProcessor(copyThreadIndex, queueIndex, "FastLane WriteProcessor", destinationTransferInformation, ref m_FastLaneProcessSynchronization, ref m_FastLaneBlockSynchronization, ref m_WriteHashSyncs[queueIndex], m_WriteCancelTokenSources[queueIndex].Token, destinationFileCopyParameters, bufferSizeRules));
                 (processors.Last() as FastLaneWriteProcessor).FatalExceptionOccured += this.FileWriteProcessor_FatalExceptionOccured;
 
-                fastLaneCountRefCount += 1 + copyHashCount;
+                consumersNeeded += 1 + copyHashCount;
                 if (useHashingWrite)
                 {
                     //Write HashProcessors creation
@@ -167,7 +167,7 @@ namespace ExecutionLogic.Logic
                 copyThreadIndex += 4 + destinationTransferInformation.LegacyChecksums.Count;
             }
             // Initialize runs only after every destination has added to the report count.
-            m_FastLaneProcessSynchronization.Initialize(fastLaneCount, fastLaneCountRefCount);
+            m_FastLaneProcessSynchronization.Initialize(resultCount, consumersNeeded);
 
             // The last slot belongs to the coordinating loop, and the processors fill the slots
             // before it in order.
@@ -251,7 +251,7 @@ namespace ExecutionLogic.Logic
             {
                 m_WriteCancelTokenSources[index].Cancel();
             }
-            if (m_WriteCancelTokenSources.All(tpcts => tpcts.IsCancellationRequested))
+            if (m_WriteCancelTokenSources.All(writeCancelTokenSource => writeCancelTokenSource.IsCancellationRequested))
             {
                 m_ReadCancelTokenSource.Cancel();
             }
