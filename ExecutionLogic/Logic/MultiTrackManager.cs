@@ -141,22 +141,22 @@ namespace ExecutionLogic.Logic
             int finalResultIndex = 0;
             int bufferIndex = 3 + sourceReadInformation.LegacyChecksums.Count + 1;
 
-            foreach (var task in destinationTransferInformationList)
+            foreach (var destinationTransferInformation in destinationTransferInformationList)
             {
                 this.m_WriteCancelTokenSources[finalResultIndex] = new CancellationTokenSource();
 
                 if (this.m_TransferType == TransferType.FastLane)
                 {
                     // Cloud destinations never use write hashing or the write cache.
-                    bool useWriteHashing = this.m_FileCopyParameters.UseWriteHashing && task.Storage.StorageType != StorageType.Cloud;
+                    bool useWriteHashing = this.m_FileCopyParameters.UseWriteHashing && destinationTransferInformation.Storage.StorageType != StorageType.Cloud;
                     var fileCopyParameters = new FileIOParameters(this.m_FileCopyParameters) { UseWriteHashing = useWriteHashing, UseWriteCache = useWriteHashing };
 
-                    int producersNeeded = useWriteHashing ? 1 + task.LegacyChecksums.Count : 0;
+                    int producersNeeded = useWriteHashing ? 1 + destinationTransferInformation.LegacyChecksums.Count : 0;
                     // Created even with zero producers, so the writer and the per-file reset
                     // always have a sync to use.
                     this.m_DestinationHashSyncs[finalResultIndex] = new ThreadBlockSynchronization(producersNeeded, 0, this.m_FileCopyParameters.BufferSize);
 
-                    iThreadProcessors.Add(new FastLaneWriteProcessor(bufferIndex, finalResultIndex, "FastLane WriteProcessor", task, ref this.m_MultiTrackProcessSynchronization, ref this.m_MultiTrackCopySynchronization, ref this.m_DestinationHashSyncs[finalResultIndex], this.m_WriteCancelTokenSources[finalResultIndex].Token, fileCopyParameters, this.m_BufferSizeRules));
+                    iThreadProcessors.Add(new FastLaneWriteProcessor(bufferIndex, finalResultIndex, "FastLane WriteProcessor", destinationTransferInformation, ref this.m_MultiTrackProcessSynchronization, ref this.m_MultiTrackCopySynchronization, ref this.m_DestinationHashSyncs[finalResultIndex], this.m_WriteCancelTokenSources[finalResultIndex].Token, fileCopyParameters, this.m_BufferSizeRules));
                     (iThreadProcessors.Last() as FastLaneWriteProcessor).FatalExceptionOccured += DestinationProcessor_FatalExceptionOccured;
                     // Counts the writer itself, then its hash processors.
                     totalProducersNeeded++;
@@ -168,19 +168,19 @@ namespace ExecutionLogic.Logic
                         // HashProcessor HashWrite
                         iThreadProcessors.Add(new HashProcessor(bufferIndex + 1, "FastLane Write HashProcessor", ref this.m_MultiTrackProcessSynchronization, ref this.m_DestinationHashSyncs[finalResultIndex], this.m_WriteCancelTokenSources[finalResultIndex].Token, this.m_FileCopyParameters.HashType, this.m_FileCopyParameters.UseDynamicBufferSize, false));
 
-                        for (var j = 0; j < task.LegacyChecksums.Count; j++)
+                        for (var j = 0; j < destinationTransferInformation.LegacyChecksums.Count; j++)
                         {
                             // Write legacy hashes start at offset 4, so offsets 2 and 3 of a
                             // FastLane block stay unused.
-                            iThreadProcessors.Add(new HashProcessor(bufferIndex + 4 + j, "FastLane Write Legacy HashProcessor", ref this.m_MultiTrackProcessSynchronization, ref this.m_DestinationHashSyncs[finalResultIndex], this.m_WriteCancelTokenSources[finalResultIndex].Token, task.LegacyChecksums[j], this.m_FileCopyParameters.UseDynamicBufferSize, false));
+                            iThreadProcessors.Add(new HashProcessor(bufferIndex + 4 + j, "FastLane Write Legacy HashProcessor", ref this.m_MultiTrackProcessSynchronization, ref this.m_DestinationHashSyncs[finalResultIndex], this.m_WriteCancelTokenSources[finalResultIndex].Token, destinationTransferInformation.LegacyChecksums[j], this.m_FileCopyParameters.UseDynamicBufferSize, false));
                         }
                     }
                 }
                 else
                 {
-                    this.m_DestinationHashSyncs[finalResultIndex] = new ThreadBlockSynchronization(1 + task.LegacyChecksums.Count, 0, this.m_FileCopyParameters.BufferSize);
+                    this.m_DestinationHashSyncs[finalResultIndex] = new ThreadBlockSynchronization(1 + destinationTransferInformation.LegacyChecksums.Count, 0, this.m_FileCopyParameters.BufferSize);
 
-                    iThreadProcessors.Add(new CheckpointDestinationProcessor(bufferIndex, finalResultIndex, "Checkpoint Destination Processor", task, ref this.m_MultiTrackProcessSynchronization, ref this.m_MultiTrackCopySynchronization, ref this.m_DestinationHashSyncs[finalResultIndex], this.m_WriteCancelTokenSources[finalResultIndex].Token, this.m_FileCopyParameters));
+                    iThreadProcessors.Add(new CheckpointDestinationProcessor(bufferIndex, finalResultIndex, "Checkpoint Destination Processor", destinationTransferInformation, ref this.m_MultiTrackProcessSynchronization, ref this.m_MultiTrackCopySynchronization, ref this.m_DestinationHashSyncs[finalResultIndex], this.m_WriteCancelTokenSources[finalResultIndex].Token, this.m_FileCopyParameters));
                     (iThreadProcessors.Last() as CheckpointDestinationProcessor).FatalExceptionOccured += DestinationProcessor_FatalExceptionOccured;
 
                     // The checkpoint destination processor counts as two producers.
@@ -188,19 +188,19 @@ namespace ExecutionLogic.Logic
 
                     // A NullTarget destination gets no verification or legacy hash processors.
                     // Otherwise the offsets are: writer 0, verification 3, legacy from 4.
-                    if (task.Storage.StorageType != StorageType.NullTarget)
+                    if (destinationTransferInformation.Storage.StorageType != StorageType.NullTarget)
                     {
                         totalProducersNeeded++;
 
-                        totalProducersNeeded += task.LegacyChecksums.Count;
+                        totalProducersNeeded += destinationTransferInformation.LegacyChecksums.Count;
 
                         // Verification
                         iThreadProcessors.Add(new HashProcessor(bufferIndex + 3, "MultiTrack Destination Verification HashProcessor", ref this.m_MultiTrackProcessSynchronization, ref this.m_DestinationHashSyncs[finalResultIndex], this.m_WriteCancelTokenSources[finalResultIndex].Token, this.m_FileCopyParameters.HashType, this.m_FileCopyParameters.UseDynamicBufferSize, false));
 
                         // Legacy checksum hash
-                        for (var i = 0; i < task.LegacyChecksums.Count; i++)
+                        for (var i = 0; i < destinationTransferInformation.LegacyChecksums.Count; i++)
                         {
-                            iThreadProcessors.Add(new HashProcessor(bufferIndex + 4 + i, "MultiTrack Destination Legacy HashProcessor", ref this.m_MultiTrackProcessSynchronization, ref this.m_DestinationHashSyncs[finalResultIndex], this.m_WriteCancelTokenSources[finalResultIndex].Token, task.LegacyChecksums[i], this.m_FileCopyParameters.UseDynamicBufferSize, false));
+                            iThreadProcessors.Add(new HashProcessor(bufferIndex + 4 + i, "MultiTrack Destination Legacy HashProcessor", ref this.m_MultiTrackProcessSynchronization, ref this.m_DestinationHashSyncs[finalResultIndex], this.m_WriteCancelTokenSources[finalResultIndex].Token, destinationTransferInformation.LegacyChecksums[i], this.m_FileCopyParameters.UseDynamicBufferSize, false));
                         }
                     }
                 }
@@ -208,7 +208,7 @@ namespace ExecutionLogic.Logic
                 finalResultIndex++;
                 // The block width matches the per-destination term in finalIndex, so the indexes
                 // stay inside the result array.
-                bufferIndex += 4 + task.LegacyChecksums.Count;
+                bufferIndex += 4 + destinationTransferInformation.LegacyChecksums.Count;
             }
 
             this.m_MultiTrackProcessSynchronization.Initialize(finalIndex, totalProducersNeeded);
@@ -297,7 +297,7 @@ namespace ExecutionLogic.Logic
             }
 
             // Once every destination is cancelled nothing is left to write, so reading stops too.
-            if (this.m_WriteCancelTokenSources.ToList().All(tpcts => tpcts.IsCancellationRequested))
+            if (this.m_WriteCancelTokenSources.ToList().All(writeCancelTokenSource => writeCancelTokenSource.IsCancellationRequested))
             {
                 this.m_ReadCancelTokenSource.Cancel();
             }
