@@ -159,7 +159,7 @@ namespace ExecutionLogic.Logic
 
                     m_ProcessSynchronization.ThreadProcessResults[ResultIndex]
                         = WriteSingleFile(
-                            ((ProcessFile)process).FileInformation,
+                            processFile.FileInformation,
                             processFile.Index,
                             m_CheckTransferLimit,
                             m_CheckForFilesPaths,

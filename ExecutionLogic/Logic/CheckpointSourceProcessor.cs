@@ -130,7 +130,7 @@ namespace ExecutionLogic.Logic
                     }
                     else
                     {
-                        m_TotalBytesRead += ((process as ProcessFile).FileInformation.Size);
+                        m_TotalBytesRead += processFile.FileInformation.Size;
                         ReportProgress();
                     }
                 }
