@@ -219,7 +219,7 @@ namespace ExecutionLogic.Logic
                 // On NoFailure the file is opened again to see whether the source itself is
                 // unreachable. If that open fails, its exception replaces the first one for the
                 // reason and for the reported failure.
-                var endReason = GetFailureReasonByException(ex, true, out string diagnoseText, out int hundredNano);
+                var endReason = GetFailureReasonByException(ex, true, out string diagnoseText, out int hResult);
                 if (endReason == CopyFileFailureReason.NoFailure)
                 {
                     inputFile?.Close();
@@ -236,7 +236,7 @@ namespace ExecutionLogic.Logic
                     }
                     catch (Exception exInner)
                     {
-                        endReason = GetFailureReasonByException(exInner, true, out diagnoseText, out hundredNano);
+                        endReason = GetFailureReasonByException(exInner, true, out diagnoseText, out hResult);
                         ex = exInner;
                     }
                 }
