@@ -50,17 +50,17 @@ namespace ExecutionLogic.Logic
                 }
                 else if (!((CopyFileResultSucces)result).FileInformation.Hidden)
                 {
-                    var result1 = (CopyFileResultSucces)result;
+                    var copyResult = (CopyFileResultSucces)result;
 
                     // A .json destination would map to its own sidecar path, so the copied file
                     // itself would be overwritten.
-                    if (!result1.Source.EndsWith(".json", StringComparison.InvariantCultureIgnoreCase))
+                    if (!copyResult.Source.EndsWith(".json", StringComparison.InvariantCultureIgnoreCase))
                     {
                         // A null or empty extension list means every visible non-JSON file gets a
                         // sidecar.
-                        if (this.m_IconikSidecarExtensions == null || this.m_IconikSidecarExtensions.Length == 0 || result1.Source.EndsWithAny(StringComparison.InvariantCultureIgnoreCase, this.m_IconikSidecarExtensions))
+                        if (this.m_IconikSidecarExtensions == null || this.m_IconikSidecarExtensions.Length == 0 || copyResult.Source.EndsWithAny(StringComparison.InvariantCultureIgnoreCase, this.m_IconikSidecarExtensions))
                         {
-                            this.m_ProcessQueue.Enqueue(new Tuple<string, string>(result1.Source, result1.Destination));
+                            this.m_ProcessQueue.Enqueue(new Tuple<string, string>(copyResult.Source, copyResult.Destination));
                         }
                     }
                 }
