@@ -132,9 +132,8 @@ namespace ExecutionLogic.Logic
                 });
 
                 //Wait until all is completed
-                ManualResetEvent[] mres = m_WaitHandles;
-                WaitHandle.WaitAll(mres);
-                Array.ForEach(mres, waitHandle => waitHandle.Dispose());
+                WaitHandle.WaitAll(m_WaitHandles);
+                Array.ForEach(m_WaitHandles, waitHandle => waitHandle.Dispose());
             }
         }
 
