@@ -99,7 +99,7 @@ namespace ExecutionLogic.Logic
             // slot 4. Each destination then takes a block of 4 plus its own legacy count. Example:
             // one source legacy checksum and destinations with 0 and 1 legacy checksums give
             // 4+1+(4+0)+(4+1) = 14 slots, with destination blocks starting at 5 and 9.
-            int finalIndex = 4 + sourceReadInformation.LegacyChecksums.Count + destinationTransferInformationList.Sum(dtil => 4 + dtil.LegacyChecksums.Count);
+            int resultCount = 4 + sourceReadInformation.LegacyChecksums.Count + destinationTransferInformationList.Sum(dtil => 4 + dtil.LegacyChecksums.Count);
             // Starts with the source reader, copy hash, verification hash and one per source
             // legacy checksum. Each destination adds its own producers below.
             int totalProducersNeeded = 3 + sourceReadInformation.LegacyChecksums.Count;
@@ -206,12 +206,12 @@ namespace ExecutionLogic.Logic
                 }
 
                 finalResultIndex++;
-                // The block width matches the per-destination term in finalIndex, so the indexes
+                // The block width matches the per-destination term in resultCount, so the indexes
                 // stay inside the result array.
                 bufferIndex += 4 + destinationTransferInformation.LegacyChecksums.Count;
             }
 
-            this.m_MultiTrackProcessSynchronization.Initialize(finalIndex, totalProducersNeeded);
+            this.m_MultiTrackProcessSynchronization.Initialize(resultCount, totalProducersNeeded);
             // Slot 0 is for the manager thread and processors take slot 1 onward. WaitAll accepts
             // at most 64 handles, so the processor count plus one must stay within that.
             this.m_WaitHandles = new ManualResetEvent[iThreadProcessors.Count + 1];
