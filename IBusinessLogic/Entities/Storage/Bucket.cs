@@ -598,7 +598,7 @@ namespace IBusinessLogic.Entities.Storage
         {
             // One second is 10,000,000 ticks, so the limit is exactly 2 seconds. Two times exactly
             // 2 seconds apart do not count as equal.
-            return Math.Abs(dateTime1.Ticks - dateTime2.Ticks) < 20000000;
+            return Math.Abs(dateTime1.Ticks - dateTime2.Ticks) < TimeSpan.TicksPerSecond * 2;
         }
         #endregion
     }
